@@ -22,7 +22,7 @@ public partial class Game1
         if (_feed.Count > 5) _feed.RemoveAt(0);
     }
 
-    /// <summary>BotContext.Respawning: the bot comes back on open ground near its team's spawn.</summary>
+    // BotContext.Respawning: the bot comes back on open ground near its team's spawn.
     private void BotRespawning(Bot b)
     {
         b.Pos = LandSpot(_teamSpawn[b.Team & 1], 3f, 20f, 0f);
@@ -36,7 +36,7 @@ public partial class Game1
         if (_corpses.Count > 40) _corpses.RemoveRange(0, _corpses.Count - 40);
     }
 
-    /// <summary>Bodies the bots left this frame join the corpses; living bots standing in each other are pushed apart.</summary>
+    // Bodies the bots left this frame join the corpses; living bots standing in each other are pushed apart.
     private void SeparateBodies()
     {
         foreach (var r in _botCtx.Ragdolls) if (!_corpses.Contains(r)) _corpses.Add(r);

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 
 namespace FpsBase;
 
-// Shots, rockets and shells, grenades (held, thrown, bursting), damage, armour, downed and knocked, falls, death and respawn.
+// Shots, rockets and shells, grenades, blasts, damage and armour, downed, knocked, falls, death, respawn and the match reset.
 public partial class Game1
 {
     private sealed class Tracer { public Vector3 A, B; public float Life; }
@@ -13,7 +13,7 @@ public partial class Game1
     private sealed class Impact { public Vector3 Pos; public Color Color; public float Life; }
     private sealed class Cloud { public Vector3 Pos; public float Age, Life; public bool Fire; public Bot Owner; public int Team; }
 
-    private const float DownMax = 100f, ReviveTime = 3f, KnockTime = 2.2f, SafeFall = 11f;
+    private const float DownMax = 100f, SafeFall = 11f;
     internal float _playerHealth = DownMax, _armor;
     internal bool _playerDead, _downed, _knocked;
     private bool _punchLeft, _nadeHold, _nadeLong;
@@ -30,29 +30,24 @@ public partial class Game1
     private bool DownSettling => _downed && _downT < DownTune.SettleTime;
     private int PlayerTeam => _botCtx.PlayerTeam;
     private Vector3 PlayerChest => _player.Pos + new Vector3(0f, _player.Height * 0.6f, 0f);
+    private static int Zone(float y, float feet, float top) => y > top - 0.3f ? 0 : y < feet + 0.8f ? 2 : 1;
+    private static float ZoneDamage(float d, int zone) => d * (zone == 0 ? 2f : zone == 2 ? 0.75f : 1f);
 
-    /// <summary>The player's shot with the weapon in hand: a melee swing, a rocket, or hitscan pellets with spread.</summary>
     private void Shoot(WeaponDef def)
     {
         var o = _player.EyePosition;
         var aim = _player.AimForward;
         Sfx.Shot(def, def.Melee ? 0.5f : 1f);
-        if (def.Melee)
-        {
-            _punchLeft = !_punchLeft;
-            ShotRay(o, aim, def.Range, def.Damage, null, PlayerTeam, false);
-            return;
-        }
+        if (def.Melee) { _punchLeft = !_punchLeft; ShotRay(o, aim, def.Range, def.Damage, null, PlayerTeam, false); return; }
         _player.PunchPitch += def.Recoil;
         _player.PunchYaw += Rand() * def.Recoil * 0.3f;
         if (def.Ammo == AmmoType.Rocket) { _rockets.Add(new Rocket { Pos = o + aim * 0.8f, Vel = aim * 45f, Team = PlayerTeam, Life = 6f }); return; }
-        float spread = def.Spread * (Aiming ? 0.3f : 1f) * (_player.OnGround ? 1f : 2.5f)
-            + 0.004f * new Vector2(_player.Vel.X, _player.Vel.Z).Length() * (Aiming ? 0.3f : 1f);
+        float spread = (def.Spread * (_player.OnGround ? 1f : 2.5f) + 0.004f * new Vector2(_player.Vel.X, _player.Vel.Z).Length()) * (Aiming ? 0.3f : 1f);
         for (int i = 0; i < Math.Max(1, def.Pellets); i++)
             ShotRay(o, Vector3.Normalize(aim + new Vector3(Rand(), Rand(), Rand()) * spread), def.Range, def.Damage, null, PlayerTeam, true);
     }
 
-    /// <summary>A bot's shot (BotContext.Fired): a rocket for the RPG, else one hitscan ray.</summary>
+    // BotContext.Fired: a rocket for the RPG, else one hitscan ray.
     private void BotFired(Bot b, Vector3 dir, float dmg)
     {
         var o = b.Eye + dir * 0.4f;
@@ -61,21 +56,18 @@ public partial class Game1
         else ShotRay(o, dir, b.Gun?.Range ?? 100f, dmg, b, b.Team, true);
     }
 
-    /// <summary>Nearest thing on the ray within range: the world, a closed door, a vehicle, a soldier (not the shooter). Glass on the way breaks.</summary>
-    private float Trace(Vector3 o, Vector3 d, float range, Bot shooter, out Bot bot, out bool player, out Vehicle veh)
+    // Nearest thing on the ray: the world, a closed door, a vehicle, a soldier (never the shooter; the player only to others). Glass on the way breaks.
+    private float Trace(Vector3 o, Vector3 d, float range, Bot shooter, Vehicle skip, out Bot bot, out bool player, out Vehicle veh)
     {
         bot = null; player = false; veh = null;
         float best = _level.Grid.Cast(o, d, range, out float t) ? t : range;
-        var end = o + d * best;
-        _level.PropsNear(MathF.Min(o.X, end.X), MathF.Min(o.Z, end.Z), MathF.Max(o.X, end.X), MathF.Max(o.Z, end.Z), _propsNear);
-        foreach (var pr in _propsNear)
+        var e = o + d * best;
+        _level.PropsNear(MathF.Min(o.X, e.X), MathF.Min(o.Z, e.Z), MathF.Max(o.X, e.X), MathF.Max(o.Z, e.Z), _propsNear);
+        foreach (var pr in _propsNear.ToArray())
             if (pr.Alive && !pr.Open && Raycast.RayAabb(o, d, pr.Min, pr.Max, out t) && t < best)
-            {
-                if (pr.IsGlass) BreakProp(pr);
-                else best = t;
-            }
+                if (pr.IsGlass) BreakProp(pr); else best = t;
         foreach (var v in _vehicles)
-            if (v.RayHit(o, d, out t) && t < best) { best = t; veh = v; }
+            if (v != skip && v.RayHit(o, d, out t) && t < best) { best = t; veh = v; }
         foreach (var b in _bots)
             if (b != shooter && b.Alive && Raycast.RayAabb(o, d, b.BodyMin, b.BodyMax, out t) && t < best) { best = t; bot = b; veh = null; }
         if (shooter != null && !_playerDead && !InVehicle && !BrAir
@@ -86,18 +78,18 @@ public partial class Game1
 
     private void ShotRay(Vector3 o, Vector3 d, float range, float dmg, Bot shooter, int team, bool tracer)
     {
-        float t = Trace(o, d, range, shooter, out var bot, out bool player, out var veh);
+        float t = Trace(o, d, range, shooter, null, out var bot, out bool player, out var veh);
         var p = o + d * t;
         if (tracer) _tracers.Add(new Tracer { A = o + d * 0.7f - new Vector3(0f, shooter == null ? 0.12f : 0f, 0f), B = p, Life = 0.07f });
         if (bot != null)
         {
-            int zone = p.Y > bot.BodyMax.Y - 0.3f ? 0 : p.Y < bot.Pos.Y + 0.8f ? 2 : 1;
-            if (bot.Team != team) HurtBot(bot, dmg * (zone == 0 ? 2f : zone == 2 ? 0.75f : 1f), d, p, shooter == null, zone);
+            int z = Zone(p.Y, bot.Pos.Y, bot.BodyMax.Y);
+            if (bot.Team != team) HurtBot(bot, ZoneDamage(dmg, z), d, p, shooter == null, z);
         }
         else if (player)
         {
-            int zone = p.Y > _player.Pos.Y + _player.Height - 0.3f ? 0 : p.Y < _player.Pos.Y + 0.8f ? 2 : 1;
-            if (team != PlayerTeam) HurtPlayer(dmg * (zone == 0 ? 2f : zone == 2 ? 0.75f : 1f), o, zone);
+            int z = Zone(p.Y, _player.Pos.Y, _player.Pos.Y + _player.Height);
+            if (team != PlayerTeam) HurtPlayer(ZoneDamage(dmg, z), o, z);
         }
         else if (t < range)
         {
@@ -106,7 +98,6 @@ public partial class Game1
         }
     }
 
-    /// <summary>Damage to a bot; its kill goes to the feed (and to the player's count).</summary>
     private void HurtBot(Bot b, float dmg, Vector3 dir, Vector3 at, bool byPlayer, int zone)
     {
         if (!b.Alive) return;
@@ -114,10 +105,10 @@ public partial class Game1
         if (byPlayer) { _hitMarker = 0.25f; Sfx.Play(Sfx.Hit, 0.5f); }
         if (!b.Damage(dmg, zone, dir * 2f)) return;
         if (byPlayer && b.Team != PlayerTeam) _kills++;
-        Feed((byPlayer ? "TU" : "") + " > " + BotName(b));
+        Feed((byPlayer ? "TU > " : "> ") + BotName(b));
     }
 
-    /// <summary>Damage to the player through kit and armour (zone -1: a fall or fire, which they do not stop). At zero: downed while a mate lives, else dead.</summary>
+    // Through kit and armour (zone -1, a fall or fire, goes straight through); at zero downed while a mate lives, else dead.
     private void HurtPlayer(float dmg, Vector3 from, int zone)
     {
         if (_playerDead || dmg <= 0f) return;
@@ -126,10 +117,10 @@ public partial class Game1
             dmg = _gear.Absorb(zone, dmg);
             float a = MathF.Min(_armor, dmg * 0.5f);
             _armor -= a; dmg -= a;
+            SpillBlood(PlayerChest, PlayerChest - from, dmg);
         }
         _damageFlash = 0.35f;
         Sfx.Play(Sfx.Hurt, 0.6f);
-        if (zone >= 0) SpillBlood(PlayerChest, PlayerChest - from, dmg);
         if (_downed) { if ((_downHp -= dmg) <= 0f) Die(); return; }
         if ((_playerHealth -= dmg) > 0f) return;
         _playerHealth = 0f;
@@ -142,75 +133,62 @@ public partial class Game1
 
     private void Die()
     {
-        if (_playerDead) return;
         if (InVehicle) LeaveVehicleNow();
         _playerDead = true; _downed = _knocked = _invOpen = _ads = _zoom = false;
-        _playerHealth = 0f;
+        _playerHealth = 0f; _respawnTimer = 5f;
         _deathPos = _player.Pos;
-        _respawnTimer = 5f;
         CancelGrenadeHold();
         EnsureBody();
         _corpses.Add(new Ragdoll(_player.Pos, _player.Yaw, _tpBody.Look, _gear, _player.Vel));
         Feed("> TU");
     }
 
-    internal void RespawnPlayer()
+    // Back at the team's spawn with the map's loadout (reserve in the pools; in defuse on the gun) and the fists.
+    private void RespawnPlayer()
     {
-        var at = LandSpot(_teamSpawn[PlayerTeam], 1f, 10f, 0f);
-        _player.Pos = at; _player.Vel = Vector3.Zero; _player.Yaw = _level.SpawnYaw; _player.Pitch = 0f;
+        _player.Pos = LandSpot(_teamSpawn[PlayerTeam], 1f, 10f, 0f);
+        _player.Vel = Vector3.Zero; _player.Yaw = _level.SpawnYaw; _player.Pitch = 0f;
         _playerDead = _downed = _knocked = false;
         _playerHealth = DownMax; _armor = 0f;
         _gear.Clear();
         Array.Clear(_ammo);
-        ResetLoadout();
-    }
-
-    /// <summary>Weapons from the map's loadout (with a mag's worth of reserve each) and the fists.</summary>
-    private void ResetLoadout()
-    {
         _weapons.Clear();
         _cur = 0; _swapT = 0f; _resW = null;
-        foreach (var id in _map?.Loadout ?? new List<string>())
+        foreach (var id in _map.Loadout)
         {
             var def = WeaponDefs.ById(id);
-            if (def == null) continue;
-            if (def.Grenade != GrenadeKind.None) { AddGrenade(def); continue; }
-            if (HasWeapon(def)) continue;
+            if (def == null || def.Grenade != GrenadeKind.None && !AddGrenade(def) || HasWeapon(def)) continue;
             var w = NewWeapon(def);
             _weapons.Insert(InsertIndexFor(def), w);
-            if (_defuse) w.Reserve = def.ReserveAmmo;
-            else AddAmmo(def.Ammo, def.ReserveAmmo);
+            if (_defuse) w.Reserve = def.ReserveAmmo; else AddAmmo(def.Ammo, def.ReserveAmmo);
         }
         _weapons.Insert(InsertIndexFor(WeaponDefs.Fists), NewWeapon(WeaponDefs.Fists));
     }
 
-    /// <summary>Resets everything the match holds for a new start (called by StartGame once the level, player, bots and vehicles exist).</summary>
+    // Called by StartGame once the level, player, bots and vehicles exist.
     private void ResetMatch()
     {
         _tracers.Clear(); _rockets.Clear(); _grenades.Clear(); _impacts.Clear(); _clouds.Clear(); _smokes.Clear(); _corpses.Clear();
-        _debris.Clear(); _feed.Clear(); _noAutoLoot.Clear(); _vehDamage.Clear(); _stepFrom.Clear();
+        _debris.Clear(); _feed.Clear(); _noAutoLoot.Clear(); _vehDamage.Clear(); _stepFrom.Clear(); _botCtx.Smokes.Clear();
         ClearBlood();
-        _botCtx.Smokes.Clear();
-        _vehState = VehState.None; _veh = _aimVeh = null; _vehSeat = -1; _tpBody = null; _tankOut = _tankZoom = false;
-        _invOpen = _buyOpen = _thirdPerson = _nadeHold = false;
-        _kills = 0; _money = 800; _phase = Phase.Setup; _phaseTime = 0f;
-        _daze = _hitMarker = _damageFlash = _fallVy = _landDip = _aimBlend = _tpBlend = _sprintLock = _fireBuffer = 0f;
-        _toastTime = 0f;
-        BotModel.Ground = _nav;
+        _vehState = VehState.None; _veh = _aimVeh = null; _vehSeat = -1; _tpBody = null;
+        _tankOut = _tankZoom = _invOpen = _buyOpen = _thirdPerson = _nadeHold = false;
+        _kills = 0; _money = 800; _phase = Phase.Setup;
+        _phaseTime = _daze = _hitMarker = _damageFlash = _fallVy = _landDip = _aimBlend = _tpBlend = _sprintLock = _fireBuffer = _toastTime = 0f;
         RespawnPlayer();
     }
 
+    // Downed: bleeding out, while the nearest mate comes over and kneels by you until you are up.
     private void UpdateDowned(float dt)
     {
-        if (!_downed || _playerDead) { _reviveT = 0f; return; }
+        if (!_downed || _playerDead) return;
         _downT += dt;
         if ((_downHp -= dt * 4f) <= 0f) { Die(); return; }
-        // the nearest mate walks over and kneels by you until you are up
         Bot mate = null;
         float best = 30f;
         foreach (var b in _bots)
             if (b.Alive && b.Team == PlayerTeam && Vector3.Distance(b.Pos, _player.Pos) < best) { best = Vector3.Distance(b.Pos, _player.Pos); mate = b; }
-        if (mate == null) { _reviveT = 0f; return; }
+        if (mate == null) return;
         var to = _player.Pos - mate.Pos; to.Y = 0f;
         mate.Yaw = MathF.Atan2(-to.X, -to.Z);
         if (best > 1.2f)
@@ -222,13 +200,13 @@ public partial class Game1
             return;
         }
         mate.ActionAmount = 1f;
-        if ((_reviveT += dt) < ReviveTime) return;
+        if ((_reviveT += dt) < 3f) return;
         _downed = false;
         _playerHealth = 30f;
         Toast("TE LEVANTARON");
     }
 
-    /// <summary>Reviving someone else with USE; offline no one else goes down (the network match brings downed players).</summary>
+    // Reviving another player with USE; offline nobody else goes down (the network match brings downed players).
     private bool UpdateRevive(float dt, bool use)
     {
         _reviveNear = -1;
@@ -247,14 +225,13 @@ public partial class Game1
     private void UpdatePlayerKnock(float dt)
     {
         _player.Update(dt, Vector2.Zero, false, false, false, true, NearBoxes(), _level.SpawnPoint);
-        if ((_knockT += dt) >= KnockTime && _player.OnGround) { _knocked = false; _proneToggle = false; }
+        if ((_knockT += dt) >= 2.2f && _player.OnGround) _knocked = _proneToggle = false;
     }
 
-    /// <summary>Landing harder than a safe fall hurts; called after each player move.</summary>
+    // Landing faster than a safe fall hurts; called after each move.
     private void FallDamage()
     {
-        if (_player.Swimming || _player.Climbing) { _fallVy = 0f; return; }
-        if (!_player.OnGround) { _fallVy = _player.Vel.Y; return; }
+        if (!_player.OnGround || _player.Swimming || _player.Climbing) { _fallVy = _player.Swimming || _player.Climbing ? 0f : _player.Vel.Y; return; }
         _landSpeed = -_fallVy;
         if (_landSpeed > SafeFall) HurtPlayer((_landSpeed - SafeFall) * 9f, _player.Pos, -1);
         _fallVy = 0f;
@@ -268,22 +245,16 @@ public partial class Game1
         _weapons[_cur].CancelReload();
     }
 
-    // ---- grenades ----
     private void CancelGrenadeHold() => _nadeHold = false;
     private void UpdateNadeHoldBlend(float dt) => _nadeHoldBlend = Toward(_nadeHoldBlend, _nadeHold ? 1f : 0f, dt * 5f);
 
-    /// <summary>Fire pressed holds the pin out (a long throw), right button switches long/short while held; release throws. Right button alone lobs short.</summary>
+    // Fire held pulls the pin for a long throw, right button turns it short (or back) while held; release throws. Right button alone lobs short.
     private void UpdateGrenadeHold(Weapon w, float dt, bool pressedFire, bool shooting, bool pressedRmb, bool canFire)
     {
-        if (!canFire) { CancelGrenadeHold(); return; }
-        if (!_nadeHold)
-        {
-            if (pressedFire) { _nadeHold = true; _nadeLong = true; }
-            else if (pressedRmb) ThrowHeld(w, false);
-            return;
-        }
-        if (pressedRmb) _nadeLong = !_nadeLong;
-        if (!shooting) ThrowHeld(w, _nadeLong);
+        if (!canFire) CancelGrenadeHold();
+        else if (!_nadeHold) { if (pressedFire) _nadeHold = _nadeLong = true; else if (pressedRmb) ThrowHeld(w, false); }
+        else if (pressedRmb) _nadeLong = !_nadeLong;
+        else if (!shooting) ThrowHeld(w, _nadeLong);
     }
 
     private void ThrowHeld(Weapon w, bool far)
@@ -299,12 +270,11 @@ public partial class Game1
     private void ThrowGrenade(WeaponDef def, Vector3 from, Vector3 vel, Bot owner, int team)
         => _grenades.Add(new Grenade { Pos = from, Vel = vel, Def = def, Owner = owner, Team = team, Fuse = def.Grenade == GrenadeKind.He ? 2.2f : 1.6f });
 
-    /// <summary>A bot's grenade (BotContext.Throw): a lob that lands at the target after a flight time fitting the distance.</summary>
+    // BotContext.Throw: a lob timed to land on the target.
     private void BotThrow(Bot b, GrenadeKind k, Vector3 target)
     {
-        var from = b.Eye;
-        float time = MathHelper.Clamp(Vector3.Distance(from, target) / 14f, 0.6f, 1.6f);
-        ThrowGrenade(WeaponDefs.Grenades[(int)k - 1], from, (target - from) / time + Vector3.Up * (6f * time), b, b.Team);
+        float time = MathHelper.Clamp(Vector3.Distance(b.Eye, target) / 14f, 0.6f, 1.6f);
+        ThrowGrenade(WeaponDefs.Grenades[(int)k - 1], b.Eye, (target - b.Eye) / time + Vector3.Up * (6f * time), b, b.Team);
     }
 
     private void UpdateGrenades(float dt)
@@ -317,21 +287,18 @@ public partial class Game1
             float len = step.Length();
             if (len > 1e-5f && _level.Grid.Cast(g.Pos, step / len, len + 0.05f, out float t))
             {
-                var d = step / len;
-                g.Pos += d * MathF.Max(0f, t - 0.05f);
-                g.Vel = Vector3.Reflect(g.Vel, SurfaceNormal(g.Pos + d * 0.05f, d)) * 0.35f;
+                g.Pos += step / len * MathF.Max(0f, t - 0.05f);
+                g.Vel = Vector3.Reflect(g.Vel, SurfaceNormal(g.Pos + step / len * 0.05f, step / len)) * 0.35f;
             }
             else g.Pos += step;
             if ((g.Fuse -= dt) > 0f) continue;
             _grenades.RemoveAt(i);
-            switch (g.Def.Grenade)
-            {
-                case GrenadeKind.He: Explode(g.Pos, 7f, 110f, g.Owner, g.Team, false); break;
-                case GrenadeKind.Flash: FlashAt(g.Pos); break;
-                default: _clouds.Add(new Cloud { Pos = g.Pos, Life = g.Def.Grenade == GrenadeKind.Fire ? 7f : 15f, Fire = g.Def.Grenade == GrenadeKind.Fire, Owner = g.Owner, Team = g.Team }); break;
-            }
+            var k = g.Def.Grenade;
+            if (k == GrenadeKind.He) Explode(g.Pos, 7f, 110f, g.Owner, g.Team, false);
+            else if (k == GrenadeKind.Flash) FlashAt(g.Pos);
+            else _clouds.Add(new Cloud { Pos = g.Pos, Life = k == GrenadeKind.Fire ? 7f : 15f, Fire = k == GrenadeKind.Fire, Owner = g.Owner, Team = g.Team });
         }
-        // smoke and fire: clouds grow, stay and go; smoke hides from the bots, fire burns who stands in it
+        // smoke hides from the bots, fire burns who stands in it
         _botCtx.Smokes.Clear();
         for (int i = _clouds.Count - 1; i >= 0; i--)
         {
@@ -344,7 +311,7 @@ public partial class Game1
                 if (_rng.NextDouble() < dt * 12) AddSmoke(c.Pos + new Vector3(Rand(), Rand() * 0.5f + 0.5f, Rand()) * r, new Vector3(Rand(), 0.3f, Rand()) * 0.3f, 3f, r * 0.5f);
                 continue;
             }
-            if (!_playerDead && Vector3.Distance(_player.Pos, c.Pos) < r && MathF.Abs(_player.Pos.Y - c.Pos.Y) < 1.5f) HurtPlayer(14f * dt, c.Pos, -1);
+            if (Vector3.Distance(_player.Pos, c.Pos) < r && MathF.Abs(_player.Pos.Y - c.Pos.Y) < 1.5f) HurtPlayer(14f * dt, c.Pos, -1);
             foreach (var b in _bots)
                 if (b.Alive && b.Team != c.Team && Vector3.Distance(b.Pos, c.Pos) < r) HurtBot(b, 14f * dt, Vector3.Up, b.Pos + Vector3.Up, c.Owner == null, 2);
         }
@@ -352,13 +319,12 @@ public partial class Game1
 
     private bool Clear(Vector3 a, Vector3 b)
     {
-        var d = b - a;
-        float len = d.Length();
-        return len < 0.01f || !_level.Grid.Cast(a, d / len, len - 0.1f, out _);
+        float len = Vector3.Distance(a, b);
+        return len < 0.1f || !_level.Grid.Cast(a, (b - a) / len, len - 0.1f, out _);
     }
 
-    /// <summary>A blast: hurts soldiers and vehicles in the radius (falling off with distance, not through walls), knocks the player down when close,
-    /// breaks glass and, for rockets and shells, knocks out the box it hit.</summary>
+    // Hurts soldiers (not through walls) and vehicles in the radius, falling off with distance; knocks the player down when close;
+    // breaks glass; a rocket or shell also knocks out the box it hit.
     private void Explode(Vector3 p, float radius, float dmg, Bot owner, int team, bool knockBox)
     {
         PlayAt(Sfx.Explosion, p, 300f, 1f);
@@ -381,7 +347,7 @@ public partial class Game1
             if (d < radius + 2f) HurtVehicle(v, dmg * 2f * (1f - d / (radius + 2f)));
         }
         float dp = Vector3.Distance(PlayerChest, c);
-        if (_playerDead || InVehicle || dp >= radius || !Clear(c, PlayerChest)) return;
+        if (InVehicle || dp >= radius || !Clear(c, PlayerChest)) return;
         HurtPlayer(dmg * (1f - dp / radius), c, 1);
         if (dp < radius * 0.5f) Knock(Vector3.Normalize(PlayerChest - c) * 6f + Vector3.Up * 3f);
     }
@@ -399,43 +365,29 @@ public partial class Game1
 
     private void UpdateDaze(float dt) => _daze = MathF.Max(0f, _daze - dt);
 
-    // ---- rockets and shells ----
     private void UpdateRockets(float dt)
     {
         for (int i = _rockets.Count - 1; i >= 0; i--)
         {
             var r = _rockets[i];
-            if (!r.Shell) r.Vel.Y -= 1.5f * dt; else r.Vel.Y -= 4f * dt;
+            r.Vel.Y -= (r.Shell ? 4f : 1.5f) * dt;
             var step = r.Vel * dt;
-            float len = step.Length(), t = len;
+            float len = step.Length();
             var d = step / len;
             if ((r.Puff -= dt) <= 0f) { r.Puff = 0.03f; AddSmoke(r.Pos, -d + new Vector3(Rand(), Rand(), Rand()) * 0.3f, 1.2f, 0.15f); }
-            bool hit = _level.Grid.Cast(r.Pos, d, len, out float wt);
-            if (hit) t = wt;
-            foreach (var v in _vehicles)
-                if (v != r.Ignore && v.RayHit(r.Pos, d, out float vt) && vt < t) { t = vt; hit = true; }
-            foreach (var b in _bots)
-                if (b != r.Owner && b.Alive && Raycast.RayAabb(r.Pos, d, b.BodyMin, b.BodyMax, out float bt) && bt < t) { t = bt; hit = true; }
-            if (r.Owner != null && !_playerDead
-                && Raycast.RayAabb(r.Pos, d, _player.Pos - new Vector3(0.3f, 0f, 0.3f), _player.Pos + new Vector3(0.3f, _player.Height, 0.3f), out float pt) && pt < t)
-            { t = pt; hit = true; }
-            if (!hit && (r.Life -= dt) > 0f) { r.Pos += step; continue; }
+            float t = Trace(r.Pos, d, len, r.Owner, r.Ignore, out _, out _, out _);
+            if (t >= len && (r.Life -= dt) > 0f) { r.Pos += step; continue; }
             _rockets.RemoveAt(i);
             Explode(r.Pos + d * MathF.Max(0f, t - 0.05f), r.Shell ? 8f : 6f, r.Shell ? 180f : 130f, r.Owner, r.Team, true);
         }
     }
 
-    // ---- tracers and smoke puffs ----
+    // Tracers, smoke puffs and the kill feed age.
     private void UpdateBullets(float dt)
     {
-        for (int i = _tracers.Count - 1; i >= 0; i--) if ((_tracers[i].Life -= dt) <= 0f) _tracers.RemoveAt(i);
-        for (int i = _smokes.Count - 1; i >= 0; i--)
-        {
-            var s = _smokes[i];
-            if ((s.Age += dt) >= s.Life) { _smokes.RemoveAt(i); continue; }
-            s.Pos += s.Vel * dt;
-            s.Vel *= MathF.Exp(-2f * dt);
-        }
-        for (int i = _feed.Count - 1; i >= 0; i--) if ((_feed[i].Life -= dt) <= 0f) _feed.RemoveAt(i);
+        _tracers.RemoveAll(t => (t.Life -= dt) <= 0f);
+        _feed.RemoveAll(f => (f.Life -= dt) <= 0f);
+        _smokes.RemoveAll(s => (s.Age += dt) >= s.Life);
+        foreach (var s in _smokes) { s.Pos += s.Vel * dt; s.Vel *= MathF.Exp(-2f * dt); }
     }
 }

@@ -33,7 +33,7 @@ public partial class Game1
 
     internal bool UsesAmmo(AmmoType t) => _weapons.Exists(w => w.Def.Ammo == t);
 
-    /// <summary>Puts up to n rounds in the pool, up to the carry cap; returns how many went in.</summary>
+    // Up to n rounds into the pool, within the carry cap; how many went in.
     internal int AddAmmo(AmmoType t, int n)
     {
         if (t == AmmoType.None) return 0;
@@ -45,12 +45,7 @@ public partial class Game1
     internal bool AddGrenade(WeaponDef def)
     {
         var w = _weapons.Find(x => x.Def == def);
-        if (w != null)
-        {
-            if (w.Mag >= GrenadeCap) return false;
-            w.Mag++;
-            return true;
-        }
+        if (w != null) return w.Mag < GrenadeCap && ++w.Mag > 0;
         int pos = InsertIndexFor(def);
         _weapons.Insert(pos, NewWeapon(def));
         if (pos <= _cur && _weapons.Count > 1) _cur++;
@@ -64,7 +59,7 @@ public partial class Game1
         return i < 0 ? _weapons.Count : i;
     }
 
-    /// <summary>The gun a new gun takes the place of once the map's gun slots are full: the one in hand, else the last.</summary>
+    // Once the map's gun slots are full a new gun takes the place of the one in hand, else of the last.
     private Weapon WouldReplace(WeaponDef def)
     {
         if (!def.IsGun || _weapons.FindAll(w => w.Def.IsGun).Count < (_map?.MaxSlots ?? 3)) return null;
@@ -131,9 +126,9 @@ public partial class Game1
         }
     }
 
-    /// <summary>Drops the weapon in hand (one grenade of a stack); fists stay.</summary>
-    internal void DropHeld() => DropAt(_cur);
+    private void DropHeld() => DropAt(_cur);
 
+    // One grenade of a stack, or the weapon; fists stay.
     private void DropAt(int i)
     {
         var w = _weapons[i];

@@ -9,12 +9,12 @@ namespace FpsBase;
 public partial class Game1
 {
     private enum VehState { None, Entering, Seated, Exiting }
-    /// <summary>Reach to a door's stand point (m) and when the door swings shut behind you (s).</summary>
+    // Reach to a door's stand point (m) and when the door swings shut behind you (s).
     private const float DoorReach = 1f;
     private const float EnterTime = 1.2f, ExitOutAt = 1.1f, VehCamBlend = 0.6f, BodyHeight = 1.8f, ShellSpeed = 150f, VehicleLife = 300f;
-    /// <summary>A fire's burning radius (m) and the tank's reload (s).</summary>
+    // A fire's burning radius (m) and the tank's reload (s).
     private const float FireRadius = 3f;
-    /// <summary>Delay of a voice's mouth (s) and margin round a vehicle door's box (m).</summary>
+    // Delay of a voice's mouth (s) and margin round a vehicle door's box (m).
     private const float MouthDelay = 0.15f;
     private Vehicle _veh, _aimVeh;
     private VehState _vehState;
@@ -41,7 +41,7 @@ public partial class Game1
         if (seat == 0) v.Driven = false;
     }
 
-    /// <summary>Highest surface (box or terrain) under p.</summary>
+    // Highest surface (box or terrain) under p.
     internal float GroundAt(Vector3 p)
     {
         if (_level.Grid.Cast(p, Vector3.Down, 300f, out float t)) return p.Y - t;
@@ -63,7 +63,7 @@ public partial class Game1
             if (Vector3.DistanceSquared(v.Pos, p) < 144f) v.AddSolids(to);
     }
 
-    /// <summary>The body that rides, and that third person shows.</summary>
+    // The body that rides, and that third person shows.
     private Bot NewPlayerBody(Vector3 pos, float yaw) => new(pos, yaw, _botCtx.PlayerTeam, WeaponDefs.Fists, 1);
 
     private void UpdateVehicles(float dt)
@@ -78,23 +78,13 @@ public partial class Game1
                     foreach (int id in _level.Grid.BoxesAt(v.Pos.X + dx, v.Pos.Z + dz)) _vehBoxes.Add(_level.Boxes[id]);
             foreach (var o in _vehicles) if (o != v && Vector3.DistanceSquared(o.Pos, v.Pos) < 400f) o.AddSolids(_vehBoxes);
             v.Update(dt, mine ? _vehThrottle : 0f, mine ? _vehSteerIn : 0f, !mine || _vehBrake, _level.Field, _vehBoxes);
-            if (MathF.Abs(v.Speed) > 4f) RunOver(v);
         }
         if (_veh != null && _veh.Burnt) { LeaveVehicleNow(); HurtPlayer(60f, _player.Pos + Vector3.Up, 1); }
         UpdateSeat(dt);
         UpdateLean(dt);
     }
 
-    // A moving hull hits the soldiers in its way.
-    private void RunOver(Vehicle v)
-    {
-        var c = v.Center;
-        foreach (var b in _bots)
-            if (b.Alive && Vector3.DistanceSquared(b.Pos + Vector3.Up, c) < 6f) HurtBot(b, MathF.Abs(v.Speed) * 8f, v.Forward, b.Pos + Vector3.Up, v == _veh, 1);
-        if (v != _veh && !_playerDead && Vector3.DistanceSquared(_player.Pos + Vector3.Up, c) < 6f) HurtPlayer(MathF.Abs(v.Speed) * 8f, c, 1);
-    }
-
-    /// <summary>Blast or shell damage to a hull; enough of it burns the vehicle out.</summary>
+    // Blast or shell damage to a hull; enough of it burns the vehicle out.
     private void HurtVehicle(Vehicle v, float dmg)
     {
         if (v.Burnt) return;

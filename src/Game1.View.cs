@@ -8,11 +8,11 @@ namespace FpsBase;
 // The camera and the view model: sights, zoom, sway, bob, landing dip, third person, spectating, and the arms in view.
 public partial class Game1
 {
-    /// <summary>A fire buffer time (s), a knocked eye height and a climb eye lift (m), and the seat's delay (s).</summary>
+    // A fire buffer time (s), a knocked eye height and a climb eye lift (m), and the seat's delay (s).
     private const float AdsSpread = 0.3f;
-    /// <summary>Third-person camera distance (m) and the jeep's look limit off the hull (rad).</summary>
+    // Third-person camera distance (m) and the jeep's look limit off the hull (rad).
     private const float TpDistance = 2f;
-    /// <summary>Tracer streak length (m) and the rate (rad/s) a look past the jeep's limit eases back.</summary>
+    // Tracer streak length (m) and the rate (rad/s) a look past the jeep's limit eases back.
     private const float StreakLength = 3f;
     private const float Fov = 70f;
     private static readonly Vector3 Hold = new(0.1275f, -0.225f, -0.29f);   // where a gun sits in view at the hip
@@ -70,7 +70,7 @@ public partial class Game1
     private string SpectatorHint() => _br ? "TE ELIMINARON   MOUSE: MIRAR"
         : "REAPARECES EN " + Math.Max(1, (int)MathF.Ceiling(_respawnTimer)) + "   MOUSE: MIRAR";
 
-    /// <summary>Camera for Draw: eye, forward, up and the vertical field of view in degrees.</summary>
+    // Camera for Draw: eye, forward, up and the vertical field of view in degrees.
     internal void CameraPose(out Vector3 eye, out Vector3 fwd, out Vector3 up, out float fovDeg)
     {
         eye = _player.EyePosition; fwd = _player.AimForward; up = Vector3.Up;
@@ -105,7 +105,7 @@ public partial class Game1
         }
     }
 
-    /// <summary>Hand space to world for AddHandsView; false when no hands are shown.</summary>
+    // Hand space to world for AddHandsView; false when no hands are shown.
     internal bool HandsMatrix(Vector3 eye, Vector3 fwd, Vector3 up, out Matrix vm)
     {
         vm = Matrix.Identity;
@@ -128,7 +128,7 @@ public partial class Game1
         skin = new Color(212, 168, 128);
     }
 
-    /// <summary>An arm from the shoulder to a hand at <paramref name="at"/> turned by <paramref name="r"/>; the fist when <paramref name="hand"/>.</summary>
+    // An arm from the shoulder to a hand at at turned by r; the fist when hand.
     private void BareArm(Vector3 at, Vector3 shoulder, Matrix r, Color sleeve, Color skin, bool hand)
     {
         var elbow = (at + shoulder) * 0.5f + Vector3.Down * 0.06f;
@@ -139,7 +139,7 @@ public partial class Game1
         _dyn.AddBox(new Vector3(-0.035f, -0.04f, -0.05f), new Vector3(0.035f, 0.03f, 0.03f), skin, r);
     }
 
-    /// <summary>A model in the hand with its grip at m's origin; a knife's grip is given in view space, where held models sit at Hold.</summary>
+    // A model in the hand with its grip at m's origin; a knife's grip is given in view space, where held models sit at Hold.
     private void HeldModel(WeaponDef d, Vector3 grip, Matrix m)
     {
         if (d.Melee) grip -= Hold;

@@ -38,13 +38,13 @@ public partial class Game1
         RebuildCollision();
     }
 
-    /// <summary>While doors swing, the walls the bots walk against follow them.</summary>
+    // While doors swing, the walls the bots walk against follow them.
     private void UpdateNavRegion(float dt)
     {
         if (_level.AwakeProps.Count > 0) RebuildCollision();
     }
 
-    /// <summary>The door under the crosshair within reach swings open or shut.</summary>
+    // The door under the crosshair within reach swings open or shut.
     private void ToggleDoorInView()
     {
         var o = _player.EyePosition;
@@ -60,7 +60,7 @@ public partial class Game1
         PlayAt(Sfx.CarOpen, (door.Min + door.Max) * 0.5f, 30f, 0.6f);
     }
 
-    /// <summary>BotContext.DoorsBlock: a closed door across the ray from o along d within len.</summary>
+    // BotContext.DoorsBlock: a closed door across the ray from o along d within len.
     private bool DoorsBlock(Vector3 o, Vector3 d, float len)
     {
         var e = o + d * len;
@@ -107,7 +107,7 @@ public partial class Game1
 
     private static void Cube(MeshBuilder mb, Vector3 c, float h, Color col) => mb.AddBox(c - new Vector3(h), c + new Vector3(h), col);
 
-    /// <summary>Tracers, rockets, grenades, impacts, smoke, fire and debris into _dyn (solid), _glow (self-lit) and _haze (see-through).</summary>
+    // Tracers, rockets, grenades, impacts, smoke, fire and debris into _dyn (solid), _glow (self-lit) and _haze (see-through).
     internal void AddWorldEffects()
     {
         foreach (var t in _tracers)
