@@ -191,14 +191,13 @@ public class Bot
         }
     }
 
-    /// <summary>Steps by wish*dt out of the boxes and doors, up steps and onto the nav ground, falling where it is lower.</summary>
+    /// <summary>Steps out of the boxes and doors, up steps onto the nav ground, falling where it is lower.</summary>
     void Move(Vector3 wish, float dt, BotContext ctx)
     {
         var p = Pos + wish * dt;
         Push(ref p, ctx.Boxes ?? ctx.LevelBoxes); Push(ref p, ctx.Doors);
         float g = ctx.Nav?.GroundHeight(p.X, p.Z, Pos.Y + NavGrid.StepUp) ?? Pos.Y;
-        if (float.IsNegativeInfinity(g)) { p = Pos; g = ctx.Nav.GroundHeight(p.X, p.Z, Pos.Y + NavGrid.StepUp); }   // no ground there: stay
-        if (float.IsNegativeInfinity(g)) g = Pos.Y;
+        if (float.IsNegativeInfinity(g)) { p = Pos; g = Pos.Y; }   // no ground there: stay
         VelY -= 18f * dt;
         p.Y = Pos.Y + VelY * dt;
         if (p.Y <= g || !InAir && VelY <= 0f && p.Y - g < 0.3f) { p.Y = g; VelY = 0f; InAir = false; }

@@ -98,13 +98,11 @@ public static partial class BotModel
     static Matrix RigUpper(Bot b, Rig K, AnimProfile P, Vector3 hip, out Matrix head)
     {
         var q = Quaternion.CreateFromYawPitchRoll(K.AimYaw + 0.5f * Twist(b, P) + K.CycleCounter, -K.Lean, K.Roll - K.Side);
-        if (b.Seat > 0f) q = Quaternion.Slerp(q, Quaternion.CreateFromRotationMatrix(Matrix.CreateRotationY(0.4f * b.SeatLook) * Rot(b.SeatFrame)), b.Seat);
+        if (b.Seat > 0f) q = Quaternion.Slerp(q, Quaternion.CreateFromRotationMatrix(Matrix.CreateRotationY(0.4f * b.SeatLook) * b.SeatFrame), b.Seat);
         var u = Matrix.CreateFromQuaternion(q) * Matrix.CreateTranslation(hip);
         head = Matrix.CreateRotationX(K.AimPitch * 0.7f) * Matrix.CreateRotationY(K.AimYaw + K.Look) * Matrix.CreateTranslation(Vector3.Transform(new Vector3(0, Shoulder + 0.04f, 0), u));
         return u;
     }
-
-    static Matrix Rot(Matrix m) { m.Translation = Vector3.Zero; return m; }
 
     static void ResetRig(Bot b)
     {
