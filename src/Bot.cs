@@ -191,11 +191,12 @@ public class Bot
         }
     }
 
-    /// <summary>Steps out of the boxes and doors, up steps onto the nav ground, falling where it is lower.</summary>
+    /// <summary>Steps out of the level's boxes, ctx.Boxes and the doors, up steps onto the nav ground, falling where it is lower.</summary>
     void Move(Vector3 wish, float dt, BotContext ctx)
     {
         var p = Pos + wish * dt;
-        Push(ref p, ctx.Boxes ?? ctx.LevelBoxes); Push(ref p, ctx.Doors);
+        if (ctx.Nav != null) ctx.Nav.PushOut(ref p, Height); else Push(ref p, ctx.LevelBoxes);   // the level's boxes
+        Push(ref p, ctx.Boxes); Push(ref p, ctx.Doors);                                            // and the props'
         float g = ctx.Nav?.GroundHeight(p.X, p.Z, Pos.Y + NavGrid.StepUp) ?? Pos.Y;
         if (float.IsNegativeInfinity(g)) { p = Pos; g = Pos.Y; }   // no ground there: stay
         VelY -= 18f * dt;
@@ -207,16 +208,7 @@ public class Bot
 
     void Push(ref Vector3 p, List<Box> boxes)
     {
-        if (boxes == null) return;
-        const float R = NavGrid.Radius;
-        foreach (var b in boxes)
-        {
-            if (b.Max.Y <= p.Y + NavGrid.StepUp || b.Min.Y >= p.Y + Height) continue;
-            float ox = MathF.Min(p.X + R - b.Min.X, b.Max.X - p.X + R), oz = MathF.Min(p.Z + R - b.Min.Z, b.Max.Z - p.Z + R);
-            if (ox <= 0f || oz <= 0f) continue;
-            if (ox < oz) p.X += p.X < (b.Min.X + b.Max.X) * 0.5f ? -ox : ox;
-            else p.Z += p.Z < (b.Min.Z + b.Max.Z) * 0.5f ? -oz : oz;
-        }
+        if (boxes != null) foreach (var b in boxes) NavGrid.Push(ref p, Height, b);
     }
 
     /// <summary>Leaves its body on the first dead update; comes back after a delay only when the match respawns.</summary>

@@ -68,6 +68,24 @@ public class NavGrid
         return false;
     }
 
+    /// <summary>Pushes a body (feet p, height h) sideways out of the level's boxes; those within a step up are ground.</summary>
+    public void PushOut(ref Vector3 p, float h)
+    {
+        for (int cx = C(p.X - Radius); cx <= C(p.X + Radius); cx++)
+            for (int cz = C(p.Z - Radius); cz <= C(p.Z + Radius); cz++)
+                if (_cells.TryGetValue(Key(cx, cz), out var ids))
+                    foreach (int i in ids) Push(ref p, h, _boxes[i]);
+    }
+
+    public static void Push(ref Vector3 p, float h, Box b)
+    {
+        if (b.Max.Y <= p.Y + StepUp || b.Min.Y >= p.Y + h) return;
+        float ox = MathF.Min(p.X + Radius - b.Min.X, b.Max.X - p.X + Radius), oz = MathF.Min(p.Z + Radius - b.Min.Z, b.Max.Z - p.Z + Radius);
+        if (ox <= 0f || oz <= 0f) return;
+        if (ox < oz) p.X += p.X < (b.Min.X + b.Max.X) * 0.5f ? -ox : ox;
+        else p.Z += p.Z < (b.Min.Z + b.Max.Z) * 0.5f ? -oz : oz;
+    }
+
     /// <summary>Whether a soldier standing at <paramref name="from"/> can step to (x, z): ground within a step up or a drop,
     /// not under water, with room for the body. <paramref name="y"/> is the ground there.</summary>
     public bool Step(Vector3 from, float x, float z, out float y)
