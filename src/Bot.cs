@@ -69,7 +69,7 @@ public class Bot
         _think -= dt; _fireCd -= dt; _nadeCd -= dt;
         ActionAmount = MathF.Max(0f, ActionAmount - dt * 2f);
         if (Reload > 0f && (Reload += dt / Gun.ReloadTime) >= 1f) { Reload = 0f; Mag = Gun.MagSize; }
-        else if (Reload <= 0f && Gun != null && Gun.MagSize > 0 && Mag <= 0) Reload = 1e-3f;
+        else if (Reload <= 0f && Gun.MagSize > 0 && Mag <= 0) Reload = 1e-3f;
         if (_think <= 0f) { _think = 0.2f + 0.1f * (float)r.NextDouble(); Spot(ctx); }
         else if (_player ? !ctx.PlayerAlive : _target != null && !_target.Alive) { _player = false; _target = null; }
 

@@ -51,7 +51,7 @@ public static partial class BotModel
     public const float FootLen = 0.1f, ShinLen = 0.3775f, Shoulder = 0.55f, AimRaise = 0.18f, CrouchWalkBend = 0.7f, CrouchWalkLean = 0.2f;
 
     /// <summary>The ground the feet read; Bot.Update sets it from BotContext.Nav.</summary>
-    public static NavGrid Ground;
+    [ThreadStatic] public static NavGrid Ground;
 
     internal static void Advance(Bot b) => AdvanceRig(b);
 
