@@ -15,7 +15,7 @@ public partial class Game1
     // Tracer streak length (m) and the rate (rad/s) a look past the jeep's limit eases back.
     private const float StreakLength = 3f;
     private const float Fov = 70f;
-    private static readonly Vector3 Hold = new(0.1275f, -0.225f, -0.29f);   // where a gun sits in view at the hip
+    private static readonly Vector3 Hold = new(0.1275f, -0.225f, -0.29f);   // the knife's hold (its grip in view space)
     private bool _ads, _zoom, _thirdPerson, _crouchToggle, _proneToggle, _jumpBlock, _ignoreFire;
     private float _aimBlend, _tpBlend, _actionBlend, _landDip, _landSpeed, _sprintLock, _sprintBlend, _sprintBob, _fireBuffer;
     private Vector2 _sway;
@@ -115,7 +115,7 @@ public partial class Game1
         var bob = new Vector3(MathF.Sin(_sprintBob * 0.8f) * 0.012f, -MathF.Abs(MathF.Cos(_sprintBob * 0.8f)) * 0.01f, 0f) * move;
         var off = bob + new Vector3(0f, -0.3f * (_swapT / SwapTime) - 0.25f * _actionBlend - 0.05f * _sprintBlend, 0f);
         if (w.Def.IsGun)
-            off += Vector3.Lerp(Hold, new Vector3(0f, -0.06f, -0.26f), _aimBlend) + new Vector3(0f, 0f, 0.06f * w.Kick);
+            off += Vector3.Lerp(new Vector3(0.12f, -0.13f, -0.3f), new Vector3(0f, -0.055f, -0.25f), _aimBlend) + new Vector3(0f, 0f, 0.06f * w.Kick);
         float pitch = _sway.Y + (w.Def.IsGun ? 0.08f * w.Kick : 0f) - 0.35f * _sprintBlend;
         vm = Matrix.CreateFromYawPitchRoll(_sway.X + 0.3f * _sprintBlend, pitch, 0f) * Matrix.CreateTranslation(off)
             * Matrix.CreateWorld(eye, fwd, up);
