@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Input.Touch;
+
+namespace FpsBase;
+
+// Game1's start: devices, the match build, leaving it, pause and the input (keyboard, mouse, touch).
+public partial class Game1 : Game
+{
+    public static Action RequestMicPermission;
+    private const int IconSize = 12;
+
+    private readonly GraphicsDeviceManager _graphics;
+    private SpriteBatch _sb;
+    private Texture2D _px;
+    private MeshBuilder _dyn = new(), _glow = new();
+    private BasicEffect _fx;
+    private RenderTarget2D _sceneRt, _bloomA, _bloomB, _bloomC;
+    private Screen _screen = Screen.Main, _optionsReturn = Screen.Main;
+    private ScreenManager _screenManager = new();
+    private MapData _pendingMap, _map;
+    private int _pendingFrames;
+    private KeyboardState _prevKeys;
+    private MouseState _prevMouse, _uiMouse, _uiPrevMouse;
+    private Settings _settings = Settings.Load();
+    private bool _touchMode, _skipMouse, _cull = true;
+    private Vector2 _touchMove;
+    private float _clock;
+    private Random _rng = new();
+    private Vector3 _camEye;
+    private Level _level;
+    private Player _player;
+    private List<Bot> _bots = new();
+    private List<Vehicle> _vehicles = new();
+    private NavGrid _nav;
+    private BotContext _botCtx;
+    private readonly Vector3[] _teamSpawn = new Vector3[2];
+    internal bool Night { get; set; }
+
+    public Game1()
+    {
+        _graphics = new GraphicsDeviceManager(this)
+        {
+            PreferredBackBufferWidth = 1280, PreferredBackBufferHeight = 720, GraphicsProfile = GraphicsProfile.HiDef
+        };
+        Window.Title = "FPSBASE";
+        Window.AllowUserResizing = true;
+        IsMouseVisible = true;
+        LoadTouch();
+    }
+
+    protected override void LoadContent()
+    {
+        _sb = new SpriteBatch(GraphicsDevice);
+        _px = new Texture2D(GraphicsDevice, 1, 1);
+        _px.SetData(new[] { Color.White });
+        _fx = new BasicEffect(GraphicsDevice) { VertexColorEnabled = true, FogEnabled = true };
+    }
+
+    /// <summary>Builds the match on <paramref name="map"/>: level, player at the spawn, bots of both teams, a jeep and a tank.</summary>
+    private void StartGame(MapData map)
+    {
+        _map = map;
+        _level = new Level(map);
+        _nav = new NavGrid(_level);
+        var spawn = _level.SpawnPoint;
+        _player = new Player { Pos = spawn, Yaw = MathHelper.ToRadians(map.SpawnYaw) };
+        _teamSpawn[0] = spawn;
+        _teamSpawn[1] = LandSpot(spawn, 90f, 160f, 0f);
+        _bots = new List<Bot>();
+        _vehicles = new List<Vehicle>();
+        _botCtx = new BotContext
+        {
+            Nav = _nav, Boxes = _collBoxes, Doors = _doorBoxes, Grid = _level.Grid, LevelBoxes = _level.Boxes,
+            DoorsBlock = DoorsBlock, Bots = _bots, Rng = _rng, PlayerTeam = 0, Respawn = !_br && !_defuse,
+            Fired = BotFired, Throw = BotThrow, Respawning = BotRespawning,
+        };
+        if (!_range)
+            for (int i = 0; i < 9; i++)
+            {
+                int team = i < 3 ? 0 : 1;
+                _bots.Add(new Bot(LandSpot(_teamSpawn[team], 3f, 14f, 0f), team, _rng.Next()));
+            }
+        float yaw = _player.Yaw;
+        _vehicles.Add(new Jeep(LandSpot(spawn, 8f, 16f, 2.5f), yaw));
+        _vehicles.Add(new Tank(LandSpot(spawn, 14f, 26f, 4f), yaw));
+        _worldMesh = null;
+        RebuildCollision();
+        ResetMatch();
+        _screen = Screen.Playing;
+        _skipMouse = true;
+    }
+
+    /// <summary>A dry spot between r0 and r1 from c with nothing built over it (and over its corners at ±foot).</summary>
+    private Vector3 LandSpot(Vector3 c, float r0, float r1, float foot)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            float a = (float)_rng.NextDouble() * MathHelper.TwoPi, r = MathHelper.Lerp(r0, r1 + i * 0.5f, (float)_rng.NextDouble());
+            float x = c.X + MathF.Cos(a) * r, z = c.Z + MathF.Sin(a) * r;
+            if (Open(x, z, out float y) && (foot <= 0f || Open(x - foot, z - foot, out _) && Open(x + foot, z - foot, out _)
+                && Open(x - foot, z + foot, out _) && Open(x + foot, z + foot, out _)))
+                return new Vector3(x, y, z);
+        }
+        return c;
+    }
+
+    private bool Open(float x, float z, out float y)
+    {
+        var f = _level.Field;
+        y = f?.Height(x, z) ?? 0f;
+        if (f != null && (!f.Inside(x, z) || f.Water && y < f.WaterLevel + 0.4f)) return false;
+        return !_level.Grid.Cast(new Vector3(x, y + 40f, z), Vector3.Down, 39.6f, out _);
+    }
+
+    /// <summary>Leaves the match for the main menu.</summary>
+    private void GoMain()
+    {
+        StopVoice();
+        _level = null; _player = null; _map = null;
+        _bots.Clear(); _vehicles.Clear();
+        _worldMesh = null;
+        _screen = Screen.Main;
+    }
+
+    private void Pause()
+    {
+        _screen = Screen.Paused;
+        _screenManager.Select(0);
+    }
+
+    private void Resume()
+    {
+        _screen = Screen.Playing;
+        _skipMouse = true;
+    }
+
+    private float Rand() => (float)_rng.NextDouble() * 2f - 1f;
+
+    private void Panel(Rectangle r, float alpha) => _sb.Draw(_px, r, new Color(12, 14, 20) * alpha);
+
+    private void Frame(Rectangle r, Color c, int t)
+    {
+        _sb.Draw(_px, new Rectangle(r.X, r.Y, r.Width, t), c);
+        _sb.Draw(_px, new Rectangle(r.X, r.Bottom - t, r.Width, t), c);
+        _sb.Draw(_px, new Rectangle(r.X, r.Y + t, t, r.Height - 2 * t), c);
+        _sb.Draw(_px, new Rectangle(r.Right - t, r.Y + t, t, r.Height - 2 * t), c);
+    }
+
+    private static string KeyName(Keys k) => k switch
+    {
+        Keys.Space => "ESPACIO", Keys.LeftShift or Keys.RightShift => "SHIFT", Keys.LeftControl or Keys.RightControl => "CTRL",
+        Keys.LeftAlt or Keys.RightAlt => "ALT", Keys.Escape => "ESC", Keys.Back => "BORRAR", Keys.Up => "ARRIBA",
+        Keys.Down => "ABAJO", Keys.Left => "IZQUIERDA", Keys.Right => "DERECHA",
+        >= Keys.D0 and <= Keys.D9 => ((char)('0' + (k - Keys.D0))).ToString(),
+        >= Keys.NumPad0 and <= Keys.NumPad9 => "NUM" + (k - Keys.NumPad0),
+        _ => k.ToString().ToUpperInvariant()
+    };
+
+    // ---- touch controls: name, what they press, default centre (screen fraction), size (height fraction) ----
+    private static readonly (string Name, string Act, Vector2 At, float Size)[] TouchPads =
+    {
+        ("MOVER", "stick", new(0.13f, 0.72f), 0.32f), ("FUEGO", "fire", new(0.88f, 0.6f), 0.17f),
+        ("APUNTAR", "aim", new(0.75f, 0.74f), 0.12f), ("SALTAR", "jump", new(0.91f, 0.86f), 0.12f),
+        ("AGACHAR", "crouch", new(0.79f, 0.9f), 0.1f), ("RECARGAR", "reload", new(0.67f, 0.9f), 0.1f),
+        ("USAR", "use", new(0.67f, 0.58f), 0.1f), ("ARMA", "weapon", new(0.91f, 0.38f), 0.1f),
+        ("GRANADA", "grenade", new(0.8f, 0.4f), 0.1f), ("VISTA", "view", new(0.94f, 0.18f), 0.08f),
+        ("MOCHILA", "inventory", new(0.84f, 0.18f), 0.08f), ("PAUSA", "pause", new(0.05f, 0.07f), 0.08f),
+    };
+    private readonly Vector2[] _touchAt = new Vector2[TouchPads.Length];
+    private readonly Dictionary<int, int> _touchOwner = new();   // touch id -> pad (-1 look)
+    private readonly Dictionary<int, Vector2> _touchLast = new();
+    private readonly List<Keys> _touchKeys = new();
+    private int _touchWheel;
+    private static string TouchFile => Path.Combine(Settings.Folder, "tactil.json");
+
+    private void LoadTouch()
+    {
+        for (int i = 0; i < TouchPads.Length; i++) _touchAt[i] = TouchPads[i].At;
+        try
+        {
+            var a = JsonSerializer.Deserialize<float[][]>(File.ReadAllText(TouchFile));
+            for (int i = 0; i < Math.Min(a.Length, _touchAt.Length); i++) _touchAt[i] = new Vector2(a[i][0], a[i][1]);
+        }
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or NullReferenceException) { }
+    }
+
+    private void SaveTouch()
+    {
+        Directory.CreateDirectory(Settings.Folder);
+        var a = new float[_touchAt.Length][];
+        for (int i = 0; i < a.Length; i++) a[i] = new[] { _touchAt[i].X, _touchAt[i].Y };
+        File.WriteAllText(TouchFile, JsonSerializer.Serialize(a));
+    }
+
+    private Rectangle TouchRect(int i, Viewport vp)
+    {
+        int d = (int)(TouchPads[i].Size * vp.Height);
+        return new Rectangle((int)(_touchAt[i].X * vp.Width) - d / 2, (int)(_touchAt[i].Y * vp.Height) - d / 2, d, d);
+    }
+
+    /// <summary>This frame's keyboard and mouse; in touch mode the screen's touches become keys, buttons, look and the stick.</summary>
+    private void ReadInput(out KeyboardState keys, out MouseState mouse)
+    {
+        keys = Keyboard.GetState();
+        mouse = Mouse.GetState();
+        var touches = TouchPanel.GetState();
+        if (touches.Count > 0) _touchMode = true;
+        else if (keys.GetPressedKeyCount() > 0 && _touchOwner.Count == 0) _touchMode = false;
+        if (!_touchMode) { _touchMove = Vector2.Zero; return; }
+        var vp = GraphicsDevice.Viewport;
+        bool play = _screen == Screen.Playing && _pendingMap == null;
+        _touchKeys.Clear();
+        _touchKeys.AddRange(keys.GetPressedKeys());
+        _touchMove = Vector2.Zero;
+        bool left = false, right = false;
+        var look = Vector2.Zero;
+        var at = new Point(mouse.X, mouse.Y);
+        foreach (var t in touches)
+        {
+            if (t.State == TouchLocationState.Released) { _touchOwner.Remove(t.Id); _touchLast.Remove(t.Id); continue; }
+            at = t.Position.ToPoint();
+            if (!play) { left = true; continue; }
+            if (!_touchOwner.TryGetValue(t.Id, out int pad))
+            {
+                pad = -1;
+                for (int i = 0; i < TouchPads.Length; i++) if (TouchRect(i, vp).Contains(at)) pad = i;
+                _touchOwner[t.Id] = pad;
+                if (pad >= 0 && TouchPads[pad].Act == "weapon") _touchWheel += 120;
+            }
+            if (pad < 0)
+            {
+                if (_touchLast.TryGetValue(t.Id, out var last)) look += t.Position - last;
+                _touchLast[t.Id] = t.Position;
+                continue;
+            }
+            switch (TouchPads[pad].Act)
+            {
+                case "stick":
+                    var r = TouchRect(pad, vp);
+                    var v = (t.Position - r.Center.ToVector2()) / (r.Width * 0.5f);
+                    if (v.LengthSquared() > 1f) v.Normalize();
+                    _touchMove = new Vector2(v.X, -v.Y);
+                    break;
+                case "fire": left = true; break;
+                case "aim": right = true; break;
+                case "pause": _touchKeys.Add(Keys.Escape); break;
+                case "weapon": break;
+                default: _touchKeys.Add(_settings.Key(TouchPads[pad].Act)); break;
+            }
+        }
+        if (play) at = new Point(vp.Width / 2 + (int)(look.X * 2f), vp.Height / 2 + (int)(look.Y * 2f));
+        var press = left ? ButtonState.Pressed : ButtonState.Released;
+        mouse = new MouseState(at.X, at.Y, mouse.ScrollWheelValue + _touchWheel, press, ButtonState.Released,
+            right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        keys = new KeyboardState(_touchKeys.ToArray());
+    }
+}

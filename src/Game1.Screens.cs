@@ -1,0 +1,223 @@
+using System;
+using System.Globalization;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+
+namespace FpsBase;
+
+// The screens besides the match: main menu, pause, options, key binding and the touch layout.
+public partial class Game1
+{
+    internal enum Screen { Main, Playing, Paused, Options, Controls, TouchLayout }
+
+    private sealed class ScreenManager
+    {
+        private sealed class Item
+        {
+            public string Label;
+            public Func<string> Value;
+            public Action Press;
+            public Action<int> Step;
+        }
+
+        private static readonly string[] Modes = { "PRACTICA", "BATTLE ROYALE", "DESACTIVACION", "POLIGONO" };
+        private static readonly string[] Voice = { "TECLA", "ABIERTO", "APAGADO" };
+        private static readonly string[] ActionNames =
+        {
+            "AVANZAR", "RETROCEDER", "IZQUIERDA", "DERECHA", "SALTAR", "AGACHARSE", "CUERPO A TIERRA", "CORRER", "USAR",
+            "PUERTA DEL VEHICULO", "RECARGAR", "SOLTAR ARMA", "ENFUNDAR", "GRANADA", "INVENTARIO", "VISTA", "COMPRAR",
+            "MAPA", "HABLAR"
+        };
+        private int _sel, _mode, _biome, _size = 1000, _seed = Environment.TickCount & 0xFFFF, _bind = -1, _drag = -1;
+        private bool _night;
+        private Item[] _main, _pause, _options, _controls;
+
+        public void Select(int i) { _sel = i; _bind = -1; }
+
+        private static string Yes(bool b) => b ? "SI" : "NO";
+        private static string Num(float v) => v.ToString("0.0", CultureInfo.InvariantCulture);
+
+        private void Go(Game1 g, Screen s) { g._screen = s; Select(0); }
+
+        private Item[] Items(Game1 g, Screen s) => s switch
+        {
+            Screen.Main => _main ??= new Item[]
+            {
+                new() { Label = "JUGAR", Press = () => Play(g) },
+                new() { Label = "MODO", Value = () => Modes[_mode], Step = d => _mode = (_mode + d + Modes.Length) % Modes.Length },
+                new() { Label = "MAPA", Value = () => WorldGen.BiomeLabel(WorldGen.BiomeIds[_biome]),
+                    Step = d => _biome = (_biome + d + WorldGen.BiomeIds.Length) % WorldGen.BiomeIds.Length },
+                new() { Label = "SEMILLA", Value = () => _seed.ToString(), Press = () => _seed = g._rng.Next(100000),
+                    Step = d => _seed = Math.Max(0, _seed + d) },
+                new() { Label = "TAMANO", Value = () => (_size / 1000f).ToString("0.#", CultureInfo.InvariantCulture) + " KM",
+                    Step = d => _size = Math.Clamp(_size + d * 500, 500, 4000) },
+                new() { Label = "NOCHE", Value = () => Yes(_night), Step = _ => _night = !_night },
+                new() { Label = "OPCIONES", Press = () => { g._optionsReturn = Screen.Main; Go(g, Screen.Options); } },
+                new() { Label = "SALIR", Press = g.Exit },
+            },
+            Screen.Paused => _pause ??= new Item[]
+            {
+                new() { Label = "CONTINUAR", Press = g.Resume },
+                new() { Label = "OPCIONES", Press = () => { g._optionsReturn = Screen.Paused; Go(g, Screen.Options); } },
+                new() { Label = "MENU PRINCIPAL", Press = g.GoMain },
+            },
+            Screen.Options => _options ??= new Item[]
+            {
+                new() { Label = "SENSIBILIDAD", Value = () => Num(g._settings.Sensitivity),
+                    Step = d => g._settings.Sensitivity = Math.Clamp(g._settings.Sensitivity + d * 0.1f, 0.1f, 5f) },
+                new() { Label = "SENSIBILIDAD CON ZOOM", Value = () => Num(g._settings.ZoomSensitivity),
+                    Step = d => g._settings.ZoomSensitivity = Math.Clamp(g._settings.ZoomSensitivity + d * 0.1f, 0.1f, 3f) },
+                new() { Label = "INVERTIR Y", Value = () => Yes(g._settings.InvertY), Step = _ => g._settings.InvertY = !g._settings.InvertY },
+                new() { Label = "CHAT DE VOZ", Value = () => Voice[g._settings.VoiceMode],
+                    Step = d => g._settings.VoiceMode = (g._settings.VoiceMode + d + 3) % 3 },
+                new() { Label = "VOLUMEN DE VOZ", Value = () => ((int)g._settings.VoiceVolume).ToString(),
+                    Step = d => g._settings.VoiceVolume = Math.Clamp(g._settings.VoiceVolume + d * 10f, 0f, 100f) },
+                new() { Label = "PARACAIDAS AUTOMATICO", Value = () => Yes(g._settings.AutoChute), Step = _ => g._settings.AutoChute = !g._settings.AutoChute },
+                new() { Label = "CONTROLES", Press = () => Go(g, Screen.Controls) },
+                new() { Label = "CONTROLES TACTILES", Press = () => Go(g, Screen.TouchLayout) },
+                new() { Label = "VOLVER", Press = () => Back(g, Screen.Options) },
+            },
+            _ => _controls ??= ControlItems(g),
+        };
+
+        private Item[] ControlItems(Game1 g)
+        {
+            var a = new Item[Settings.Actions.Length + 2];
+            for (int i = 0; i < Settings.Actions.Length; i++)
+            {
+                int k = i;
+                a[i] = new Item { Label = ActionNames[i], Value = () => _bind == k ? "PULSA UNA TECLA" : KeyName(g._settings.Key(Settings.Actions[k])),
+                    Press = () => _bind = k };
+            }
+            a[^2] = new Item { Label = "RESTABLECER", Press = () => g._settings.Binds.Clear() };
+            a[^1] = new Item { Label = "VOLVER", Press = () => Back(g, Screen.Controls) };
+            return a;
+        }
+
+        private void Play(Game1 g)
+        {
+            g._br = _mode == 1; g._defuse = _mode == 2; g._range = _mode == 3;
+            g.Night = _night;
+            g._pendingMap = WorldGen.Generate(new GeneratorData { Biome = WorldGen.BiomeIds[_biome], Seed = _seed, Size = _size }, null);
+            g._pendingFrames = 0;
+        }
+
+        private void Back(Game1 g, Screen s)
+        {
+            if (s == Screen.Paused) { g.Resume(); return; }
+            if (s == Screen.Main) return;
+            g._settings.Save();
+            if (s == Screen.Options) { g._screen = g._optionsReturn; Select(g._optionsReturn == Screen.Main ? 6 : 1); }
+            else Go(g, Screen.Options);
+        }
+
+        private static Rectangle Row(int i, int n, Viewport vp, out int ts)
+        {
+            int s = Math.Max(2, vp.Height / 240), top = vp.Height / 4, rh = PixelFont.Height(s) + 5 * s;
+            ts = s;
+            while (ts > 1 && rh * n > vp.Height - top - 6 * s) { ts--; rh = PixelFont.Height(ts) + 3 * ts; }
+            int w = Math.Min(vp.Width - 8 * s, 200 * s);
+            return new Rectangle((vp.Width - w) / 2, top + i * rh, w, rh - Math.Max(1, ts / 2));
+        }
+
+        public void Update(Game1 g, Screen s, float dt, KeyboardState k, MouseState m)
+        {
+            if (s == Screen.Playing) { g.UpdatePlaying(dt, k, m); return; }
+            g._clock += dt;
+            bool Hit(Keys key) => k.IsKeyDown(key) && g._prevKeys.IsKeyUp(key);
+            bool click = m.LeftButton == ButtonState.Pressed && g._uiPrevMouse.LeftButton == ButtonState.Released;
+            var vp = g.GraphicsDevice.Viewport;
+            if (s == Screen.TouchLayout) { UpdateTouch(g, m, click, Hit(Keys.Escape), vp); return; }
+            if (_bind >= 0)
+            {
+                foreach (var key in k.GetPressedKeys())
+                    if (g._prevKeys.IsKeyUp(key))
+                    {
+                        if (key != Keys.Escape) { g._settings.Binds[Settings.Actions[_bind]] = key; g._settings.Save(); }
+                        _bind = -1;
+                        break;
+                    }
+                return;
+            }
+            var items = Items(g, s);
+            if (Hit(Keys.Escape)) { Back(g, s); return; }
+            _sel = Math.Clamp(_sel, 0, items.Length - 1);
+            if (Hit(Keys.Up) || Hit(Keys.W)) _sel = (_sel + items.Length - 1) % items.Length;
+            if (Hit(Keys.Down) || Hit(Keys.S)) _sel = (_sel + 1) % items.Length;
+            int step = (Hit(Keys.Right) || Hit(Keys.D) ? 1 : 0) - (Hit(Keys.Left) || Hit(Keys.A) ? 1 : 0);
+            bool onRow = false;
+            for (int i = 0; i < items.Length; i++)
+            {
+                var r = Row(i, items.Length, vp, out _);
+                if (!r.Contains(m.X, m.Y)) continue;
+                if (m.X != g._uiPrevMouse.X || m.Y != g._uiPrevMouse.Y || click) _sel = i;
+                if (click && i == _sel) { onRow = true; if (m.X < r.Center.X) step = -1; }
+            }
+            var it = items[_sel];
+            if (step != 0 && it.Step != null) it.Step(step);
+            else if (Hit(Keys.Enter) || Hit(Keys.Space) || onRow)
+            {
+                if (it.Press != null) it.Press();
+                else it.Step?.Invoke(1);
+            }
+        }
+
+        private void UpdateTouch(Game1 g, MouseState m, bool click, bool esc, Viewport vp)
+        {
+            int s = Math.Max(2, vp.Height / 240);
+            var done = new Rectangle(vp.Width / 2 + 4 * s, 4 * s, 60 * s, 14 * s);
+            var reset = new Rectangle(vp.Width / 2 - 64 * s, 4 * s, 60 * s, 14 * s);
+            if (esc || click && done.Contains(m.X, m.Y)) { g.SaveTouch(); Go(g, Screen.Options); return; }
+            if (click && reset.Contains(m.X, m.Y)) { for (int i = 0; i < TouchPads.Length; i++) g._touchAt[i] = TouchPads[i].At; return; }
+            if (click)
+                for (int i = 0; i < TouchPads.Length; i++) if (g.TouchRect(i, vp).Contains(m.X, m.Y)) _drag = i;
+            if (m.LeftButton == ButtonState.Released) _drag = -1;
+            else if (_drag >= 0)
+                g._touchAt[_drag] = new Vector2(Math.Clamp(m.X / (float)vp.Width, 0f, 1f), Math.Clamp(m.Y / (float)vp.Height, 0f, 1f));
+        }
+
+        public void Draw(Game1 g, Screen s, Viewport vp)
+        {
+            if (s == Screen.Playing) return;
+            var sb = g._sb;
+            int sc = Math.Max(2, vp.Height / 240);
+            if (g._level == null) sb.Draw(g._px, vp.Bounds, new Color(16, 20, 28));
+            else sb.Draw(g._px, vp.Bounds, Color.Black * 0.6f);
+            if (s == Screen.TouchLayout) { DrawTouch(g, vp, sc); return; }
+            string title = s switch { Screen.Main => "FPSBASE", Screen.Paused => "PAUSA", Screen.Options => "OPCIONES", _ => "CONTROLES" };
+            int big = s == Screen.Main ? sc * 4 : sc * 2;
+            PixelFont.DrawCentered(sb, g._px, title, vp.Width / 2, vp.Height / 4 - PixelFont.Height(big) - 6 * sc, big, Color.White);
+            var items = Items(g, s);
+            for (int i = 0; i < items.Length; i++)
+            {
+                var r = Row(i, items.Length, vp, out int ts);
+                bool sel = i == _sel;
+                g.Panel(r, sel ? 0.9f : 0.5f);
+                if (sel) sb.Draw(g._px, new Rectangle(r.X, r.Y, Math.Max(2, ts), r.Height), Menu.Accent);
+                int ty = r.Center.Y - PixelFont.Height(ts) / 2;
+                PixelFont.Draw(sb, g._px, items[i].Label, r.X + 4 * ts, ty, ts, sel ? Color.White : Menu.TextDim);
+                if (items[i].Value == null) continue;
+                var v = items[i].Value();
+                PixelFont.DrawRight(sb, g._px, items[i].Step != null && sel ? "< " + v + " >" : v, r.Right - 4 * ts, ty, ts, sel ? Menu.Accent : Color.White);
+            }
+            if (s == Screen.Main)
+                PixelFont.DrawCentered(sb, g._px, "FLECHAS: ELEGIR   ENTER: ACEPTAR   IZQ/DER: CAMBIAR", vp.Width / 2,
+                    vp.Height - PixelFont.Height(sc) - 4 * sc, Math.Max(1, sc - 1), Menu.TextDim);
+        }
+
+        private void DrawTouch(Game1 g, Viewport vp, int s)
+        {
+            g.DrawTouchPads(vp, true);
+            var done = new Rectangle(vp.Width / 2 + 4 * s, 4 * s, 60 * s, 14 * s);
+            var reset = new Rectangle(vp.Width / 2 - 64 * s, 4 * s, 60 * s, 14 * s);
+            foreach (var (r, t) in new[] { (done, "LISTO"), (reset, "RESTABLECER") })
+            {
+                g.Panel(r, 0.9f);
+                g.Frame(r, Menu.Accent, Math.Max(1, s / 2));
+                PixelFont.DrawCentered(g._sb, g._px, t, r.Center.X, r.Center.Y - PixelFont.Height(s) / 2, s, Color.White);
+            }
+            PixelFont.DrawCentered(g._sb, g._px, "ARRASTRA CADA CONTROL A SU LUGAR", vp.Width / 2, 22 * s, s, Menu.TextDim);
+        }
+    }
+}
