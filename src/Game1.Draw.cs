@@ -146,12 +146,12 @@ public partial class Game1
         foreach (var it in _drawLoot) if (!it.Taken) AddLoot(it);
         float far2 = far * far;
         foreach (var b in _bots)
-            if (Vector3.DistanceSquared(b.Pos, eye) < far2) BotModel.AddBody(b, _dyn);
+            if (b.Alive && Vector3.DistanceSquared(b.Pos, eye) < far2) BotModel.Build(_dyn, b);
         foreach (var r in Bodies())
-            if (Vector3.DistanceSquared(r.Pos, eye) < far2) r.AddMesh(_dyn);
+            if (Vector3.DistanceSquared(r.Pos, eye) < far2) BotModel.Build(_dyn, r);
         foreach (var v in _vehicles)
             if (Vector3.DistanceSquared(v.Pos, eye) < far2) v.AddMesh(_dyn);
-        if (_tpBody != null && !_playerDead && (ThirdPersonView || InVehicle)) BotModel.AddBody(_tpBody, _dyn);
+        if (_tpBody != null && !_playerDead && (ThirdPersonView || InVehicle)) BotModel.Build(_dyn, _tpBody);
         AddBloodMeshes();
         AddWorldEffects();
     }

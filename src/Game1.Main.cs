@@ -50,6 +50,7 @@ public partial class Game1 : Game
         };
         Window.Title = "FPSBASE";
         Window.AllowUserResizing = true;
+        IsFixedTimeStep = false;
         IsMouseVisible = true;
         LoadTouch();
     }
@@ -67,7 +68,7 @@ public partial class Game1 : Game
     {
         _map = map;
         _level = new Level(map);
-        _nav = new NavGrid(_level);
+        _nav = new NavGrid(_level.Boxes, _level.Field);
         var spawn = _level.SpawnPoint;
         _player = new Player { Pos = spawn, Yaw = MathHelper.ToRadians(map.SpawnYaw) };
         _teamSpawn[0] = spawn;
@@ -84,7 +85,8 @@ public partial class Game1 : Game
             for (int i = 0; i < 9; i++)
             {
                 int team = i < 3 ? 0 : 1;
-                _bots.Add(new Bot(LandSpot(_teamSpawn[team], 3f, 14f, 0f), team, _rng.Next()));
+                _bots.Add(new Bot(LandSpot(_teamSpawn[team], 3f, 14f, 0f), _rng.Next(4) * MathHelper.PiOver2, team,
+                    WeaponDefs.All[_rng.Next(WeaponDefs.All.Length)], _rng.Next()));
             }
         float yaw = _player.Yaw;
         _vehicles.Add(new Jeep(LandSpot(spawn, 8f, 16f, 2.5f), yaw));

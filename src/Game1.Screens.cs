@@ -185,21 +185,20 @@ public partial class Game1
             if (g._level == null) sb.Draw(g._px, vp.Bounds, new Color(16, 20, 28));
             else sb.Draw(g._px, vp.Bounds, Color.Black * 0.6f);
             if (s == Screen.TouchLayout) { DrawTouch(g, vp, sc); return; }
-            string title = s switch { Screen.Main => "FPSBASE", Screen.Paused => "PAUSA", Screen.Options => "OPCIONES", _ => "CONTROLES" };
-            int big = s == Screen.Main ? sc * 4 : sc * 2;
-            PixelFont.DrawCentered(sb, g._px, title, vp.Width / 2, vp.Height / 4 - PixelFont.Height(big) - 6 * sc, big, Color.White);
             var items = Items(g, s);
+            Row(0, items.Length, vp, out int ts);
+            Menu.Begin(sb, g._px, ts, g._uiMouse, g._uiPrevMouse, default, default);
+            Menu.Title(s switch { Screen.Main => "FPSBASE", Screen.Paused => "PAUSA", Screen.Options => "OPCIONES", _ => "CONTROLES" },
+                vp.Width / 2, vp.Height / 4 - PixelFont.Height(ts * 3) - 8 * ts);
             for (int i = 0; i < items.Length; i++)
             {
-                var r = Row(i, items.Length, vp, out int ts);
+                var r = Row(i, items.Length, vp, out _);
                 bool sel = i == _sel;
-                g.Panel(r, sel ? 0.9f : 0.5f);
-                if (sel) sb.Draw(g._px, new Rectangle(r.X, r.Y, Math.Max(2, ts), r.Height), Menu.Accent);
-                int ty = r.Center.Y - PixelFont.Height(ts) / 2;
-                PixelFont.Draw(sb, g._px, items[i].Label, r.X + 4 * ts, ty, ts, sel ? Color.White : Menu.TextDim);
+                Menu.Item(r, items[i].Label, sel, false);
                 if (items[i].Value == null) continue;
                 var v = items[i].Value();
-                PixelFont.DrawRight(sb, g._px, items[i].Step != null && sel ? "< " + v + " >" : v, r.Right - 4 * ts, ty, ts, sel ? Menu.Accent : Color.White);
+                PixelFont.DrawRight(sb, g._px, items[i].Step != null && sel ? "< " + v + " >" : v, r.Right - 4 * ts,
+                    r.Center.Y - PixelFont.Height(ts) / 2, ts, sel ? Menu.Accent : Color.White);
             }
             if (s == Screen.Main)
                 PixelFont.DrawCentered(sb, g._px, "FLECHAS: ELEGIR   ENTER: ACEPTAR   IZQ/DER: CAMBIAR", vp.Width / 2,
