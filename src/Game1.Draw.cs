@@ -208,19 +208,7 @@ public partial class Game1
         }
         _worldMesh = new Chunk[map.Count];
         map.Values.CopyTo(_worldMesh, 0);
-        foreach (var c in _worldMesh)   // rough bounds until the chunk is first built
-        {
-            var mn = new Vector3(float.MaxValue);
-            var mx = new Vector3(float.MinValue);
-            foreach (int i in c.Cells)
-            {
-                var p = new Vector3(f.OriginX + i % (f.W + 1) * f.Cell, f.Heights[i], f.OriginZ + i / (f.W + 1) * f.Cell);
-                mn = Vector3.Min(mn, p); mx = Vector3.Max(mx, p + new Vector3(f.Cell, 0f, f.Cell));
-            }
-            foreach (int i in c.Boxes) { mn = Vector3.Min(mn, _level.Boxes[i].Min); mx = Vector3.Max(mx, _level.Boxes[i].Max); }
-            foreach (int i in c.Detail) { mn = Vector3.Min(mn, _level.Detail[i].Min); mx = Vector3.Max(mx, _level.Detail[i].Max); }
-            c.Bounds = new BoundingBox(mn, mx);
-        }
+        foreach (var c in _worldMesh) BuildChunk(c, 0);
     }
 
     private void BuildChunk(Chunk c, int dead)
@@ -246,10 +234,11 @@ public partial class Game1
         c.SolidVb?.Dispose(); c.WaterVb?.Dispose();
         c.SolidVb = Upload(_verts, out c.Solid);
         c.WaterVb = Upload(_waterVerts, out c.Water);
-        if (c.Solid > 0) c.Bounds = BoundingBox.CreateFromPoints(Positions());
+        var mn = new Vector3(float.MaxValue);
+        var mx = new Vector3(float.MinValue);
+        foreach (var v in _verts) { mn = Vector3.Min(mn, v.Position); mx = Vector3.Max(mx, v.Position); }
+        c.Bounds = new BoundingBox(mn, mx);
     }
-
-    private IEnumerable<Vector3> Positions() { foreach (var v in _verts) yield return v.Position; }
 
     private VertexBuffer Upload(List<VertexPositionColor> v, out int n)
     {
