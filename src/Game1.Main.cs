@@ -48,7 +48,6 @@ public partial class Game1 : Game
         {
             PreferredBackBufferWidth = 1280, PreferredBackBufferHeight = 720, GraphicsProfile = GraphicsProfile.HiDef
         };
-        Window.Title = "FPSBASE";
         Window.AllowUserResizing = true;
         IsFixedTimeStep = false;
         IsMouseVisible = true;
@@ -57,6 +56,7 @@ public partial class Game1 : Game
 
     protected override void LoadContent()
     {
+        Window.Title = "FPSBASE";
         _sb = new SpriteBatch(GraphicsDevice);
         _px = new Texture2D(GraphicsDevice, 1, 1);
         _px.SetData(new[] { Color.White });
@@ -70,7 +70,7 @@ public partial class Game1 : Game
         _level = new Level(map);
         _nav = new NavGrid(_level.Boxes, _level.Field);
         var spawn = _level.SpawnPoint;
-        _player = new Player { Pos = spawn, Yaw = MathHelper.ToRadians(map.SpawnYaw) };
+        _player = new Player { Pos = spawn, Yaw = _level.SpawnYaw, Terrain = _level.Field };
         _teamSpawn[0] = spawn;
         _teamSpawn[1] = LandSpot(spawn, 90f, 160f, 0f);
         _bots = new List<Bot>();
