@@ -109,7 +109,7 @@ public partial class Game1
             if (s == Screen.Main) return;
             g._settings.Save();
             if (s == Screen.Options) { g._screen = g._optionsReturn; Select(g._optionsReturn == Screen.Main ? 6 : 1); }
-            else Go(g, Screen.Options);
+            else { Go(g, Screen.Options); _sel = s == Screen.Controls ? 6 : 7; }
         }
 
         private static Rectangle Row(int i, int n, Viewport vp, out int ts)
@@ -166,9 +166,9 @@ public partial class Game1
         private void UpdateTouch(Game1 g, MouseState m, bool click, bool esc, Viewport vp)
         {
             int s = Math.Max(2, vp.Height / 240);
-            var done = new Rectangle(vp.Width / 2 + 4 * s, 4 * s, 60 * s, 14 * s);
-            var reset = new Rectangle(vp.Width / 2 - 64 * s, 4 * s, 60 * s, 14 * s);
-            if (esc || click && done.Contains(m.X, m.Y)) { g.SaveTouch(); Go(g, Screen.Options); return; }
+            var done = new Rectangle(vp.Width / 2 + 4 * s, 4 * s, 80 * s, 14 * s);
+            var reset = new Rectangle(vp.Width / 2 - 84 * s, 4 * s, 80 * s, 14 * s);
+            if (esc || click && done.Contains(m.X, m.Y)) { g.SaveTouch(); Back(g, Screen.TouchLayout); return; }
             if (click && reset.Contains(m.X, m.Y)) { for (int i = 0; i < TouchPads.Length; i++) g._touchAt[i] = TouchPads[i].At; return; }
             if (click)
                 for (int i = 0; i < TouchPads.Length; i++) if (g.TouchRect(i, vp).Contains(m.X, m.Y)) _drag = i;
@@ -208,8 +208,8 @@ public partial class Game1
         private void DrawTouch(Game1 g, Viewport vp, int s)
         {
             g.DrawTouchPads(vp, true);
-            var done = new Rectangle(vp.Width / 2 + 4 * s, 4 * s, 60 * s, 14 * s);
-            var reset = new Rectangle(vp.Width / 2 - 64 * s, 4 * s, 60 * s, 14 * s);
+            var done = new Rectangle(vp.Width / 2 + 4 * s, 4 * s, 80 * s, 14 * s);
+            var reset = new Rectangle(vp.Width / 2 - 84 * s, 4 * s, 80 * s, 14 * s);
             foreach (var (r, t) in new[] { (done, "LISTO"), (reset, "RESTABLECER") })
             {
                 g.Panel(r, 0.9f);
