@@ -15,6 +15,7 @@ public partial class Game1
         public readonly List<int> Cells = new(), Boxes = new(), Detail = new();
         public BoundingBox Bounds;
         public int Dead = -1, Solid, Water;
+        public bool Seen;
         public VertexBuffer SolidVb, WaterVb;
     }
 
@@ -83,20 +84,15 @@ public partial class Game1
 
         if (_worldMesh == null) BuildWorldMesh();
         var frustum = new BoundingFrustum(_fx.View * _fx.Projection);
-        var water = new List<Chunk>();
         foreach (var c in _worldMesh)
         {
-            if (_cull && (frustum.Contains(c.Bounds) == ContainmentType.Disjoint
-                || Vector2.Distance(new Vector2(c.Bounds.Min.X + c.Bounds.Max.X, c.Bounds.Min.Z + c.Bounds.Max.Z) * 0.5f,
-                    new Vector2(eye.X, eye.Z)) > far + ChunkSize)) continue;
+            c.Seen = !_cull || frustum.Contains(c.Bounds) != ContainmentType.Disjoint && Vector2.Distance(new Vector2(eye.X, eye.Z),
+                new Vector2(c.Bounds.Min.X + c.Bounds.Max.X, c.Bounds.Min.Z + c.Bounds.Max.Z) * 0.5f) < far + ChunkSize;
+            if (!c.Seen) continue;
             int dead = 0;
             foreach (int i in c.Boxes) if (Level.Dead(in _level.Boxes[i])) dead++;
             if (dead != c.Dead) BuildChunk(c, dead);
-            if (c.Water > 0) water.Add(c);
-            if (c.Solid == 0) continue;
-            gd.SetVertexBuffer(c.SolidVb);
-            _fx.CurrentTechnique.Passes[0].Apply();
-            gd.DrawPrimitives(PrimitiveType.TriangleList, 0, c.Solid / 3);
+            DrawVb(c.SolidVb, c.Solid);
         }
 
         _dyn.Clear(); _glow.Clear(); _haze.Clear();
@@ -108,12 +104,7 @@ public partial class Game1
         gd.BlendState = BlendState.NonPremultiplied;
         gd.DepthStencilState = DepthStencilState.DepthRead;
         _fx.DiffuseColor = moon;
-        foreach (var c in water)
-        {
-            gd.SetVertexBuffer(c.WaterVb);
-            _fx.CurrentTechnique.Passes[0].Apply();
-            gd.DrawPrimitives(PrimitiveType.TriangleList, 0, c.Water / 3);
-        }
+        foreach (var c in _worldMesh) if (c.Seen) DrawVb(c.WaterVb, c.Water);
         _haze.Draw(gd, _fx);
 
         if (_weapons.Count > 0 && HandsMatrix(eye, fwd, up, out var vm))
@@ -129,6 +120,14 @@ public partial class Game1
         gd.BlendState = BlendState.AlphaBlend;
         gd.DepthStencilState = DepthStencilState.None;
         if (bloom) ComposeBloom();
+    }
+
+    private void DrawVb(VertexBuffer vb, int n)
+    {
+        if (n == 0) return;
+        GraphicsDevice.SetVertexBuffer(vb);
+        _fx.CurrentTechnique.Passes[0].Apply();
+        GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleList, 0, n / 3);
     }
 
     /// <summary>Everything that moves or changes: doors and glass, loot, soldiers, bodies, vehicles, blood and the effects.</summary>
@@ -158,28 +157,12 @@ public partial class Game1
 
     private void AddLoot(LootItem it)
     {
-        float spin = _clock * 1.5f + it.Pos.X * 0.7f;
-        var at = Matrix.CreateRotationY(spin) * Matrix.CreateTranslation(it.Pos + new Vector3(0f, 0.25f + 0.05f * MathF.Sin(_clock * 2f + it.Pos.Z), 0f));
-        switch (it.Kind)
-        {
-            case LootKind.Weapon:
-                foreach (var b in it.Def.Parts) _dyn.AddBox(b.Min * 1.3f, b.Max * 1.3f, b.Color, at);
-                break;
-            case LootKind.Health:
-                _dyn.AddBox(new Vector3(-0.15f, -0.1f, -0.1f), new Vector3(0.15f, 0.1f, 0.1f), Color.White, at);
-                _dyn.AddBox(new Vector3(-0.1f, -0.03f, -0.11f), new Vector3(0.1f, 0.03f, 0.11f), new Color(200, 30, 30), at);
-                _dyn.AddBox(new Vector3(-0.03f, -0.08f, -0.11f), new Vector3(0.03f, 0.08f, 0.11f), new Color(200, 30, 30), at);
-                break;
-            case LootKind.Ammo:
-                _dyn.AddBox(new Vector3(-0.16f, -0.09f, -0.1f), new Vector3(0.16f, 0.09f, 0.1f), new Color(90, 100, 55), at);
-                _dyn.AddBox(new Vector3(-0.16f, 0.05f, -0.101f), new Vector3(0.16f, 0.07f, 0.101f), new Color(220, 180, 60), at);
-                break;
-            default:
-                var c = it.Slot == GearSlot.Helmet ? new Color(70, 85, 60) : it.Slot == GearSlot.Vest ? new Color(60, 70, 80) : new Color(110, 90, 60);
-                _dyn.AddBox(new Vector3(-0.17f, -0.12f, -0.1f), new Vector3(0.17f, 0.12f, 0.1f), c, at);
-                _dyn.AddBox(new Vector3(-0.05f * it.Level, 0.12f, -0.03f), new Vector3(0.05f * it.Level, 0.15f, 0.03f), new Color(230, 200, 80), at);
-                break;
-        }
+        var at = Matrix.CreateRotationY(_clock * 1.5f + it.Pos.X) * Matrix.CreateTranslation(it.Pos + new Vector3(0f, 0.25f + 0.05f * MathF.Sin(_clock * 2f + it.Pos.Z), 0f));
+        if (it.Kind == LootKind.Weapon) { foreach (var b in it.Def.Parts) _dyn.AddBox(b.Min * 1.3f, b.Max * 1.3f, b.Color, at); return; }
+        var c = it.Kind == LootKind.Health ? Color.White : it.Kind == LootKind.Ammo ? new Color(90, 100, 55) : new Color(60, 70, 80);
+        _dyn.AddBox(new Vector3(-0.16f, -0.1f, -0.1f), new Vector3(0.16f, 0.1f, 0.1f), c, at);
+        _dyn.AddBox(new Vector3(-0.04f, -0.101f, -0.101f), new Vector3(0.04f, 0.101f, 0.101f),
+            it.Kind == LootKind.Health ? new Color(200, 30, 30) : new Color(230, 190, 70), at);   // the kit's cross, the box's band
     }
 
     private void BuildWorldMesh()
@@ -206,9 +189,16 @@ public partial class Game1
             var b = _level.Detail[i];
             At((b.Min.X + b.Max.X) * 0.5f, (b.Min.Z + b.Max.Z) * 0.5f).Detail.Add(i);
         }
+        FreeWorldMesh();
         _worldMesh = new Chunk[map.Count];
         map.Values.CopyTo(_worldMesh, 0);
         foreach (var c in _worldMesh) BuildChunk(c, 0);
+    }
+
+    private void FreeWorldMesh()
+    {
+        foreach (var c in _worldMesh ?? Array.Empty<Chunk>()) { c.SolidVb?.Dispose(); c.WaterVb?.Dispose(); }
+        _worldMesh = null;
     }
 
     private void BuildChunk(Chunk c, int dead)
@@ -307,42 +297,31 @@ public partial class Game1
         int cx = vp.Width / 2, cy = vp.Height / 2, lh = PixelFont.Height(sm) + 2 * sm;
         if (_damageFlash > 0) _sb.Draw(_px, vp.Bounds, new Color(160, 0, 0) * Math.Min(0.45f, _damageFlash));
         var w = _cur < _weapons.Count ? _weapons[_cur] : null;
-        bool scope = _zoom && w != null && w.Def.Zoom >= 3f;
-        if (scope)
+        if (_zoom && w?.Def.Zoom >= 3f)   // scope: black round the sight, with its cross
         {
             int r = vp.Height * 9 / 20;
-            _sb.Draw(_px, new Rectangle(0, 0, cx - r, vp.Height), Color.Black);
-            _sb.Draw(_px, new Rectangle(cx + r, 0, vp.Width - cx - r, vp.Height), Color.Black);
-            _sb.Draw(_px, new Rectangle(cx - r, 0, 2 * r, cy - r), Color.Black);
-            _sb.Draw(_px, new Rectangle(cx - r, cy + r, 2 * r, vp.Height - cy - r), Color.Black);
-            _sb.Draw(_px, new Rectangle(cx - r, cy, 2 * r, 1), Color.Black);
-            _sb.Draw(_px, new Rectangle(cx, cy - r, 1, 2 * r), Color.Black);
+            Fill(0, 0, cx - r, vp.Height, Color.Black); Fill(cx + r, 0, cx, vp.Height, Color.Black);
+            Fill(cx - r, 0, 2 * r, cy - r, Color.Black); Fill(cx - r, cy + r, 2 * r, cy, Color.Black);
+            Fill(cx - r, cy, 2 * r, 1, Color.Black); Fill(cx, cy - r, 1, 2 * r, Color.Black);
         }
         else if (!_playerDead && !_invOpen && (!InVehicle || TankSight))
-        {
-            int g = 3 * s + (w != null && w.Kick > 0 ? (int)(w.Kick * 4 * s) : 0), l = 3 * s;
-            var c = Color.White * 0.85f;
-            _sb.Draw(_px, new Rectangle(cx - g - l, cy, l, Math.Max(1, s / 2 + 1)), c);
-            _sb.Draw(_px, new Rectangle(cx + g, cy, l, Math.Max(1, s / 2 + 1)), c);
-            _sb.Draw(_px, new Rectangle(cx, cy - g - l, Math.Max(1, s / 2 + 1), l), c);
-            _sb.Draw(_px, new Rectangle(cx, cy + g, Math.Max(1, s / 2 + 1), l), c);
-        }
-        if (_hitMarker > 0)
-            for (int i = 0; i < 4; i++)
+            for (int i = 0, g = 3 * s + (int)(w?.Kick * 4 * s ?? 0), t = s / 2 + 1; i < 4; i++)
             {
-                int dx = (i & 1) == 0 ? -1 : 1, dy = (i & 2) == 0 ? -1 : 1;
-                for (int k = 2; k < 5; k++) _sb.Draw(_px, new Rectangle(cx + dx * k * s - s / 2, cy + dy * k * s - s / 2, s, s), Color.White);
+                int dx = i < 2 ? 2 * i - 1 : 0, dy = i < 2 ? 0 : 2 * i - 5;
+                Fill(cx + dx * g - (dx < 0 ? 3 * s : 0), cy + dy * g - (dy < 0 ? 3 * s : 0), dx != 0 ? 3 * s : t, dy != 0 ? 3 * s : t, Color.White * 0.85f);
             }
+        if (_hitMarker > 0)
+            for (int i = 0; i < 12; i++)
+                Fill(cx + ((i & 1) * 2 - 1) * (i / 4 + 2) * s - s / 2, cy + ((i & 2) - 1) * (i / 4 + 2) * s - s / 2, s, s, Color.White);
 
         // health, armour and ammo
         var bar = new Rectangle(m, vp.Height - m - 6 * s, 70 * s, 6 * s);
         Panel(new Rectangle(bar.X - s, bar.Y - s, bar.Width + 2 * s, bar.Height + 2 * s), 0.6f);
         float hp = MathHelper.Clamp((float)_playerHealth / DownMax, 0f, 1f);
-        _sb.Draw(_px, new Rectangle(bar.X, bar.Y, (int)(bar.Width * hp), bar.Height), hp > 0.3f ? new Color(90, 210, 100) : new Color(230, 70, 60));
+        Fill(bar.X, bar.Y, (int)(bar.Width * hp), bar.Height, hp > 0.3f ? new Color(90, 210, 100) : new Color(230, 70, 60));
         PixelFont.DrawShadow(_sb, _px, HudText.Of("VIDA ", (int)Math.Ceiling(_playerHealth)), bar.X, bar.Y - lh - s, sm, Color.White);
-        string armour = _gear.Vest > 0 || _gear.Helmet > 0
-            ? HudText.Join(HudText.Of("CASCO ", _gear.Helmet), HudText.Of("  CHALECO ", _gear.Vest)) : _armor > 0 ? HudText.Of("BLINDAJE ", (int)_armor) : null;
-        if (armour != null) PixelFont.DrawShadow(_sb, _px, armour, bar.X, bar.Y - 2 * lh - s, sm, new Color(150, 190, 255));
+        if (_gear.Vest + _gear.Helmet > 0)
+            PixelFont.DrawShadow(_sb, _px, HudText.Join(HudText.Of("CASCO ", _gear.Helmet), HudText.Of("  CHALECO ", _gear.Vest)), bar.X, bar.Y - 2 * lh - s, sm, new Color(150, 190, 255));
         if (w != null && !InVehicle)
         {
             if (w.Def.IsGun)
@@ -383,6 +362,8 @@ public partial class Game1
         if (_touchMode) DrawTouchPads(vp, false);
     }
 
+    private void Fill(int x, int y, int w, int h, Color c) => _sb.Draw(_px, new Rectangle(x, y, w, h), c);
+
     /// <summary>The on-screen controls of the touch mode; <paramref name="edit"/> draws them solid with their names for the layout screen.</summary>
     private void DrawTouchPads(Viewport vp, bool edit)
     {
@@ -395,7 +376,7 @@ public partial class Game1
             if (TouchPads[i].Act == "stick")
             {
                 var k = r.Center + new Point((int)(_touchMove.X * r.Width / 2), (int)(-_touchMove.Y * r.Height / 2));
-                _sb.Draw(_px, new Rectangle(k.X - r.Width / 6, k.Y - r.Height / 6, r.Width / 3, r.Height / 3), Color.White * 0.35f);
+                Fill(k.X - r.Width / 6, k.Y - r.Height / 6, r.Width / 3, r.Height / 3, Color.White * 0.35f);
             }
             PixelFont.DrawCentered(_sb, _px, TouchPads[i].Name, r.Center.X, r.Center.Y - PixelFont.Height(s) / 2, s, Color.White * (edit ? 1f : 0.6f));
         }

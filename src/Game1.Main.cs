@@ -91,7 +91,7 @@ public partial class Game1 : Game
         float yaw = _player.Yaw;
         _vehicles.Add(new Jeep(LandSpot(spawn, 8f, 16f, 2.5f), yaw));
         _vehicles.Add(new Tank(LandSpot(spawn, 14f, 26f, 4f), yaw));
-        _worldMesh = null;
+        FreeWorldMesh();
         RebuildCollision();
         ResetMatch();
         _screen = Screen.Playing;
@@ -126,7 +126,7 @@ public partial class Game1 : Game
         StopVoice();
         _level = null; _player = null; _map = null;
         _bots.Clear(); _vehicles.Clear();
-        _worldMesh = null;
+        FreeWorldMesh();
         _screen = Screen.Main;
     }
 
@@ -165,86 +165,77 @@ public partial class Game1 : Game
     };
 
     // ---- touch controls: name, what they press, default centre (screen fraction), size (height fraction) ----
-    private static readonly (string Name, string Act, Vector2 At, float Size)[] TouchPads =
+    private static readonly (string Name, string Act, float X, float Y, float Size)[] TouchPads =
     {
-        ("MOVER", "stick", new(0.13f, 0.72f), 0.32f), ("FUEGO", "fire", new(0.88f, 0.6f), 0.17f),
-        ("APUNTAR", "aim", new(0.75f, 0.74f), 0.12f), ("SALTAR", "jump", new(0.91f, 0.86f), 0.12f),
-        ("AGACHAR", "crouch", new(0.79f, 0.9f), 0.1f), ("RECARGAR", "reload", new(0.67f, 0.9f), 0.1f),
-        ("USAR", "use", new(0.67f, 0.58f), 0.1f), ("ARMA", "weapon", new(0.91f, 0.38f), 0.1f),
-        ("GRANADA", "grenade", new(0.8f, 0.4f), 0.1f), ("VISTA", "view", new(0.94f, 0.18f), 0.08f),
-        ("MOCHILA", "inventory", new(0.84f, 0.18f), 0.08f), ("PAUSA", "pause", new(0.05f, 0.07f), 0.08f),
+        ("MOVER", "stick", 0.13f, 0.72f, 0.32f), ("FUEGO", "fire", 0.88f, 0.6f, 0.17f), ("APUNTAR", "aim", 0.75f, 0.74f, 0.12f),
+        ("SALTAR", "jump", 0.91f, 0.86f, 0.12f), ("AGACHAR", "crouch", 0.79f, 0.9f, 0.1f), ("RECARGAR", "reload", 0.67f, 0.9f, 0.1f),
+        ("USAR", "use", 0.67f, 0.58f, 0.1f), ("ARMA", "weapon", 0.91f, 0.38f, 0.1f), ("GRANADA", "grenade", 0.8f, 0.4f, 0.1f),
+        ("VISTA", "view", 0.94f, 0.18f, 0.08f), ("MOCHILA", "inventory", 0.84f, 0.18f, 0.08f), ("PAUSA", "pause", 0.05f, 0.07f, 0.08f),
     };
-    private readonly Vector2[] _touchAt = new Vector2[TouchPads.Length];
-    private readonly Dictionary<int, int> _touchOwner = new();   // touch id -> pad (-1 look)
-    private readonly Dictionary<int, Vector2> _touchLast = new();
+    private float[] _touchAt;                                           // x, y of each pad (screen fractions)
+    private readonly Dictionary<int, (int Pad, Vector2 Last)> _touches = new();   // pad -1: a look drag
     private readonly List<Keys> _touchKeys = new();
     private int _touchWheel;
     private static string TouchFile => Path.Combine(Settings.Folder, "tactil.json");
 
-    private void LoadTouch()
+    private void LoadTouch(bool saved = true)
     {
-        for (int i = 0; i < TouchPads.Length; i++) _touchAt[i] = TouchPads[i].At;
-        try
-        {
-            var a = JsonSerializer.Deserialize<float[][]>(File.ReadAllText(TouchFile));
-            for (int i = 0; i < Math.Min(a.Length, _touchAt.Length); i++) _touchAt[i] = new Vector2(a[i][0], a[i][1]);
-        }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or NullReferenceException) { }
+        _touchAt = new float[TouchPads.Length * 2];
+        for (int i = 0; i < TouchPads.Length; i++) (_touchAt[2 * i], _touchAt[2 * i + 1]) = (TouchPads[i].X, TouchPads[i].Y);
+        if (saved)
+            try
+            {
+                var a = JsonSerializer.Deserialize<float[]>(File.ReadAllText(TouchFile));
+                if (a?.Length == _touchAt.Length) _touchAt = a;
+            }
+            catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
     }
 
     private void SaveTouch()
     {
         Directory.CreateDirectory(Settings.Folder);
-        var a = new float[_touchAt.Length][];
-        for (int i = 0; i < a.Length; i++) a[i] = new[] { _touchAt[i].X, _touchAt[i].Y };
-        File.WriteAllText(TouchFile, JsonSerializer.Serialize(a));
+        File.WriteAllText(TouchFile, JsonSerializer.Serialize(_touchAt));
     }
 
     private Rectangle TouchRect(int i, Viewport vp)
     {
         int d = (int)(TouchPads[i].Size * vp.Height);
-        return new Rectangle((int)(_touchAt[i].X * vp.Width) - d / 2, (int)(_touchAt[i].Y * vp.Height) - d / 2, d, d);
+        return new Rectangle((int)(_touchAt[2 * i] * vp.Width) - d / 2, (int)(_touchAt[2 * i + 1] * vp.Height) - d / 2, d, d);
     }
 
-    /// <summary>This frame's keyboard and mouse; in touch mode the screen's touches become keys, buttons, look and the stick.</summary>
+    /// <summary>This frame's keyboard and mouse; in touch mode the touches become keys, buttons, the look drag and the stick.</summary>
     private void ReadInput(out KeyboardState keys, out MouseState mouse)
     {
         keys = Keyboard.GetState();
         mouse = Mouse.GetState();
         var touches = TouchPanel.GetState();
         if (touches.Count > 0) _touchMode = true;
-        else if (keys.GetPressedKeyCount() > 0 && _touchOwner.Count == 0) _touchMode = false;
-        if (!_touchMode) { _touchMove = Vector2.Zero; return; }
+        else if (keys.GetPressedKeyCount() > 0) _touchMode = false;
+        _touchMove = Vector2.Zero;
+        if (!_touchMode) return;
         var vp = GraphicsDevice.Viewport;
-        bool play = _screen == Screen.Playing && _pendingMap == null;
+        bool play = _screen == Screen.Playing && _pendingMap == null, left = false, right = false;
         _touchKeys.Clear();
         _touchKeys.AddRange(keys.GetPressedKeys());
-        _touchMove = Vector2.Zero;
-        bool left = false, right = false;
         var look = Vector2.Zero;
-        var at = new Point(mouse.X, mouse.Y);
+        var at = mouse.Position;
         foreach (var t in touches)
         {
-            if (t.State == TouchLocationState.Released) { _touchOwner.Remove(t.Id); _touchLast.Remove(t.Id); continue; }
+            if (t.State == TouchLocationState.Released) { _touches.Remove(t.Id); continue; }
             at = t.Position.ToPoint();
             if (!play) { left = true; continue; }
-            if (!_touchOwner.TryGetValue(t.Id, out int pad))
+            if (!_touches.TryGetValue(t.Id, out var own))
             {
-                pad = -1;
-                for (int i = 0; i < TouchPads.Length; i++) if (TouchRect(i, vp).Contains(at)) pad = i;
-                _touchOwner[t.Id] = pad;
-                if (pad >= 0 && TouchPads[pad].Act == "weapon") _touchWheel += 120;
+                own = (-1, t.Position);
+                for (int i = 0; i < TouchPads.Length; i++) if (TouchRect(i, vp).Contains(at)) own.Pad = i;
+                if (own.Pad >= 0 && TouchPads[own.Pad].Act == "weapon") _touchWheel += 120;
             }
-            if (pad < 0)
-            {
-                if (_touchLast.TryGetValue(t.Id, out var last)) look += t.Position - last;
-                _touchLast[t.Id] = t.Position;
-                continue;
-            }
-            switch (TouchPads[pad].Act)
+            look += own.Pad < 0 ? t.Position - own.Last : Vector2.Zero;
+            _touches[t.Id] = (own.Pad, t.Position);
+            switch (own.Pad < 0 ? "" : TouchPads[own.Pad].Act)
             {
                 case "stick":
-                    var r = TouchRect(pad, vp);
+                    var r = TouchRect(own.Pad, vp);
                     var v = (t.Position - r.Center.ToVector2()) / (r.Width * 0.5f);
                     if (v.LengthSquared() > 1f) v.Normalize();
                     _touchMove = new Vector2(v.X, -v.Y);
@@ -252,14 +243,13 @@ public partial class Game1 : Game
                 case "fire": left = true; break;
                 case "aim": right = true; break;
                 case "pause": _touchKeys.Add(Keys.Escape); break;
-                case "weapon": break;
-                default: _touchKeys.Add(_settings.Key(TouchPads[pad].Act)); break;
+                case "" or "weapon": break;
+                default: _touchKeys.Add(_settings.Key(TouchPads[own.Pad].Act)); break;
             }
         }
         if (play) at = new Point(vp.Width / 2 + (int)(look.X * 2f), vp.Height / 2 + (int)(look.Y * 2f));
-        var press = left ? ButtonState.Pressed : ButtonState.Released;
-        mouse = new MouseState(at.X, at.Y, mouse.ScrollWheelValue + _touchWheel, press, ButtonState.Released,
-            right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        mouse = new MouseState(at.X, at.Y, mouse.ScrollWheelValue + _touchWheel, left ? ButtonState.Pressed : ButtonState.Released,
+            ButtonState.Released, right ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released);
         keys = new KeyboardState(_touchKeys.ToArray());
     }
 }

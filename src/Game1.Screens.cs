@@ -13,13 +13,7 @@ public partial class Game1
 
     private sealed class ScreenManager
     {
-        private sealed class Item
-        {
-            public string Label;
-            public Func<string> Value;
-            public Action Press;
-            public Action<int> Step;
-        }
+        private sealed record Item(string Label, Func<string> Value = null, Action Press = null, Action<int> Step = null);
 
         private static readonly string[] Modes = { "PRACTICA", "BATTLE ROYALE", "DESACTIVACION", "POLIGONO" };
         private static readonly string[] Voice = { "TECLA", "ABIERTO", "APAGADO" };
@@ -36,50 +30,55 @@ public partial class Game1
         public void Select(int i) { _sel = i; _bind = -1; }
 
         private static string Yes(bool b) => b ? "SI" : "NO";
+        private static int Wrap(int v, int d, int n) => (v + d + n) % n;
         private static string Num(float v) => v.ToString("0.0", CultureInfo.InvariantCulture);
 
         private void Go(Game1 g, Screen s) { g._screen = s; Select(0); }
 
-        private Item[] Items(Game1 g, Screen s) => s switch
+        private Item[] Items(Game1 g, Screen s)
         {
-            Screen.Main => _main ??= new Item[]
+            var st = g._settings;
+            return s switch
             {
-                new() { Label = "JUGAR", Press = () => Play(g) },
-                new() { Label = "MODO", Value = () => Modes[_mode], Step = d => _mode = (_mode + d + Modes.Length) % Modes.Length },
-                new() { Label = "MAPA", Value = () => WorldGen.BiomeLabel(WorldGen.BiomeIds[_biome]),
-                    Step = d => _biome = (_biome + d + WorldGen.BiomeIds.Length) % WorldGen.BiomeIds.Length },
-                new() { Label = "SEMILLA", Value = () => _seed.ToString(), Press = () => _seed = g._rng.Next(100000),
-                    Step = d => _seed = Math.Max(0, _seed + d) },
-                new() { Label = "TAMANO", Value = () => (_size / 1000f).ToString("0.#", CultureInfo.InvariantCulture) + " KM",
-                    Step = d => _size = Math.Clamp(_size + d * 500, 500, 4000) },
-                new() { Label = "NOCHE", Value = () => Yes(_night), Step = _ => _night = !_night },
-                new() { Label = "OPCIONES", Press = () => { g._optionsReturn = Screen.Main; Go(g, Screen.Options); } },
-                new() { Label = "SALIR", Press = g.Exit },
-            },
-            Screen.Paused => _pause ??= new Item[]
-            {
-                new() { Label = "CONTINUAR", Press = g.Resume },
-                new() { Label = "OPCIONES", Press = () => { g._optionsReturn = Screen.Paused; Go(g, Screen.Options); } },
-                new() { Label = "MENU PRINCIPAL", Press = g.GoMain },
-            },
-            Screen.Options => _options ??= new Item[]
-            {
-                new() { Label = "SENSIBILIDAD", Value = () => Num(g._settings.Sensitivity),
-                    Step = d => g._settings.Sensitivity = Math.Clamp(g._settings.Sensitivity + d * 0.1f, 0.1f, 5f) },
-                new() { Label = "SENSIBILIDAD CON ZOOM", Value = () => Num(g._settings.ZoomSensitivity),
-                    Step = d => g._settings.ZoomSensitivity = Math.Clamp(g._settings.ZoomSensitivity + d * 0.1f, 0.1f, 3f) },
-                new() { Label = "INVERTIR Y", Value = () => Yes(g._settings.InvertY), Step = _ => g._settings.InvertY = !g._settings.InvertY },
-                new() { Label = "CHAT DE VOZ", Value = () => Voice[g._settings.VoiceMode],
-                    Step = d => g._settings.VoiceMode = (g._settings.VoiceMode + d + 3) % 3 },
-                new() { Label = "VOLUMEN DE VOZ", Value = () => ((int)g._settings.VoiceVolume).ToString(),
-                    Step = d => g._settings.VoiceVolume = Math.Clamp(g._settings.VoiceVolume + d * 10f, 0f, 100f) },
-                new() { Label = "PARACAIDAS AUTOMATICO", Value = () => Yes(g._settings.AutoChute), Step = _ => g._settings.AutoChute = !g._settings.AutoChute },
-                new() { Label = "CONTROLES", Press = () => Go(g, Screen.Controls) },
-                new() { Label = "CONTROLES TACTILES", Press = () => Go(g, Screen.TouchLayout) },
-                new() { Label = "VOLVER", Press = () => Back(g, Screen.Options) },
-            },
-            _ => _controls ??= ControlItems(g),
-        };
+                Screen.Main => _main ??= new Item[]
+                {
+                    new("JUGAR", null, () => Play(g)),
+                    new("MODO", () => Modes[_mode], null, d => _mode = Wrap(_mode, d, 4)),
+                    new("MAPA", () => WorldGen.BiomeLabel(WorldGen.BiomeIds[_biome]),
+                        Step: d => _biome = Wrap(_biome, d, WorldGen.BiomeIds.Length)),
+                    new("SEMILLA", () => _seed.ToString(), () => _seed = g._rng.Next(100000),
+                        Step: d => _seed = Math.Max(0, _seed + d)),
+                    new("TAMANO", () => (_size / 1000f).ToString("0.#", CultureInfo.InvariantCulture) + " KM",
+                        Step: d => _size = Math.Clamp(_size + d * 500, 500, 4000)),
+                    new("NOCHE", () => Yes(_night), null, _ => _night = !_night),
+                    new("OPCIONES", null, () => { g._optionsReturn = Screen.Main; Go(g, Screen.Options); }),
+                    new("SALIR", null, g.Exit),
+                },
+                Screen.Paused => _pause ??= new Item[]
+                {
+                    new("CONTINUAR", null, g.Resume),
+                    new("OPCIONES", null, () => { g._optionsReturn = Screen.Paused; Go(g, Screen.Options); }),
+                    new("MENU PRINCIPAL", null, g.GoMain),
+                },
+                Screen.Options => _options ??= new Item[]
+                {
+                    new("SENSIBILIDAD", () => Num(st.Sensitivity),
+                        Step: d => st.Sensitivity = Math.Clamp(st.Sensitivity + d * 0.1f, 0.1f, 5f)),
+                    new("SENSIBILIDAD CON ZOOM", () => Num(st.ZoomSensitivity),
+                        Step: d => st.ZoomSensitivity = Math.Clamp(st.ZoomSensitivity + d * 0.1f, 0.1f, 3f)),
+                    new("INVERTIR Y", () => Yes(st.InvertY), null, _ => st.InvertY = !st.InvertY),
+                    new("CHAT DE VOZ", () => Voice[st.VoiceMode],
+                        Step: d => st.VoiceMode = Wrap(st.VoiceMode, d, 3)),
+                    new("VOLUMEN DE VOZ", () => ((int)st.VoiceVolume).ToString(),
+                        Step: d => st.VoiceVolume = Math.Clamp(st.VoiceVolume + d * 10f, 0f, 100f)),
+                    new("PARACAIDAS AUTOMATICO", () => Yes(st.AutoChute), null, _ => st.AutoChute = !st.AutoChute),
+                    new("CONTROLES", null, () => Go(g, Screen.Controls)),
+                    new("CONTROLES TACTILES", null, () => Go(g, Screen.TouchLayout)),
+                    new("VOLVER", null, () => Back(g, Screen.Options)),
+                },
+                _ => _controls ??= ControlItems(g),
+            };
+        }
 
         private Item[] ControlItems(Game1 g)
         {
@@ -87,11 +86,11 @@ public partial class Game1
             for (int i = 0; i < Settings.Actions.Length; i++)
             {
                 int k = i;
-                a[i] = new Item { Label = ActionNames[i], Value = () => _bind == k ? "PULSA UNA TECLA" : KeyName(g._settings.Key(Settings.Actions[k])),
-                    Press = () => _bind = k };
+                a[i] = new(ActionNames[i], () => _bind == k ? "PULSA UNA TECLA" : KeyName(g._settings.Key(Settings.Actions[k])),
+                    Press: () => _bind = k);
             }
-            a[^2] = new Item { Label = "RESTABLECER", Press = () => g._settings.Binds.Clear() };
-            a[^1] = new Item { Label = "VOLVER", Press = () => Back(g, Screen.Controls) };
+            a[^2] = new("RESTABLECER", null, () => g._settings.Binds.Clear());
+            a[^1] = new("VOLVER", null, () => Back(g, Screen.Controls));
             return a;
         }
 
@@ -169,12 +168,12 @@ public partial class Game1
             var done = new Rectangle(vp.Width / 2 + 4 * s, 4 * s, 80 * s, 14 * s);
             var reset = new Rectangle(vp.Width / 2 - 84 * s, 4 * s, 80 * s, 14 * s);
             if (esc || click && done.Contains(m.X, m.Y)) { g.SaveTouch(); Back(g, Screen.TouchLayout); return; }
-            if (click && reset.Contains(m.X, m.Y)) { for (int i = 0; i < TouchPads.Length; i++) g._touchAt[i] = TouchPads[i].At; return; }
+            if (click && reset.Contains(m.X, m.Y)) { g.LoadTouch(false); return; }
             if (click)
                 for (int i = 0; i < TouchPads.Length; i++) if (g.TouchRect(i, vp).Contains(m.X, m.Y)) _drag = i;
             if (m.LeftButton == ButtonState.Released) _drag = -1;
             else if (_drag >= 0)
-                g._touchAt[_drag] = new Vector2(Math.Clamp(m.X / (float)vp.Width, 0f, 1f), Math.Clamp(m.Y / (float)vp.Height, 0f, 1f));
+                (g._touchAt[2 * _drag], g._touchAt[2 * _drag + 1]) = (Math.Clamp(m.X / (float)vp.Width, 0f, 1f), Math.Clamp(m.Y / (float)vp.Height, 0f, 1f));
         }
 
         public void Draw(Game1 g, Screen s, Viewport vp)
