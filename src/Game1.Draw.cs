@@ -296,6 +296,7 @@ public partial class Game1
         if (_buyOpen) { DrawBuyPanel(s, sm); return; }
         int cx = vp.Width / 2, cy = vp.Height / 2, lh = PixelFont.Height(sm) + 2 * sm;
         if (_damageFlash > 0) _sb.Draw(_px, vp.Bounds, new Color(160, 0, 0) * Math.Min(0.45f, _damageFlash));
+        if (_daze > 0) _sb.Draw(_px, vp.Bounds, Color.White * Math.Min(1f, _daze));
         var w = _cur < _weapons.Count ? _weapons[_cur] : null;
         if (_zoom && w?.Def.Zoom >= 3f)   // scope: black round the sight, with its cross
         {
