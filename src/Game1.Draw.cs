@@ -12,7 +12,7 @@ public partial class Game1
 
     private sealed class Chunk
     {
-        public readonly List<int> Cells = new(), Boxes = new(), Detail = new();
+        public readonly List<int> Cells = new(), Boxes = new();   // boxes: level box i, or ~j for detail box j
         public BoundingBox Bounds;
         public int Dead = -1, Solid, Water;
         public bool Seen;
@@ -90,7 +90,7 @@ public partial class Game1
                 new Vector2(c.Bounds.Min.X + c.Bounds.Max.X, c.Bounds.Min.Z + c.Bounds.Max.Z) * 0.5f) < far + ChunkSize;
             if (!c.Seen) continue;
             int dead = 0;
-            foreach (int i in c.Boxes) if (Level.Dead(in _level.Boxes[i])) dead++;
+            foreach (int i in c.Boxes) if (i >= 0 && Level.Dead(in _level.Boxes[i])) dead++;
             if (dead != c.Dead) BuildChunk(c, dead);
             DrawVb(c.SolidVb, c.Solid);
         }
@@ -179,15 +179,10 @@ public partial class Game1
             for (int iz = 0; iz < f.D; iz++)
                 for (int ix = 0; ix < f.W; ix++)
                     At(f.OriginX + (ix + 0.5f) * f.Cell, f.OriginZ + (iz + 0.5f) * f.Cell).Cells.Add(f.Index(ix, iz));
-        for (int i = 0; i < _level.Boxes.Count; i++)
+        for (int i = -_level.Detail.Count; i < _level.Boxes.Count; i++)
         {
-            var b = _level.Boxes[i];
+            var b = i < 0 ? _level.Detail[~i] : _level.Boxes[i];
             At((b.Min.X + b.Max.X) * 0.5f, (b.Min.Z + b.Max.Z) * 0.5f).Boxes.Add(i);
-        }
-        for (int i = 0; i < _level.Detail.Count; i++)
-        {
-            var b = _level.Detail[i];
-            At((b.Min.X + b.Max.X) * 0.5f, (b.Min.Z + b.Max.Z) * 0.5f).Detail.Add(i);
         }
         FreeWorldMesh();
         _worldMesh = new Chunk[map.Count];
@@ -209,17 +204,14 @@ public partial class Game1
         {
             int ix = i % (f.W + 1), iz = i / (f.W + 1);
             VertexPositionColor a = Corner(f, ix, iz), b = Corner(f, ix + 1, iz), cc = Corner(f, ix + 1, iz + 1), d = Corner(f, ix, iz + 1);
-            _verts.Add(a); _verts.Add(b); _verts.Add(cc);
-            _verts.Add(a); _verts.Add(cc); _verts.Add(d);
-            if (!f.Water || Math.Min(Math.Min(a.Position.Y, b.Position.Y), Math.Min(cc.Position.Y, d.Position.Y)) >= f.WaterLevel) continue;
-            var wc = new Color(40, 95, 140, 170);
-            Vector3 Up(Vector3 p) => new(p.X, f.WaterLevel, p.Z);
-            _waterVerts.Add(new(Up(a.Position), wc)); _waterVerts.Add(new(Up(b.Position), wc)); _waterVerts.Add(new(Up(cc.Position), wc));
-            _waterVerts.Add(new(Up(a.Position), wc)); _waterVerts.Add(new(Up(cc.Position), wc)); _waterVerts.Add(new(Up(d.Position), wc));
+            Quad(_verts, a, b, cc, d);
+            VertexPositionColor W(VertexPositionColor v) => new(new Vector3(v.Position.X, f.WaterLevel, v.Position.Z), new Color(40, 95, 140, 170));
+            if (f.Water && Math.Min(Math.Min(a.Position.Y, b.Position.Y), Math.Min(cc.Position.Y, d.Position.Y)) < f.WaterLevel)
+                Quad(_waterVerts, W(a), W(b), W(cc), W(d));
         }
         foreach (int i in c.Boxes)
-            if (!Level.Dead(in _level.Boxes[i])) StaticBox(_level.Boxes[i]);
-        foreach (int i in c.Detail) StaticBox(_level.Detail[i]);
+            if (i < 0) StaticBox(_level.Detail[~i]);
+            else if (!Level.Dead(in _level.Boxes[i])) StaticBox(_level.Boxes[i]);
         c.Dead = dead;
         c.SolidVb?.Dispose(); c.WaterVb?.Dispose();
         c.SolidVb = Upload(_verts, out c.Solid);
@@ -255,9 +247,14 @@ public partial class Game1
         {
             var col = MeshBuilder.Shade(b.Color, FaceShade[q]);
             int o = q * 4;
-            _verts.Add(new(_corner[Faces[o]], col)); _verts.Add(new(_corner[Faces[o + 1]], col)); _verts.Add(new(_corner[Faces[o + 2]], col));
-            _verts.Add(new(_corner[Faces[o]], col)); _verts.Add(new(_corner[Faces[o + 2]], col)); _verts.Add(new(_corner[Faces[o + 3]], col));
+            Quad(_verts, new(_corner[Faces[o]], col), new(_corner[Faces[o + 1]], col), new(_corner[Faces[o + 2]], col), new(_corner[Faces[o + 3]], col));
         }
+    }
+
+    private static void Quad(List<VertexPositionColor> l, VertexPositionColor a, VertexPositionColor b, VertexPositionColor c, VertexPositionColor d)
+    {
+        l.Add(a); l.Add(b); l.Add(c);
+        l.Add(a); l.Add(c); l.Add(d);
     }
 
     /// <summary>Night bloom: the scene shrunk to a quarter, less a threshold, shrunk twice more, and the three added back over the scene.</summary>
@@ -272,7 +269,7 @@ public partial class Game1
             _sb.End();
             if (!cut) return;
             _sb.Begin(SpriteSortMode.Immediate, Subtract, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone);
-            _sb.Draw(_px, to.Bounds, new Color(140, 140, 140));
+            _sb.Draw(_px, to.Bounds, new Color(120, 120, 120));
             _sb.End();
         }
         Shrink(_bloomA, _sceneRt, true);
@@ -284,8 +281,8 @@ public partial class Game1
         _sb.Draw(_sceneRt, all, Color.White);
         _sb.End();
         _sb.Begin(SpriteSortMode.Deferred, BlendState.Additive, SamplerState.LinearClamp, DepthStencilState.None, RasterizerState.CullNone);
-        _sb.Draw(_bloomA, all, Color.White * 0.7f);
-        _sb.Draw(_bloomB, all, Color.White * 0.8f);
+        _sb.Draw(_bloomA, all, Color.White * 0.8f);
+        _sb.Draw(_bloomB, all, Color.White);
         _sb.Draw(_bloomC, all, Color.White);
         _sb.End();
     }

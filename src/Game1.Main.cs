@@ -44,10 +44,7 @@ public partial class Game1 : Game
 
     public Game1()
     {
-        _graphics = new GraphicsDeviceManager(this)
-        {
-            PreferredBackBufferWidth = 1280, PreferredBackBufferHeight = 720, GraphicsProfile = GraphicsProfile.HiDef
-        };
+        _graphics = new GraphicsDeviceManager(this) { PreferredBackBufferWidth = 1280, PreferredBackBufferHeight = 720 };
         Window.AllowUserResizing = true;
         IsFixedTimeStep = false;
         IsMouseVisible = true;
