@@ -115,7 +115,7 @@ public partial class Game1
         var bob = new Vector3(MathF.Sin(_sprintBob * 0.8f) * 0.012f, -MathF.Abs(MathF.Cos(_sprintBob * 0.8f)) * 0.01f, 0f) * move;
         var off = bob + new Vector3(0f, -0.3f * (_swapT / SwapTime) - 0.25f * _actionBlend - 0.05f * _sprintBlend, 0f);
         if (w.Def.IsGun)
-            off += Vector3.Lerp(new Vector3(0.12f, -0.13f, -0.3f), new Vector3(0f, -0.055f, -0.25f), _aimBlend) + new Vector3(0f, 0f, 0.06f * w.Kick);
+            off += Vector3.Lerp(new Vector3(0.14f, -0.16f, -0.4f), new Vector3(0f, -0.065f, -0.42f), _aimBlend) + new Vector3(0f, 0f, 0.06f * w.Kick);
         float pitch = _sway.Y + (w.Def.IsGun ? 0.08f * w.Kick : 0f) - 0.35f * _sprintBlend;
         vm = Matrix.CreateFromYawPitchRoll(_sway.X + 0.3f * _sprintBlend, pitch, 0f) * Matrix.CreateTranslation(off)
             * Matrix.CreateWorld(eye, fwd, up);
@@ -133,7 +133,7 @@ public partial class Game1
     {
         var elbow = (at + shoulder) * 0.5f + Vector3.Down * 0.06f;
         Stick(_dyn, shoulder, elbow, 0.045f, sleeve);
-        Stick(_dyn, elbow, at, 0.035f, sleeve);
+        Stick(_dyn, elbow, Vector3.Lerp(elbow, at, 0.85f), 0.035f, sleeve);
         if (!hand) return;
         r.Translation = at;
         _dyn.AddBox(new Vector3(-0.035f, -0.04f, -0.05f), new Vector3(0.035f, 0.03f, 0.03f), skin, r);
