@@ -8,28 +8,28 @@ namespace FpsBase;
 // The game's side of the bots: their respawn, bodies left behind, keeping apart, footsteps, and the kill feed.
 public partial class Game1
 {
-    private sealed class FeedLine { public string Text; public float Life; }
-    private readonly List<Ragdoll> _corpses = new();
-    private readonly List<FeedLine> _feed = new();
-    private readonly Dictionary<Bot, Vector3> _stepFrom = new();
+    sealed class FeedLine { public string Text; public float Life; }
+    readonly List<Ragdoll> _corpses = new();
+    readonly List<FeedLine> _feed = new();
+    readonly Dictionary<Bot, Vector3> _stepFrom = new();
 
-    private IEnumerable<Ragdoll> Bodies() => _corpses;
-    private string BotName(Bot b) => (b.Team == PlayerTeam ? "ALIADO " : "ENEMIGO ") + (_bots.IndexOf(b) + 1);
+    IEnumerable<Ragdoll> Bodies() => _corpses;
+    string BotName(Bot b) => (b.Team == PlayerTeam ? "ALIADO " : "ENEMIGO ") + (_bots.IndexOf(b) + 1);
 
-    private void Feed(string text)
+    void Feed(string text)
     {
         _feed.Add(new FeedLine { Text = text.Trim(), Life = 5f });
         if (_feed.Count > 5) _feed.RemoveAt(0);
     }
 
     // BotContext.Respawning: the bot comes back on open ground near its team's spawn.
-    private void BotRespawning(Bot b)
+    void BotRespawning(Bot b)
     {
         b.Pos = LandSpot(_teamSpawn[b.Team & 1], 3f, 20f, 0f);
         _stepFrom.Remove(b);
     }
 
-    private void UpdateCorpses(float dt)
+    void UpdateCorpses(float dt)
     {
         foreach (var r in _corpses) r.Update(dt, _nav);
         _corpses.RemoveAll(r => r.Age > 120f);
@@ -37,7 +37,7 @@ public partial class Game1
     }
 
     // Bodies the bots left this frame join the corpses; living bots standing in each other are pushed apart.
-    private void SeparateBodies()
+    void SeparateBodies()
     {
         foreach (var r in _botCtx.Ragdolls) if (!_corpses.Contains(r)) _corpses.Add(r);
         for (int i = 0; i < _bots.Count; i++)
@@ -54,7 +54,7 @@ public partial class Game1
             }
     }
 
-    private void BotSteps()
+    void BotSteps()
     {
         foreach (var b in _bots)
         {
@@ -67,7 +67,7 @@ public partial class Game1
         }
     }
 
-    private void DrawKillFeed(int sm, int m, Viewport vp)
+    void DrawKillFeed(int sm, int m, Viewport vp)
     {
         int h = PixelFont.Height(sm) + 2 * sm;
         for (int i = 0; i < _feed.Count; i++)

@@ -7,33 +7,33 @@ namespace FpsBase;
 // Shots, rockets and shells, grenades, blasts, damage and armour, downed, knocked, falls, death, respawn and the match reset.
 public partial class Game1
 {
-    private sealed class Tracer { public Vector3 A, B; public float Life; }
-    private sealed class Rocket { public Vector3 Pos, Vel; public Bot Owner; public int Team; public float Life, Puff; public bool Shell; public Vehicle Ignore; }
-    private sealed class Grenade { public Vector3 Pos, Vel; public WeaponDef Def; public Bot Owner; public int Team; public float Fuse; }
-    private sealed class Impact { public Vector3 Pos; public Color Color; public float Life; }
-    private sealed class Cloud { public Vector3 Pos; public float Age, Life; public bool Fire; public Bot Owner; public int Team; }
+    sealed class Tracer { public Vector3 A, B; public float Life; }
+    sealed class Rocket { public Vector3 Pos, Vel; public Bot Owner; public int Team; public float Life, Puff; public bool Shell; public Vehicle Ignore; }
+    sealed class Grenade { public Vector3 Pos, Vel; public WeaponDef Def; public Bot Owner; public int Team; public float Fuse; }
+    sealed class Impact { public Vector3 Pos; public Color Color; public float Life; }
+    sealed class Cloud { public Vector3 Pos; public float Age, Life; public bool Fire; public Bot Owner; public int Team; }
 
-    private const float DownMax = 100f, SafeFall = 11f;
+    const float DownMax = 100f, SafeFall = 11f;
     internal float _playerHealth = DownMax, _armor;
     internal bool _playerDead, _downed, _knocked;
-    private bool _punchLeft, _nadeHold, _nadeLong;
-    private float _respawnTimer, _hitMarker, _damageFlash, _daze, _downHp, _downT, _knockT, _reviveT, _fallVy, _nadeHoldBlend;
-    private int _reviveNear = -1, _kills;
-    private Vector3 _deathPos;
-    private readonly List<Tracer> _tracers = new();
-    private readonly List<Rocket> _rockets = new();
-    private readonly List<Grenade> _grenades = new();
-    private readonly List<Impact> _impacts = new();
-    private readonly List<Cloud> _clouds = new();
+    bool _punchLeft, _nadeHold, _nadeLong;
+    float _respawnTimer, _hitMarker, _damageFlash, _daze, _downHp, _downT, _knockT, _reviveT, _fallVy, _nadeHoldBlend;
+    int _reviveNear = -1, _kills;
+    Vector3 _deathPos;
+    readonly List<Tracer> _tracers = new();
+    readonly List<Rocket> _rockets = new();
+    readonly List<Grenade> _grenades = new();
+    readonly List<Impact> _impacts = new();
+    readonly List<Cloud> _clouds = new();
 
-    private bool Swimming => _player.Swimming;
-    private bool DownSettling => _downed && _downT < DownTune.SettleTime;
-    private int PlayerTeam => _botCtx.PlayerTeam;
-    private Vector3 PlayerChest => _player.Pos + new Vector3(0f, _player.Height * 0.6f, 0f);
-    private static int Zone(float y, float feet, float top) => y > top - 0.3f ? 0 : y < feet + 0.8f ? 2 : 1;
-    private static float ZoneDamage(float d, int zone) => d * (zone == 0 ? 2f : zone == 2 ? 0.75f : 1f);
+    bool Swimming => _player.Swimming;
+    bool DownSettling => _downed && _downT < DownTune.SettleTime;
+    int PlayerTeam => _botCtx.PlayerTeam;
+    Vector3 PlayerChest => _player.Pos + new Vector3(0f, _player.Height * 0.6f, 0f);
+    static int Zone(float y, float feet, float top) => y > top - 0.3f ? 0 : y < feet + 0.8f ? 2 : 1;
+    static float ZoneDamage(float d, int zone) => d * (zone == 0 ? 2f : zone == 2 ? 0.75f : 1f);
 
-    private void Shoot(WeaponDef def)
+    void Shoot(WeaponDef def)
     {
         var o = _player.EyePosition;
         var aim = _player.AimForward;
@@ -48,7 +48,7 @@ public partial class Game1
     }
 
     // BotContext.Fired: a rocket for the RPG, else one hitscan ray.
-    private void BotFired(Bot b, Vector3 dir, float dmg)
+    void BotFired(Bot b, Vector3 dir, float dmg)
     {
         var o = b.Eye + dir * 0.4f;
         PlayAt(Sfx.For(b.Gun), o, 160f, 0.9f);
@@ -57,7 +57,7 @@ public partial class Game1
     }
 
     // Nearest thing on the ray: the world, a closed door, a vehicle, a soldier (never the shooter; the player only to others). Glass on the way breaks.
-    private float Trace(Vector3 o, Vector3 d, float range, Bot shooter, Vehicle skip, out Bot bot, out bool player, out Vehicle veh)
+    float Trace(Vector3 o, Vector3 d, float range, Bot shooter, Vehicle skip, out Bot bot, out bool player, out Vehicle veh)
     {
         bot = null; player = false; veh = null;
         float best = _level.Grid.Cast(o, d, range, out float t) ? t : range;
@@ -76,7 +76,7 @@ public partial class Game1
         return best;
     }
 
-    private void ShotRay(Vector3 o, Vector3 d, float range, float dmg, Bot shooter, int team, bool tracer)
+    void ShotRay(Vector3 o, Vector3 d, float range, float dmg, Bot shooter, int team, bool tracer)
     {
         float t = Trace(o, d, range, shooter, null, out var bot, out bool player, out var veh);
         var p = o + d * t;
@@ -98,7 +98,7 @@ public partial class Game1
         }
     }
 
-    private void HurtBot(Bot b, float dmg, Vector3 dir, Vector3 at, bool byPlayer, int zone)
+    void HurtBot(Bot b, float dmg, Vector3 dir, Vector3 at, bool byPlayer, int zone)
     {
         if (!b.Alive) return;
         SpillBlood(at, dir, dmg, b.Health <= dmg);
@@ -109,7 +109,7 @@ public partial class Game1
     }
 
     // Through kit and armour (zone -1, a fall or fire, goes straight through); at zero downed while a mate lives, else dead.
-    private void HurtPlayer(float dmg, Vector3 from, int zone)
+    void HurtPlayer(float dmg, Vector3 from, int zone)
     {
         if (_playerDead || dmg <= 0f) return;
         if (zone >= 0)
@@ -131,7 +131,7 @@ public partial class Game1
         _ads = _zoom = false;
     }
 
-    private void Die()
+    void Die()
     {
         if (InVehicle) LeaveVehicleNow();
         _playerDead = true; _downed = _knocked = _invOpen = _ads = _zoom = false;
@@ -144,7 +144,7 @@ public partial class Game1
     }
 
     // Back at the team's spawn with the map's loadout (reserve in the pools; in defuse on the gun) and the fists.
-    private void RespawnPlayer()
+    void RespawnPlayer()
     {
         _player.Pos = LandSpot(_teamSpawn[PlayerTeam], 1f, 10f, 0f);
         _player.Vel = Vector3.Zero; _player.Yaw = _level.SpawnYaw; _player.Pitch = 0f;
@@ -166,7 +166,7 @@ public partial class Game1
     }
 
     // Called by StartGame once the level, player, bots and vehicles exist.
-    private void ResetMatch()
+    void ResetMatch()
     {
         _tracers.Clear(); _rockets.Clear(); _grenades.Clear(); _impacts.Clear(); _clouds.Clear(); _smokes.Clear(); _corpses.Clear();
         _debris.Clear(); _feed.Clear(); _noAutoLoot.Clear(); _vehDamage.Clear(); _stepFrom.Clear(); _botCtx.Smokes.Clear();
@@ -179,7 +179,7 @@ public partial class Game1
     }
 
     // Downed: bleeding out, while the nearest mate comes over and kneels by you until you are up.
-    private void UpdateDowned(float dt)
+    void UpdateDowned(float dt)
     {
         if (!_downed || _playerDead) return;
         _downT += dt;
@@ -207,13 +207,13 @@ public partial class Game1
     }
 
     // Reviving another player with USE; offline nobody else goes down (the network match brings downed players).
-    private bool UpdateRevive(float dt, bool use)
+    bool UpdateRevive(float dt, bool use)
     {
         _reviveNear = -1;
         return false;
     }
 
-    private void Knock(Vector3 push)
+    void Knock(Vector3 push)
     {
         if (_knocked || _playerDead || InVehicle) return;
         _knocked = true; _knockT = 0f;
@@ -222,14 +222,14 @@ public partial class Game1
         _ads = _zoom = false;
     }
 
-    private void UpdatePlayerKnock(float dt)
+    void UpdatePlayerKnock(float dt)
     {
         _player.Update(dt, Vector2.Zero, false, false, false, true, NearBoxes(), _level.SpawnPoint);
         if ((_knockT += dt) >= 2.2f && _player.OnGround) _knocked = _proneToggle = false;
     }
 
     // Landing faster than a safe fall hurts; called after each move.
-    private void FallDamage()
+    void FallDamage()
     {
         if (!_player.OnGround || _player.Swimming || _player.Climbing) { _fallVy = _player.Swimming || _player.Climbing ? 0f : _player.Vel.Y; return; }
         _landSpeed = -_fallVy;
@@ -237,7 +237,7 @@ public partial class Game1
         _fallVy = 0f;
     }
 
-    private void UpdateSwimming(float dt)
+    void UpdateSwimming(float dt)
     {
         if (!Swimming) return;
         _ads = _zoom = false;
@@ -245,11 +245,11 @@ public partial class Game1
         _weapons[_cur].CancelReload();
     }
 
-    private void CancelGrenadeHold() => _nadeHold = false;
-    private void UpdateNadeHoldBlend(float dt) => _nadeHoldBlend = Toward(_nadeHoldBlend, _nadeHold ? 1f : 0f, dt * 5f);
+    void CancelGrenadeHold() => _nadeHold = false;
+    void UpdateNadeHoldBlend(float dt) => _nadeHoldBlend = Toward(_nadeHoldBlend, _nadeHold ? 1f : 0f, dt * 5f);
 
     // Fire held pulls the pin for a long throw, right button turns it short (or back) while held; release throws. Right button alone lobs short.
-    private void UpdateGrenadeHold(Weapon w, float dt, bool pressedFire, bool shooting, bool pressedRmb, bool canFire)
+    void UpdateGrenadeHold(Weapon w, float dt, bool pressedFire, bool shooting, bool pressedRmb, bool canFire)
     {
         if (!canFire) CancelGrenadeHold();
         else if (!_nadeHold) { if (pressedFire) _nadeHold = _nadeLong = true; else if (pressedRmb) ThrowHeld(w, false); }
@@ -257,7 +257,7 @@ public partial class Game1
         else if (!shooting) ThrowHeld(w, _nadeLong);
     }
 
-    private void ThrowHeld(Weapon w, bool far)
+    void ThrowHeld(Weapon w, bool far)
     {
         _nadeHold = false;
         if (w.Mag <= 0 || !w.TryFire()) return;
@@ -267,17 +267,17 @@ public partial class Game1
         Sfx.Play(Sfx.Throw, 0.6f);
     }
 
-    private void ThrowGrenade(WeaponDef def, Vector3 from, Vector3 vel, Bot owner, int team)
+    void ThrowGrenade(WeaponDef def, Vector3 from, Vector3 vel, Bot owner, int team)
         => _grenades.Add(new Grenade { Pos = from, Vel = vel, Def = def, Owner = owner, Team = team, Fuse = def.Grenade == GrenadeKind.He ? 2.2f : 1.6f });
 
     // BotContext.Throw: a lob timed to land on the target.
-    private void BotThrow(Bot b, GrenadeKind k, Vector3 target)
+    void BotThrow(Bot b, GrenadeKind k, Vector3 target)
     {
         float time = MathHelper.Clamp(Vector3.Distance(b.Eye, target) / 14f, 0.6f, 1.6f);
         ThrowGrenade(WeaponDefs.Grenades[(int)k - 1], b.Eye, (target - b.Eye) / time + Vector3.Up * (6f * time), b, b.Team);
     }
 
-    private void UpdateGrenades(float dt)
+    void UpdateGrenades(float dt)
     {
         for (int i = _grenades.Count - 1; i >= 0; i--)
         {
@@ -317,7 +317,7 @@ public partial class Game1
         }
     }
 
-    private bool Clear(Vector3 a, Vector3 b)
+    bool Clear(Vector3 a, Vector3 b)
     {
         float len = Vector3.Distance(a, b);
         return len < 0.1f || !_level.Grid.Cast(a, (b - a) / len, len - 0.1f, out _);
@@ -325,7 +325,7 @@ public partial class Game1
 
     // Hurts soldiers (not through walls) and vehicles in the radius, falling off with distance; knocks the player down when close;
     // breaks glass; a rocket or shell also knocks out the box it hit.
-    private void Explode(Vector3 p, float radius, float dmg, Bot owner, int team, bool knockBox)
+    void Explode(Vector3 p, float radius, float dmg, Bot owner, int team, bool knockBox)
     {
         PlayAt(Sfx.Explosion, p, 300f, 1f);
         var c = p + Vector3.Up * 0.3f;
@@ -352,7 +352,7 @@ public partial class Game1
         if (dp < radius * 0.5f) Knock(Vector3.Normalize(PlayerChest - c) * 6f + Vector3.Up * 3f);
     }
 
-    private void FlashAt(Vector3 p)
+    void FlashAt(Vector3 p)
     {
         PlayAt(Sfx.Explosion, p, 200f, 0.6f);
         _impacts.Add(new Impact { Pos = p, Color = Color.White, Life = 0.2f });
@@ -363,9 +363,9 @@ public partial class Game1
         _daze = MathF.Max(_daze, 4f * (0.25f + 0.75f * facing) * (1f - d / 30f));
     }
 
-    private void UpdateDaze(float dt) => _daze = MathF.Max(0f, _daze - dt);
+    void UpdateDaze(float dt) => _daze = MathF.Max(0f, _daze - dt);
 
-    private void UpdateRockets(float dt)
+    void UpdateRockets(float dt)
     {
         for (int i = _rockets.Count - 1; i >= 0; i--)
         {
@@ -383,7 +383,7 @@ public partial class Game1
     }
 
     // Tracers, smoke puffs and the kill feed age.
-    private void UpdateBullets(float dt)
+    void UpdateBullets(float dt)
     {
         _tracers.RemoveAll(t => (t.Life -= dt) <= 0f);
         _feed.RemoveAll(f => (f.Life -= dt) <= 0f);

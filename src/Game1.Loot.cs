@@ -9,27 +9,27 @@ namespace FpsBase;
 // The weapons carried, ammo pools, kit, drops and pickups, and the inventory screen.
 public partial class Game1
 {
-    private const int GrenadeCap = 2;
-    private const float SwapTime = 0.4f;
+    const int GrenadeCap = 2;
+    const float SwapTime = 0.4f;
     internal readonly List<Weapon> _weapons = new();
     internal int _cur;
     internal readonly int[] _ammo = new int[5];
     internal readonly Kit _gear = new();
-    private bool _invOpen;
-    private float _swapT, _toastTime;
-    private string _toast;
-    private LootItem _nearLoot;
-    private Weapon _resW;
-    private int _resLast;
-    private readonly List<LootItem> _noAutoLoot = new(), _lootNear = new();
+    bool _invOpen;
+    float _swapT, _toastTime;
+    string _toast;
+    LootItem _nearLoot;
+    Weapon _resW;
+    int _resLast;
+    readonly List<LootItem> _noAutoLoot = new(), _lootNear = new();
 
-    private bool Swapping => _swapT > SwapTime * 0.5f;
-    private bool GunRaising => _swapT > 0f;
-    private void CancelSwap() => _swapT = 0f;
-    private int FistsIndex() => _weapons.FindIndex(w => w.Def == WeaponDefs.Fists);
-    private static int Rank(WeaponDef d) => d.IsGun ? 0 : d.Grenade == GrenadeKind.None ? 1 : 2;
+    bool Swapping => _swapT > SwapTime * 0.5f;
+    bool GunRaising => _swapT > 0f;
+    void CancelSwap() => _swapT = 0f;
+    int FistsIndex() => _weapons.FindIndex(w => w.Def == WeaponDefs.Fists);
+    static int Rank(WeaponDef d) => d.IsGun ? 0 : d.Grenade == GrenadeKind.None ? 1 : 2;
     internal int AmmoCap(AmmoType t) => Gear.AmmoBox[(int)t] * (4 + 2 * _gear.Pack);
-    private Weapon NewWeapon(WeaponDef def) => new(def) { Reserve = 0 };
+    Weapon NewWeapon(WeaponDef def) => new(def) { Reserve = 0 };
 
     internal bool UsesAmmo(AmmoType t) => _weapons.Exists(w => w.Def.Ammo == t);
 
@@ -53,20 +53,20 @@ public partial class Game1
     }
 
     // Guns first, then knife and fists, then grenades.
-    private int InsertIndexFor(WeaponDef def)
+    int InsertIndexFor(WeaponDef def)
     {
         int i = _weapons.FindIndex(w => Rank(w.Def) > Rank(def));
         return i < 0 ? _weapons.Count : i;
     }
 
     // Once the map's gun slots are full a new gun takes the place of the one in hand, else of the last.
-    private Weapon WouldReplace(WeaponDef def)
+    Weapon WouldReplace(WeaponDef def)
     {
         if (!def.IsGun || _weapons.FindAll(w => w.Def.IsGun).Count < (_map?.MaxSlots ?? 3)) return null;
         return _weapons[_cur].Def.IsGun ? _weapons[_cur] : _weapons.FindLast(w => w.Def.IsGun);
     }
 
-    private Vector3 DropSpot(Vector3 p, int i)
+    Vector3 DropSpot(Vector3 p, int i)
     {
         float a = _player.Yaw + i * 0.9f;
         var at = p + new Vector3(-MathF.Sin(a), 0f, -MathF.Cos(a)) * 0.9f;
@@ -74,9 +74,9 @@ public partial class Game1
         return at;
     }
 
-    private void AddDrop(LootKind kind, WeaponDef def, Vector3 pos) => Drop(new LootItem { Kind = kind, Def = def, Pos = pos });
+    void AddDrop(LootKind kind, WeaponDef def, Vector3 pos) => Drop(new LootItem { Kind = kind, Def = def, Pos = pos });
 
-    private void Drop(LootItem it)
+    void Drop(LootItem it)
     {
         it.Dropped = it.NoAuto = true;
         _level.Loot.Add(it);
@@ -117,7 +117,7 @@ public partial class Game1
         _ads = _zoom = false;
     }
 
-    private void NextGrenade()
+    void NextGrenade()
     {
         for (int k = 1; k <= _weapons.Count; k++)
         {
@@ -126,10 +126,10 @@ public partial class Game1
         }
     }
 
-    private void DropHeld() => DropAt(_cur);
+    void DropHeld() => DropAt(_cur);
 
     // One grenade of a stack, or the weapon; fists stay.
-    private void DropAt(int i)
+    void DropAt(int i)
     {
         var w = _weapons[i];
         if (w.Def == WeaponDefs.Fists) return;
@@ -139,7 +139,7 @@ public partial class Game1
         RemoveWeapon(i);
     }
 
-    private void RemoveWeapon(int i)
+    void RemoveWeapon(int i)
     {
         bool held = i == _cur;
         _weapons.RemoveAt(i);
@@ -148,7 +148,7 @@ public partial class Game1
     }
 
     // Swap timer; spent grenade stacks leave once the throw is over; the pool feeds the gun in hand.
-    private void UpdateSwap(float dt)
+    void UpdateSwap(float dt)
     {
         if (_swapT > 0f) _swapT -= dt;
         var w = _weapons[_cur];
@@ -160,24 +160,24 @@ public partial class Game1
         _resW = w;
     }
 
-    private void OpenInventory() { _invOpen = true; _ads = _zoom = false; CancelGrenadeHold(); }
-    private void CloseInventory() { _invOpen = false; _skipMouse = true; }
+    void OpenInventory() { _invOpen = true; _ads = _zoom = false; CancelGrenadeHold(); }
+    void CloseInventory() { _invOpen = false; _skipMouse = true; }
 
     // Inventory rows: weapons on the left, drops within reach on the right.
-    private static Rectangle InvRow(Viewport vp, int s, int col, int i)
+    static Rectangle InvRow(Viewport vp, int s, int col, int i)
     {
         int h = PixelFont.Height(s) + 6 * s, w = vp.Width * 2 / 5;
         return new Rectangle(vp.Width * (col == 0 ? 1 : 3) / 4 - w / 2, vp.Height / 5 + (i + 2) * h, w, h - 2 * s);
     }
 
-    private void NearDrops()
+    void NearDrops()
     {
         var p = _player.Pos;
         _level.LootNear(p.X - 2.5f, p.Z - 2.5f, p.X + 2.5f, p.Z + 2.5f, _lootNear);
         _lootNear.RemoveAll(it => it.Taken || MathF.Abs(it.Pos.Y - p.Y) > 2f);
     }
 
-    private void UpdateInventory(MouseState mouse)
+    void UpdateInventory(MouseState mouse)
     {
         if (mouse.LeftButton != ButtonState.Pressed || _prevMouse.LeftButton != ButtonState.Released) return;
         var vp = GraphicsDevice.Viewport;
@@ -189,7 +189,7 @@ public partial class Game1
             if (InvRow(vp, s, 1, i).Contains(mouse.X, mouse.Y)) { TakeLoot(_lootNear[i]); return; }
     }
 
-    private void InvItem(Viewport vp, int s, int col, int i, string text, bool lit)
+    void InvItem(Viewport vp, int s, int col, int i, string text, bool lit)
     {
         var r = InvRow(vp, s, col, i);
         lit |= r.Contains(_uiMouse.X, _uiMouse.Y);
@@ -198,7 +198,7 @@ public partial class Game1
         PixelFont.DrawShadow(_sb, _px, text, r.X + 3 * s, r.Y + 2 * s, s, lit ? Menu.Accent : Color.White);
     }
 
-    private void DrawInventory(int s, int sm, Viewport vp)
+    void DrawInventory(int s, int sm, Viewport vp)
     {
         _sb.Draw(_px, new Rectangle(0, 0, vp.Width, vp.Height), Color.Black * 0.6f);
         PixelFont.DrawCentered(_sb, _px, "INVENTARIO", vp.Width / 2, vp.Height / 12, s * 2, Color.White);
@@ -213,7 +213,7 @@ public partial class Game1
                 : d.Grenade != GrenadeKind.None ? d.Name + " X" + _weapons[i].Mag : d.Name, i == _cur);
         }
         for (int i = 0; i < _lootNear.Count; i++) InvItem(vp, s, 1, i, _lootNear[i].Label(), false);
-        int y = vp.Height - 6 * PixelFont.Height(sm), lh = PixelFont.Height(sm) * 3 / 2;
+        int lh = PixelFont.Height(sm) * 3 / 2, y = vp.Height * 3 / 4 - 4 * lh;
         for (int g = 0; g < 3; g++)
         {
             int lv = _gear.Level((GearSlot)g);

@@ -8,34 +8,34 @@ namespace FpsBase;
 // The game's side of the jeep and the tank: seats and doors, driving them, their hulls as walls, their wrecks; and ground and sound helpers.
 public partial class Game1
 {
-    private enum VehState { None, Entering, Seated, Exiting }
+    enum VehState { None, Entering, Seated, Exiting }
     // Reach to a door's stand point (m) and when the door swings shut behind you (s).
-    private const float DoorReach = 1f;
-    private const float EnterTime = 1.2f, ExitOutAt = 1.1f, VehCamBlend = 0.6f, BodyHeight = 1.8f, ShellSpeed = 150f, VehicleLife = 300f;
+    const float DoorReach = 1f;
+    const float EnterTime = 1.2f, ExitOutAt = 1.1f, VehCamBlend = 0.6f, BodyHeight = 1.8f, ShellSpeed = 150f, VehicleLife = 300f;
     // A fire's burning radius (m) and the tank's reload (s).
-    private const float FireRadius = 3f;
+    const float FireRadius = 3f;
     // Delay of a voice's mouth (s) and margin round a vehicle door's box (m).
-    private const float MouthDelay = 0.15f;
-    private Vehicle _veh, _aimVeh;
-    private VehState _vehState;
-    private int _vehSeat = -1, _aimDoor;
-    private bool _aimNear, _tankOut, _tankZoom, _vehBrake;
-    private float _vehT, _vehFromYaw, _vehPrevYaw, _leanYaw, _leanSpeed, _leanR, _leanP, _tankRise, _vehThrottle, _vehSteerIn;
-    private Vector3 _vehFrom;
-    private Bot _tpBody;
-    private readonly Dictionary<Vehicle, float> _vehDamage = new();
-    private readonly List<Box> _vehBoxes = new();
+    const float MouthDelay = 0.15f;
+    Vehicle _veh, _aimVeh;
+    VehState _vehState;
+    int _vehSeat = -1, _aimDoor;
+    bool _aimNear, _tankOut, _tankZoom, _vehBrake;
+    float _vehT, _vehFromYaw, _vehPrevYaw, _leanYaw, _leanSpeed, _leanR, _leanP, _tankRise, _vehThrottle, _vehSteerIn;
+    Vector3 _vehFrom;
+    Bot _tpBody;
+    readonly Dictionary<Vehicle, float> _vehDamage = new();
+    readonly List<Box> _vehBoxes = new();
 
-    private bool InVehicle => _vehState != VehState.None;
-    private bool Driving => _vehState == VehState.Seated && _vehSeat == 0;
-    private bool TankSight => _vehState == VehState.Seated && _veh is Tank && (_tankRise < 0.5f || _tankZoom);
-    private Vector3 EarRight => new(MathF.Cos(_player.Yaw), 0f, -MathF.Sin(_player.Yaw));
+    bool InVehicle => _vehState != VehState.None;
+    bool Driving => _vehState == VehState.Seated && _vehSeat == 0;
+    bool TankSight => _vehState == VehState.Seated && _veh is Tank && (_tankRise < 0.5f || _tankZoom);
+    Vector3 EarRight => new(MathF.Cos(_player.Yaw), 0f, -MathF.Sin(_player.Yaw));
 
-    private void SetDoor(Vehicle v, int door, float target) => v.DoorTarget[door] = target;
-    private void PlayAt(SoundEffect s, Vector3 at, float range, float volume) => Sfx.PlayAt(s, at, _camEye, EarRight, range, volume);
-    private float EarsAt(Vector3 src, float range, out float gain) => Sfx.Ears(src, _camEye, EarRight, range, out gain);
+    void SetDoor(Vehicle v, int door, float target) => v.DoorTarget[door] = target;
+    void PlayAt(SoundEffect s, Vector3 at, float range, float volume) => Sfx.PlayAt(s, at, _camEye, EarRight, range, volume);
+    float EarsAt(Vector3 src, float range, out float gain) => Sfx.Ears(src, _camEye, EarRight, range, out gain);
 
-    private void ReleaseSeat(Vehicle v, int seat)
+    void ReleaseSeat(Vehicle v, int seat)
     {
         if (v.SeatSlot[seat] == MySlotId) v.SeatSlot[seat] = -1;
         if (seat == 0) v.Driven = false;
@@ -49,24 +49,24 @@ public partial class Game1
         return f != null && f.Inside(p.X, p.Z) ? f.Height(p.X, p.Z) : 0f;
     }
 
-    private float SurfaceAt(float x, float z) => GroundAt(new Vector3(x, (_level.Field?.MaxHeight ?? 0f) + 60f, z));
+    float SurfaceAt(float x, float z) => GroundAt(new Vector3(x, (_level.Field?.MaxHeight ?? 0f) + 60f, z));
 
-    private bool IsLand(float x, float z)
+    bool IsLand(float x, float z)
     {
         var f = _level.Field;
         return f == null || !f.Water || !f.Inside(x, z) || f.Height(x, z) > f.WaterLevel;
     }
 
-    private void AddVehicleBoxes(List<Box> to, Vector3 p)
+    void AddVehicleBoxes(List<Box> to, Vector3 p)
     {
         foreach (var v in _vehicles)
             if (Vector3.DistanceSquared(v.Pos, p) < 144f) v.AddSolids(to);
     }
 
     // The body that rides, and that third person shows.
-    private Bot NewPlayerBody(Vector3 pos, float yaw) => new(pos, yaw, _botCtx.PlayerTeam, WeaponDefs.Fists, 1);
+    Bot NewPlayerBody(Vector3 pos, float yaw) => new(pos, yaw, _botCtx.PlayerTeam, WeaponDefs.Fists, 1);
 
-    private void UpdateVehicles(float dt)
+    void UpdateVehicles(float dt)
     {
         foreach (var v in _vehicles)
         {
@@ -85,7 +85,7 @@ public partial class Game1
     }
 
     // Blast or shell damage to a hull; enough of it burns the vehicle out.
-    private void HurtVehicle(Vehicle v, float dmg)
+    void HurtVehicle(Vehicle v, float dmg)
     {
         if (v.Burnt) return;
         _vehDamage[v] = _vehDamage.GetValueOrDefault(v) + dmg;

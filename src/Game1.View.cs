@@ -9,47 +9,47 @@ namespace FpsBase;
 public partial class Game1
 {
     // A fire buffer time (s), a knocked eye height and a climb eye lift (m), and the seat's delay (s).
-    private const float AdsSpread = 0.3f;
+    const float AdsSpread = 0.3f;
     // Third-person camera distance (m) and the jeep's look limit off the hull (rad).
-    private const float TpDistance = 2f;
+    const float TpDistance = 2f;
     // Tracer streak length (m) and the rate (rad/s) a look past the jeep's limit eases back.
-    private const float StreakLength = 3f;
-    private const float Fov = 70f;
-    private static readonly Vector3 Hold = new(0.1275f, -0.225f, -0.29f);   // the knife's hold (its grip in view space)
-    private bool _ads, _zoom, _thirdPerson, _crouchToggle, _proneToggle, _jumpBlock, _ignoreFire;
-    private float _aimBlend, _tpBlend, _actionBlend, _landDip, _landSpeed, _sprintLock, _sprintBlend, _sprintBob, _fireBuffer;
-    private Vector2 _sway;
+    const float StreakLength = 3f;
+    const float Fov = 70f;
+    static readonly Vector3 Hold = new(0.1275f, -0.225f, -0.29f);   // the knife's hold (its grip in view space)
+    bool _ads, _zoom, _thirdPerson, _crouchToggle, _proneToggle, _jumpBlock, _ignoreFire;
+    float _aimBlend, _tpBlend, _actionBlend, _landDip, _landSpeed, _sprintLock, _sprintBlend, _sprintBob, _fireBuffer;
+    Vector2 _sway;
 
-    private bool Aiming => _aimBlend > 0.5f;
-    private float AimSensitivity => 1f - 0.3f * _aimBlend;
-    private bool ThirdPersonView => _thirdPerson && !_playerDead;
-    private void ToggleView() => _thirdPerson = !_thirdPerson;
-    private static float Ease(float t) { t = MathHelper.Clamp(t, 0f, 1f); return t * t * (3f - 2f * t); }
-    private static float Toward(float v, float to, float step) => v + MathHelper.Clamp(to - v, -step, step);
+    bool Aiming => _aimBlend > 0.5f;
+    float AimSensitivity => 1f - 0.3f * _aimBlend;
+    bool ThirdPersonView => _thirdPerson && !_playerDead;
+    void ToggleView() => _thirdPerson = !_thirdPerson;
+    static float Ease(float t) { t = MathHelper.Clamp(t, 0f, 1f); return t * t * (3f - 2f * t); }
+    static float Toward(float v, float to, float step) => v + MathHelper.Clamp(to - v, -step, step);
 
-    private void UpdateViewMotion(float dt, int dx, int dy)
+    void UpdateViewMotion(float dt, int dx, int dy)
     {
         var want = Vector2.Clamp(new Vector2(-dx, -dy) * 0.0008f, new Vector2(-0.06f), new Vector2(0.06f));
         _sway += (want - _sway) * MathF.Min(1f, dt * 8f);
     }
 
-    private void UpdateAim(float dt, MouseState mouse, WeaponDef def, bool sprintHit, bool sprintFwd)
+    void UpdateAim(float dt, MouseState mouse, WeaponDef def, bool sprintHit, bool sprintFwd)
     {
         _ads = mouse.RightButton == ButtonState.Pressed && def.IsGun && !_weapons[_cur].Reloading && !sprintHit && !sprintFwd && !_invOpen;
         _aimBlend = Toward(_aimBlend, _ads ? 1f : 0f, dt * 6f);
     }
 
-    private void UpdateJumpView(float dt)
+    void UpdateJumpView(float dt)
     {
         if (_landSpeed > 2f) _landDip = MathF.Min(0.15f, _landSpeed * 0.012f);
         _landSpeed = 0f;
         _landDip = Toward(_landDip, 0f, dt * 0.5f);
     }
 
-    private void UpdateActionView(float dt)
+    void UpdateActionView(float dt)
         => _actionBlend = Toward(_actionBlend, _downed || Swimming || _playerActing || _invOpen ? 1f : 0f, dt * 5f);
 
-    private void UpdateThirdPerson(float dt, bool rmb)
+    void UpdateThirdPerson(float dt, bool rmb)
     {
         _tpBlend = Toward(_tpBlend, ThirdPersonView ? (rmb ? 0.5f : 1f) : 0f, dt * 4f);
         if (!ThirdPersonView) return;
@@ -64,10 +64,10 @@ public partial class Game1
         b.Animate(dt);
     }
 
-    private void UpdateSpectator(float dt, KeyboardState keys, MouseState mouse, int dx, int dy)
+    void UpdateSpectator(float dt, KeyboardState keys, MouseState mouse, int dx, int dy)
         => _player.Look(dx, dy * (_settings.InvertY ? -1 : 1));
 
-    private string SpectatorHint() => _br ? "TE ELIMINARON   MOUSE: MIRAR"
+    string SpectatorHint() => _br ? "TE ELIMINARON   MOUSE: MIRAR"
         : "REAPARECES EN " + Math.Max(1, (int)MathF.Ceiling(_respawnTimer)) + "   MOUSE: MIRAR";
 
     // Camera for Draw: eye, forward, up and the vertical field of view in degrees.
@@ -122,14 +122,14 @@ public partial class Game1
         return true;
     }
 
-    private void ArmColors(out Color sleeve, out Color skin)
+    void ArmColors(out Color sleeve, out Color skin)
     {
         sleeve = _botCtx.PlayerTeam == 0 ? new Color(72, 86, 60) : new Color(120, 60, 52);
         skin = new Color(212, 168, 128);
     }
 
     // An arm from the shoulder to a hand at at turned by r; the fist when hand.
-    private void BareArm(Vector3 at, Vector3 shoulder, Matrix r, Color sleeve, Color skin, bool hand)
+    void BareArm(Vector3 at, Vector3 shoulder, Matrix r, Color sleeve, Color skin, bool hand)
     {
         var elbow = (at + shoulder) * 0.5f + Vector3.Down * 0.06f;
         Stick(_dyn, shoulder, elbow, 0.045f, sleeve);
@@ -140,7 +140,7 @@ public partial class Game1
     }
 
     // A model in the hand with its grip at m's origin; a knife's grip is given in view space, where held models sit at Hold.
-    private void HeldModel(WeaponDef d, Vector3 grip, Matrix m)
+    void HeldModel(WeaponDef d, Vector3 grip, Matrix m)
     {
         if (d.Melee) grip -= Hold;
         m = Matrix.CreateTranslation(-grip) * m;

@@ -7,31 +7,31 @@ namespace FpsBase;
 // Doors and glass in play, the collision lists, blood, debris and smoke, the player's foley, and the effects drawn into the meshes.
 public partial class Game1
 {
-    private sealed class Debris { public Vector3 Pos, Vel; public float Life, Size; public Color Color; }
-    private sealed class BloodDrop { public Vector3 Pos, Vel; public float Size, Life; }
-    private sealed class Stain { public Vector3 Pos, N, U, V; public float Size, Stretch, Age; public int Seed; }
-    private sealed class Smoke { public Vector3 Pos, Vel; public float Age, Life, Size; }
+    sealed class Debris { public Vector3 Pos, Vel; public float Life, Size; public Color Color; }
+    sealed class BloodDrop { public Vector3 Pos, Vel; public float Size, Life; }
+    sealed class Stain { public Vector3 Pos, N, U, V; public float Size, Stretch, Age; public int Seed; }
+    sealed class Smoke { public Vector3 Pos, Vel; public float Age, Life, Size; }
 
-    private const int MaxStains = 300;
-    private static readonly Color DropColor = new(120, 10, 12), FreshBlood = new(130, 12, 14), DryBlood = new(70, 18, 16);
-    private readonly List<Debris> _debris = new();
-    private readonly List<BloodDrop> _bloodDrops = new();
-    private readonly List<Stain> _stains = new();
-    private readonly List<Smoke> _smokes = new();
-    private readonly List<Box> _nearBoxes = new(), _collBoxes = new(), _doorBoxes = new();
-    private readonly List<Prop> _propsNear = new(), _doorNear = new();
-    private int[] _nearSeen = new int[256];
-    private int _nearStamp;
-    private float _stepDist;
-    private bool _wasReloading;
+    const int MaxStains = 300;
+    static readonly Color DropColor = new(120, 10, 12), FreshBlood = new(130, 12, 14), DryBlood = new(70, 18, 16);
+    readonly List<Debris> _debris = new();
+    readonly List<BloodDrop> _bloodDrops = new();
+    readonly List<Stain> _stains = new();
+    readonly List<Smoke> _smokes = new();
+    readonly List<Box> _nearBoxes = new(), _collBoxes = new(), _doorBoxes = new();
+    readonly List<Prop> _propsNear = new(), _doorNear = new();
+    int[] _nearSeen = new int[256];
+    int _nearStamp;
+    float _stepDist;
+    bool _wasReloading;
 
-    private void AddSmoke(Vector3 pos, Vector3 vel, float life, float size)
+    void AddSmoke(Vector3 pos, Vector3 vel, float life, float size)
     {
         _smokes.Add(new Smoke { Pos = pos, Vel = vel, Life = life, Size = MathF.Max(0.05f, size) });
         if (_smokes.Count > 400) _smokes.RemoveRange(0, _smokes.Count - 400);
     }
 
-    private void OpenDoor(Prop pr, Vector3 from)
+    void OpenDoor(Prop pr, Vector3 from)
     {
         if (pr.Open) return;
         _level.SetDoor(pr, true, from);
@@ -39,13 +39,13 @@ public partial class Game1
     }
 
     // While doors swing, the walls the bots walk against follow them.
-    private void UpdateNavRegion(float dt)
+    void UpdateNavRegion(float dt)
     {
         if (_level.AwakeProps.Count > 0) RebuildCollision();
     }
 
     // The door under the crosshair within reach swings open or shut.
-    private void ToggleDoorInView()
+    void ToggleDoorInView()
     {
         var o = _player.EyePosition;
         var d = _player.AimForward;
@@ -61,7 +61,7 @@ public partial class Game1
     }
 
     // BotContext.DoorsBlock: a closed door across the ray from o along d within len.
-    private bool DoorsBlock(Vector3 o, Vector3 d, float len)
+    bool DoorsBlock(Vector3 o, Vector3 d, float len)
     {
         var e = o + d * len;
         _level.PropsNear(MathF.Min(o.X, e.X), MathF.Min(o.Z, e.Z), MathF.Max(o.X, e.X), MathF.Max(o.Z, e.Z), _doorNear);
@@ -70,7 +70,7 @@ public partial class Game1
         return false;
     }
 
-    private void BreakGlassAround()
+    void BreakGlassAround()
     {
         var p = _player.Pos;
         _level.PropsNear(p.X - 1f, p.Z - 1f, p.X + 1f, p.Z + 1f, _propsNear);
@@ -78,7 +78,7 @@ public partial class Game1
             if (pr.Alive && pr.IsGlass && pr.Overlaps(p - new Vector3(0.6f, 0f, 0.6f), p + new Vector3(0.6f, _player.Height + 0.3f, 0.6f))) BreakProp(pr);
     }
 
-    private void PlayerSounds(Vector3 before)
+    void PlayerSounds(Vector3 before)
     {
         if (_landSpeed > 4f) Sfx.Play(Sfx.Jump, MathF.Min(1f, _landSpeed / 15f), -0.3f);
         if (!_player.OnGround) return;
@@ -89,14 +89,14 @@ public partial class Game1
         Sfx.Play(Sfx.Step, low ? 0.15f : 0.4f, Rand() * 0.1f);
     }
 
-    private void ReloadSounds()
+    void ReloadSounds()
     {
         bool r = _weapons[_cur].Reloading;
         if (r && !_wasReloading) Sfx.Play(Sfx.Reload, 0.6f);
         _wasReloading = r;
     }
 
-    private static void Stick(MeshBuilder mb, Vector3 a, Vector3 b, float w, Color c)
+    static void Stick(MeshBuilder mb, Vector3 a, Vector3 b, float w, Color c)
     {
         var d = b - a;
         float len = d.Length();
@@ -105,7 +105,7 @@ public partial class Game1
         mb.AddBox(new Vector3(-w, -w, -len), new Vector3(w, w, 0f), c, Matrix.CreateWorld(a, d, MathF.Abs(d.Y) > 0.95f ? Vector3.Forward : Vector3.Up));
     }
 
-    private static void Cube(MeshBuilder mb, Vector3 c, float h, Color col) => mb.AddBox(c - new Vector3(h), c + new Vector3(h), col);
+    static void Cube(MeshBuilder mb, Vector3 c, float h, Color col) => mb.AddBox(c - new Vector3(h), c + new Vector3(h), col);
 
     // Tracers, rockets, grenades, impacts, smoke, fire and debris into _dyn (solid), _glow (self-lit) and _haze (see-through).
     internal void AddWorldEffects()
@@ -126,7 +126,7 @@ public partial class Game1
         }
         foreach (var g in _grenades) foreach (var b in g.Def.Parts) _dyn.AddBox(b.Min, b.Max, b.Color, Matrix.CreateRotationX(g.Fuse * 9f) * Matrix.CreateTranslation(g.Pos));
         foreach (var i in _impacts)
-            if (i.Life < 0.3f) Cube(_glow, i.Pos, 0.15f + (0.3f - i.Life) * 6f * (i.Color.G > 200 ? 0.1f : 1f), i.Color);
+            if (i.Life < 0.3f) Cube(_glow, i.Pos, i.Color.G > 200 ? 0.12f : 0.3f + (0.25f - i.Life) * 3f, i.Color);
             else Cube(_dyn, i.Pos, 0.025f, i.Color);
         foreach (var s in _smokes)
         {
