@@ -56,6 +56,7 @@ public partial class Game1
             _screenManager.Draw(this, _screen, vp);
         }
         _sb.End();
+        if (world && _buyOpen) DrawBuyModels();
         base.Draw(gameTime);
     }
 
@@ -153,6 +154,7 @@ public partial class Game1
         if (_tpBody != null && !_playerDead && (ThirdPersonView || InVehicle)) BotModel.Build(_dyn, _tpBody);
         AddBloodMeshes();
         AddWorldEffects();
+        if (_defuse) AddDefuseScene();
     }
 
     private void AddLoot(LootItem it)
@@ -355,6 +357,7 @@ public partial class Game1
             DrawKillFeed(sm, m, vp);
             if (_playerDead) PixelFont.DrawCentered(_sb, _px, SpectatorHint(), cx, vp.Height - 24 * s, sm, new Color(200, 205, 215));
         }
+        if (_defuse) DrawDefuseHud(s, sm, m, vp);
         DrawVoiceHud(s, sm, vp);
         if (_invOpen) DrawInventory(s, sm, vp);
         if (_touchMode) DrawTouchPads(vp, false);

@@ -91,6 +91,7 @@ public partial class Game1 : Game
         FreeWorldMesh();
         RebuildCollision();
         ResetMatch();
+        if (_defuse) StartDefuse();
         _screen = Screen.Playing;
         _skipMouse = true;
     }

@@ -44,6 +44,7 @@ public partial class Game1
                 {
                     new("JUGAR", null, () => Play(g)),
                     new("MODO", () => Modes[_mode], null, d => _mode = Wrap(_mode, d, 4)),
+                    new("EQUIPO", () => g._defuseTeam == 0 ? "ATAQUE" : "DEFENSA", null, _ => g._defuseTeam ^= 1),
                     new("MAPA", () => WorldGen.BiomeLabel(WorldGen.BiomeIds[_biome]),
                         Step: d => _biome = Wrap(_biome, d, WorldGen.BiomeIds.Length)),
                     new("SEMILLA", () => _seed.ToString(), () => _seed = g._rng.Next(100000),
@@ -107,7 +108,7 @@ public partial class Game1
             if (s == Screen.Paused) { g.Resume(); return; }
             if (s == Screen.Main) return;
             g._settings.Save();
-            if (s == Screen.Options) { g._screen = g._optionsReturn; Select(g._optionsReturn == Screen.Main ? 6 : 1); }
+            if (s == Screen.Options) { g._screen = g._optionsReturn; Select(g._optionsReturn == Screen.Main ? 7 : 1); }
             else { Go(g, Screen.Options); _sel = s == Screen.Controls ? 6 : 7; }
         }
 
