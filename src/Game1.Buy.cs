@@ -18,14 +18,11 @@ public partial class Game1
     private static readonly Box[] VestParts =
     {
         new(new Vector3(-0.16f, -0.2f, -0.06f), new Vector3(0.16f, 0.18f, 0.06f), new Color(70, 80, 58)),
-        new(new Vector3(-0.13f, 0.18f, -0.05f), new Vector3(-0.07f, 0.26f, 0.05f), new Color(58, 66, 48)),
-        new(new Vector3(0.07f, 0.18f, -0.05f), new Vector3(0.13f, 0.26f, 0.05f), new Color(58, 66, 48)),
-        new(new Vector3(-0.12f, -0.14f, 0.06f), new Vector3(0.12f, -0.04f, 0.09f), new Color(50, 56, 42)),
+        new(new Vector3(-0.12f, 0.18f, -0.05f), new Vector3(0.12f, 0.26f, 0.05f), new Color(50, 56, 42)),
     }, KitParts =
     {
         new(new Vector3(-0.1f, -0.04f, -0.07f), new Vector3(0.1f, 0.04f, 0.07f), new Color(40, 60, 120)),
-        new(new Vector3(-0.02f, 0.04f, -0.12f), new Vector3(0.02f, 0.06f, 0.02f), new Color(190, 190, 200)),
-        new(new Vector3(-0.06f, 0.04f, 0.02f), new Vector3(0.06f, 0.07f, 0.05f), new Color(200, 40, 30)),
+        new(new Vector3(-0.06f, 0.04f, -0.03f), new Vector3(0.06f, 0.07f, 0.03f), new Color(200, 40, 30)),
     };
     internal bool _buyOpen, _kit;
     internal int _money;
@@ -41,7 +38,6 @@ public partial class Game1
     private bool OwnsWeapon(WeaponDef d) => HasWeapon(d);
     private bool GrenadeFull(WeaponDef d) => _weapons.Exists(w => w.Def == d && w.Mag >= GrenadeCap);
 
-    /// <summary>Takes the price when the item can be had and the money is there.</summary>
     private bool Pay(int price, bool can)
     {
         if (!can || _money < price) return false;
@@ -67,8 +63,7 @@ public partial class Game1
         for (int i = 0; i < _buyEntries.Count; i++)
         {
             var e = _buyEntries[i];
-            var mn = new Vector3(float.MaxValue);
-            var mx = -mn;
+            Vector3 mn = new(9f), mx = -mn;
             foreach (var b in e.Parts) { mn = Vector3.Min(mn, b.Min); mx = Vector3.Max(mx, b.Max); }
             var size = mx - mn;
             float aspect = e.Model.Width / (float)e.Model.Height, h = Math.Max(Math.Max(size.X, size.Z) / aspect, size.Y) * 1.3f;

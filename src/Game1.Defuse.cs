@@ -13,16 +13,17 @@ public partial class Game1
     internal const float SetupTime = 15f, RoundTime = 115f, BombTime = 40f, PlantTime = 3f, DefuseTime = 10f, SiteRadius = 5f, Reach = 1.5f,
         BuyRadius = 20f, EndTime = 6f;
     internal const int WinRounds = 5, KillPay = 300, WinPay = 3000, LosePay = 1400, PlantPay = 300, MaxMoney = 16000;
-    private static readonly WeaponDef[] Pistols = { WeaponDefs.Glock, WeaponDefs.Usp }, AtkGuns = { WeaponDefs.Ak47, WeaponDefs.Mac10, WeaponDefs.Shotgun, WeaponDefs.Smg },
-        DefGuns = { WeaponDefs.M4a4, WeaponDefs.P90, WeaponDefs.Xm1014, WeaponDefs.Smg };
-    internal bool _defuse, _playerActing, _bombSet;
-    internal int _defuseTeam, _site, _paidKills, _winner, _rounds;
+    private static readonly WeaponDef[] BotGuns = { WeaponDefs.Glock, WeaponDefs.Usp, WeaponDefs.Ak47, WeaponDefs.M4a4, WeaponDefs.Smg, WeaponDefs.Shotgun };
+    internal bool _defuse, _bombSet;
+    private bool _playerActing;
+    internal int _defuseTeam, _winner;
+    private int _site, _paidKills, _rounds;
     internal Phase _phase;
     private float _phaseTime, _bombTime, _actTime, _botActTime, _beep;
     internal readonly int[] _score = new int[2];
     internal readonly Vector3[] _sites = new Vector3[2];
     private Vector3 _bombPos;
-    private Bot _actor;
+    private Bot _actor;   // the bot planting or defusing
     internal string _why;
     private Matrix _defView, _defProj;
     private readonly Dictionary<Bot, Vector3> _botFrom = new();
@@ -43,7 +44,7 @@ public partial class Game1
         StartRound(true);
     }
 
-    /// <summary>Both teams back at their spawns for the buy time; the dead (or everyone, on a fresh match) start with the map's loadout.</summary>
+    /// <summary>Both teams at their spawns for the buy time; the dead start again with the map's loadout.</summary>
     private void StartRound(bool fresh)
     {
         if (fresh || _playerDead) { RespawnPlayer(); _kit = false; }
@@ -52,15 +53,12 @@ public partial class Game1
             _player.Pos = LandSpot(_teamSpawn[PlayerTeam], 1f, 10f, 0f); _player.Vel = Vector3.Zero;
             _playerHealth = DownMax; _downed = _knocked = false;
         }
-        var look = _teamSpawn[1 - PlayerTeam] - _player.Pos;
-        _player.Yaw = MathF.Atan2(-look.X, -look.Z);
         _bots.Clear(); _botFrom.Clear(); _corpses.Clear(); _grenades.Clear(); _clouds.Clear(); _stepFrom.Clear();
         ClearBlood();
         for (int i = 0; i < 9; i++)
         {
             int t = i < 4 ? PlayerTeam : 1 - PlayerTeam;
-            var guns = _rounds == 0 ? Pistols : t == 0 ? AtkGuns : DefGuns;
-            _bots.Add(new Bot(LandSpot(_teamSpawn[t], 2f, 12f, 0f), _player.Yaw + (t == PlayerTeam ? 0f : MathF.PI), t, guns[_rng.Next(guns.Length)], _rng.Next()));
+            _bots.Add(new Bot(LandSpot(_teamSpawn[t], 2f, 12f, 0f), 0f, t, BotGuns[_rng.Next(_rounds == 0 ? 2 : BotGuns.Length)], _rng.Next()));
         }
         _rounds++;
         _phase = Phase.Setup; _phaseTime = SetupTime;
@@ -75,16 +73,13 @@ public partial class Game1
         return n;
     }
 
-    private int AtSite(Vector3 p)
-    {
-        for (int i = 0; i < 2; i++) if (Flat(p, _sites[i]) < SiteRadius) return i;
-        return -1;
-    }
+    private bool CanAct => !_playerDead && !_downed && !_knocked && !InVehicle && (PlayerTeam == 0
+        ? !_bombSet && (Flat(_player.Pos, _sites[0]) < SiteRadius || Flat(_player.Pos, _sites[1]) < SiteRadius) : _bombSet && Flat(_player.Pos, _bombPos) < Reach);
 
     private static float Flat(Vector3 a, Vector3 b) => new Vector2(a.X - b.X, a.Z - b.Z).Length();
     private void Earn(int n) => _money = Math.Min(MaxMoney, _money + n);
 
-    /// <summary>The round's clock: buy time, the live round (plant, defuse, wipes, the fuse and the time), the result, the next round or ENTER to the menu.</summary>
+    /// <summary>Buy time, the live round (plant, defuse, wipes, the fuse, the clock), the result, then the next round or ENTER to the menu.</summary>
     internal void UpdateDefuse(float dt, KeyboardState keys)
     {
         if (_phase == Phase.Over)
@@ -115,9 +110,8 @@ public partial class Game1
 
     private void EndRound(int winner, string why)
     {
-        _phase = Phase.Over; _phaseTime = EndTime;
+        _phase = Phase.Over; _phaseTime = EndTime; _playerActing = false;
         _winner = winner; _why = why; _score[winner]++;
-        _playerActing = false;
         Earn(winner == PlayerTeam ? WinPay : LosePay);
     }
 
@@ -127,12 +121,11 @@ public partial class Game1
         Toast("BOMBA PLANTADA");
     }
 
-    /// <summary>USE held: an attacker plants at a site, a defender defuses at the bomb (faster with the kit); moving input stays frozen meanwhile.</summary>
+    /// <summary>USE held: an attacker plants at a site, a defender defuses the bomb (faster with the kit).</summary>
     private void PlayerAct(float dt, bool use)
     {
         bool atk = PlayerTeam == 0;
-        _playerActing = use && !_playerDead && !_downed && !_knocked && !InVehicle
-            && (atk ? !_bombSet && AtSite(_player.Pos) >= 0 : _bombSet && Flat(_player.Pos, _bombPos) < Reach);
+        _playerActing = use && CanAct;
         if (!_playerActing) { _actTime = 0f; return; }
         if ((_actTime += dt) < NeedTime(atk, _kit)) return;
         _playerActing = false; _actTime = 0f;
@@ -141,8 +134,7 @@ public partial class Game1
         else EndRound(1, "BOMBA DESACTIVADA");
     }
 
-    /// <summary>Bots not fighting head for the objective (the target site, or the bomb once planted) and the first there plants or defuses.
-    /// Bot's own AI roams; this takes its step from where it stood last frame instead.</summary>
+    /// <summary>Bots not fighting go to the target site (or the bomb) in place of their roaming step; the first there plants or defuses.</summary>
     private void SteerBots(float dt)
     {
         Bot actor = null;
@@ -195,7 +187,7 @@ public partial class Game1
         if (_beep > BeepLen * 0.5f) _glow.AddBox(b + new Vector3(0.07f, 0.14f, -0.03f), b + new Vector3(0.13f, 0.2f, 0.03f), new Color(255, 40, 30));
     }
 
-    /// <summary>The round's HUD: score and clock, money, site and bomb labels, the plant/defuse bar and hints, the round and match result.</summary>
+    /// <summary>Score, clock, money, site and bomb labels, the plant/defuse bar and hints, the round's and match's result.</summary>
     private void DrawDefuseHud(int s, int sm, int m, Viewport vp)
     {
         int cx = vp.Width / 2, cy = vp.Height / 2, lh = PixelFont.Height(sm) + 2 * sm;
@@ -223,8 +215,7 @@ public partial class Game1
             hint = atk ? "PLANTANDO" : "DESACTIVANDO";
         }
         else if (_phase == Phase.Setup && CanBuy) hint = KeyName(_settings.Key("buy")) + ": COMPRAR";
-        else if (_phase == Phase.Live && !_playerDead && !_downed && (atk ? !_bombSet && AtSite(_player.Pos) >= 0 : _bombSet && Flat(_player.Pos, _bombPos) < Reach))
-            hint = "MANTENE " + use + (atk ? " PARA PLANTAR" : " PARA DESACTIVAR");
+        else if (_phase == Phase.Live && CanAct) hint = "MANTENE " + use + (atk ? " PARA PLANTAR" : " PARA DESACTIVAR");
         if (hint != null) PixelFont.DrawCentered(_sb, _px, hint, cx, cy + 32 * s, sm, Color.White);
         if (_phase != Phase.Over) return;
         string title = MatchOver ? (_winner == PlayerTeam ? "VICTORIA" : "DERROTA") : _winner == 0 ? "GANA EL ATAQUE" : "GANA LA DEFENSA";

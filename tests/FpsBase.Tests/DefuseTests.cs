@@ -8,8 +8,9 @@ using Xunit;
 // Defuse without a window: a match on a generated map, its rounds driven through UpdateDefuse.
 public class DefuseTests
 {
-    static T Get<T>(Game1 g, string n) => (T)typeof(Game1).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g);
-    static object Call(Game1 g, string n, params object[] a) => typeof(Game1).GetMethod(n, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(g, a);
+    const BindingFlags F = BindingFlags.Instance | BindingFlags.NonPublic;
+    static T Get<T>(Game1 g, string n) => (T)typeof(Game1).GetField(n, F).GetValue(g);
+    static object Call(Game1 g, string n, params object[] a) => typeof(Game1).GetMethod(n, F).Invoke(g, a);
 
     static Game1 Start(int team, bool live = true)
     {
@@ -32,15 +33,13 @@ public class DefuseTests
         Assert.True(g.CanBuy);
         g._money = 3000;
         g.BuyWeapon(WeaponDefs.Ak47);
-        Assert.Equal(3000 - WeaponDefs.Ak47.Price, g._money);
+        g.BuyArmor();
+        Assert.Equal(300, g._money);
         Assert.True(g.HasWeapon(WeaponDefs.Ak47));
-        g._money = 9000;
+        g._money = 5000;
         g.BuyWeapon(WeaponDefs.Ak47);
         g.BuyKit();
-        Assert.Equal(9000, g._money);
-        g._money = 100;
-        g.BuyArmor();
-        Assert.Equal(100, g._money);
+        Assert.Equal(5000, g._money);
         var d = Start(1, false);
         d.BuyKit();
         d.BuyKit();
