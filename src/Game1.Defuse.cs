@@ -204,7 +204,8 @@ public partial class Game1
         string clock = _phase == Phase.Setup ? ClockText("COMPRA ", _phaseTime) : _bombSet ? ClockText("BOMBA ", Math.Max(0f, _bombTime)) : ClockText("", _phaseTime);
         PixelFont.DrawCentered(_sb, _px, clock, cx, m + lh, s, _bombSet ? red : Color.White);
         PixelFont.DrawShadow(_sb, _px, "$" + _money, m, m, s, new Color(120, 230, 120));
-        PixelFont.DrawShadow(_sb, _px, PlayerTeam == 0 ? "ATAQUE" : "DEFENSA", m, m + PixelFont.Height(s) + 2 * s, sm, Menu.TextDim);
+        PixelFont.DrawShadow(_sb, _px, (PlayerTeam == 0 ? "ATAQUE" : "DEFENSA") + (_armor > 0f ? "  BLINDAJE " + (int)_armor : "") + (_kit ? "  KIT" : ""),
+            m, m + PixelFont.Height(s) + 2 * s, sm, Menu.TextDim);
         string use = KeyName(_settings.Key("use")), hint = null;
         bool atk = PlayerTeam == 0;
         if (_playerActing)

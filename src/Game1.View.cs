@@ -67,7 +67,7 @@ public partial class Game1
     private void UpdateSpectator(float dt, KeyboardState keys, MouseState mouse, int dx, int dy)
         => _player.Look(dx, dy * (_settings.InvertY ? -1 : 1));
 
-    private string SpectatorHint() => _br ? "TE ELIMINARON   MOUSE: MIRAR"
+    private string SpectatorHint() => _br || _defuse ? "TE ELIMINARON   MOUSE: MIRAR"
         : "REAPARECES EN " + Math.Max(1, (int)MathF.Ceiling(_respawnTimer)) + "   MOUSE: MIRAR";
 
     // Camera for Draw: eye, forward, up and the vertical field of view in degrees.
