@@ -31,6 +31,7 @@ public partial class Game1
     private BuyEntry _buyFlashEntry;
     private readonly List<BuyEntry> _buyEntries = new();
 
+    private int _playerTeam => PlayerTeam;
     internal bool CanBuy => _defuse && _phase == Phase.Setup && !_playerDead && Flat(_player.Pos, _teamSpawn[PlayerTeam]) < BuyRadius;
 
     private void OpenBuy() { BuildBuyEntries(); _buySel = Math.Clamp(_buySel, 0, _buyEntries.Count - 1); _buyOpen = true; }

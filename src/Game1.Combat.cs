@@ -79,6 +79,7 @@ public partial class Game1
     private void ShotRay(Vector3 o, Vector3 d, float range, float dmg, Bot shooter, int team, bool tracer)
     {
         float t = Trace(o, d, range, shooter, null, out var bot, out bool player, out var veh);
+        if (shooter == null && _range) RangeHit(o, d, t);
         var p = o + d * t;
         if (tracer) _tracers.Add(new Tracer { A = o + d * 0.7f - new Vector3(0f, shooter == null ? 0.12f : 0f, 0f), B = p, Life = 0.07f });
         if (bot != null)

@@ -155,6 +155,7 @@ public partial class Game1
         AddBloodMeshes();
         AddWorldEffects();
         if (_defuse) AddDefuseScene();
+        if (_br) AddBrScene(); else if (_range) AddTargets();
     }
 
     private void AddLoot(LootItem it)
@@ -351,6 +352,7 @@ public partial class Game1
         if (_toastTime > 0 && _toast != null)
             PixelFont.DrawCentered(_sb, _px, _toast, cx, hy + lh + 2 * s, s, new Color(255, 230, 140) * Math.Min(1f, _toastTime * 2f));
         if (_downed && !_playerDead) PixelFont.DrawCentered(_sb, _px, "CAIDO: ESPERA QUE UN COMPANERO TE REANIME", cx, m + 30 * s, s, new Color(255, 120, 90));
+        if (_range) DrawRangeHud(s, sm, m);
         if (_br) DrawBrHud(s, sm, m, vp);
         else
         {

@@ -92,6 +92,7 @@ public partial class Game1 : Game
         RebuildCollision();
         ResetMatch();
         if (_defuse) StartDefuse();
+        if (_br) StartBR(); else if (_range) StartRange();
         _screen = Screen.Playing;
         _skipMouse = true;
     }
