@@ -18,6 +18,7 @@ public partial class Game1
     private readonly RoomConfig _newRoom = new() { Capacity = 8, MapSeed = Environment.TickCount & 0xFFFF };
     private readonly string _netId = Guid.NewGuid().ToString("N");
     private string _netName = "JUGADOR " + Random.Shared.Next(10, 100), _netMsg = "", _pw = "", _fName = "", _fAddr = "", _fPort = "", _joinAddr;
+    private Screen _mBack = Screen.Rooms;
     private int _mSel, _mRows, _mRow, _ms, _srv = -1, _edit = -2, _biomeIx, _joinPort;
     private bool _mFresh;
     private double _searchAt;
@@ -38,7 +39,8 @@ public partial class Game1
 
     private void UpdateMulti(KeyboardState k, MouseState m)
     {
-        _mk = k; _mpk = _prevKeys; _mm = m; _mpm = _uiPrevMouse; _mFresh = true;
+        if (!_mFresh) { _mpk = _prevKeys; _mpm = _uiPrevMouse; }   // the oldest state not yet drawn: no press is lost between frames
+        _mk = k; _mm = m; _mFresh = true;
     }
 
     // Asks the LAN and every community server for their rooms now and then.
@@ -60,7 +62,7 @@ public partial class Game1
         && (r.Address == c.Address || !IPAddress.TryParse(c.Address, out var ip) || IPAddress.IsLoopback(ip)));
 
     private static string RoomLine(RoomInfo r) => NetModes[Math.Clamp(r.Config.Mode, 0, 2)] + "  " + r.Players + "/" + r.Config.Capacity
-        + "  " + (!r.Compatible ? "OTRA VERSION" : r.State != RoomState.Lobby ? "EN JUEGO" : !r.HasRoom ? "LLENA" : "ABIERTA");
+        + (r.Config.Locked ? "  CLAVE" : "") + "  " + (!r.Compatible ? "OTRA VERSION" : r.State != RoomState.Lobby ? "EN JUEGO" : !r.HasRoom ? "LLENA" : "ABIERTA");
 
     private Rectangle MRect() => new(_mArea.X, _mArea.Y + _mRow * Menu.Row, _mArea.Width, Menu.Row - 2 * _ms);
 
@@ -127,7 +129,7 @@ public partial class Game1
         MField("TU NOMBRE", ref _netName, ServerAddress.MaxNameLength);
         var rooms = _disc?.Rooms.Values.OrderBy(r => r.Key).Take(6).ToList() ?? new List<RoomInfo>();
         foreach (var r in rooms)
-            if (MRow("SALA " + r.RoomId.ToUpperInvariant()[..Math.Min(6, r.RoomId.Length)] + (r.Config.Locked ? " (CLAVE)" : ""), RoomLine(r), !r.Joinable))
+            if (MRow("SALA " + r.RoomId.ToUpperInvariant()[..Math.Min(6, r.RoomId.Length)], RoomLine(r), !r.Joinable))
                 TryJoin(r, r.Address, r.Port);
         if (rooms.Count == 0) MRow("BUSCANDO SALAS EN LA RED...", null, true);
         if (MRow("CREAR SALA")) MGo(Screen.CreateRoom);
@@ -204,8 +206,8 @@ public partial class Game1
         var c = room.Config;
         PixelFont.DrawCentered(_sb, _px, NetModes[Math.Clamp(c.Mode, 0, 2)] + "   " + WorldGen.BiomeLabel(c.Biome) + "   SEMILLA " + c.MapSeed
             + "   " + room.Members.Count + "/" + c.Capacity + (c.Locked || c.Password.Length > 0 ? "   CON CLAVE" : ""),
-            vp.Width / 2, _mArea.Y - 6 * _ms, _ms, Menu.TextDim);
-        _mArea.Y += 4 * _ms;
+            vp.Width / 2, _mArea.Y, _ms, Menu.TextDim);
+        _mArea.Y += Menu.Row;
         foreach (var m in room.Members.OrderBy(m => m.Team).ThenBy(m => m.Slot).ToList())
         {
             bool kick = room.IsHost && m.Slot != room.MySlot, lit = _mRow == _mSel;
@@ -232,6 +234,7 @@ public partial class Game1
 
     private void NetHost(RoomConfig c)
     {
+        _mBack = Screen.Rooms;
         var t = LanTransport.Host();
         if (t == null) { _netMsg = "NO SE PUDO ABRIR LA SALA"; return; }
         _room = Room.Open(t, c, _netName, _netId, -1);
@@ -243,6 +246,7 @@ public partial class Game1
         var t = LanTransport.Join(addr, port);
         _room = t == null ? null : Room.Join(t, _netName, _netId, _pw, -1);
         if (_room == null) { _netMsg = "NO SE PUDO CONECTAR"; return; }
+        _mBack = _screen;
         HookRoom();
     }
 
@@ -262,7 +266,7 @@ public partial class Game1
     {
         _room?.Leave();
         _room = null;
-        MGo(Screen.Rooms);
+        MGo(_mBack);
     }
 
     // Host's EMPEZAR: the room stops admitting (later joins get Started) and everyone builds the map.

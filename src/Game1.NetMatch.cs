@@ -42,7 +42,7 @@ public partial class Game1
         {
             var why = RejectText.Of(_room.Reason);
             _room = null;
-            if (_screen == Screen.Lobby) MGo(Screen.Rooms);
+            if (_screen == Screen.Lobby) MGo(_mBack);
             _netMsg = why;
         }
         else if (NetLive) NetSync(dt);
