@@ -70,6 +70,7 @@ public partial class Game1
             if (v != skip && v.RayHit(o, d, out t) && t < best) { best = t; veh = v; }
         foreach (var b in _bots)
             if (b != shooter && b.Alive && Raycast.RayAabb(o, d, b.BodyMin, b.BodyMax, out t) && t < best) { best = t; bot = b; veh = null; }
+        NetTrace(o, d, ref best, ref bot, ref veh);
         if (shooter != null && !_playerDead && !InVehicle && !BrAir
             && Raycast.RayAabb(o, d, _player.Pos - new Vector3(0.3f, 0f, 0.3f), _player.Pos + new Vector3(0.3f, _player.Height, 0.3f), out t) && t < best)
         { best = t; bot = null; veh = null; player = true; }
@@ -100,6 +101,7 @@ public partial class Game1
 
     private void HurtBot(Bot b, float dmg, Vector3 dir, Vector3 at, bool byPlayer, int zone)
     {
+        if (NetHurt(b, dmg, dir, at, byPlayer, zone)) return;
         if (!b.Alive) return;
         SpillBlood(at, dir, dmg, b.Health <= dmg);
         if (byPlayer) { _hitMarker = 0.25f; Sfx.Play(Sfx.Hit, 0.5f); }

@@ -146,6 +146,7 @@ public partial class Game1
         float far2 = far * far;
         foreach (var b in _bots)
             if (b.Alive && Vector3.DistanceSquared(b.Pos, eye) < far2) BotModel.Build(_dyn, b);
+        AddNetBodies();
         foreach (var r in Bodies())
             if (Vector3.DistanceSquared(r.Pos, eye) < far2) BotModel.Build(_dyn, r);
         foreach (var v in _vehicles)
@@ -356,6 +357,7 @@ public partial class Game1
             if (_playerDead) PixelFont.DrawCentered(_sb, _px, SpectatorHint(), cx, vp.Height - 24 * s, sm, new Color(200, 205, 215));
         }
         DrawVoiceHud(s, sm, vp);
+        DrawNetHud(s, sm, vp);
         if (_invOpen) DrawInventory(s, sm, vp);
         if (_touchMode) DrawTouchPads(vp, false);
     }

@@ -91,6 +91,7 @@ public partial class Game1 : Game
         FreeWorldMesh();
         RebuildCollision();
         ResetMatch();
+        if (_netMatch != null) NetSetup();
         _screen = Screen.Playing;
         _skipMouse = true;
     }
@@ -124,7 +125,7 @@ public partial class Game1 : Game
         _level = null; _player = null; _map = null;
         _bots.Clear(); _vehicles.Clear();
         FreeWorldMesh();
-        _screen = Screen.Main;
+        _screen = NetQuit();
     }
 
     private void Pause()

@@ -19,23 +19,17 @@ public partial class Game1
     }
     private sealed class RangeTarget { public float Down; public void Update(float dt) => Down = Math.Max(0f, Down - dt); }
 
-    private bool _br, _defuse, _range, _buyOpen, _playerActing, _kit, _brMapOpen, _brOver, _brWon, _zoneClosing, _netIdle, _talking, _voiceBlockedSaid;
+    private bool _br, _defuse, _range, _buyOpen, _playerActing, _kit, _brMapOpen, _brOver, _brWon, _zoneClosing;
     private Phase _phase;
     private BrStage _brStage = BrStage.Ground;
-    private float _phaseTime, _buyFlash, _brJumpY, _planeT = 1f, _planeLen, _zoneR, _zoneToR, _zoneTime, _voiceHang;
+    private float _phaseTime, _buyFlash, _brJumpY, _planeT = 1f, _planeLen, _zoneR, _zoneToR, _zoneTime;
     private Vector2 _brMin, _brMax, _zoneC, _zoneToC;
     private Vector3 _planeStart, _planeDir, _planePos, _brVel;
     private int _brPlace, _zonePhase, _money, _buySel, _buyLayoutW, _buyLayoutH;
-    private byte _voiceSeq;
     private Texture2D _brMapTex;
     private BuyEntry _buyFlashEntry;
     private readonly List<BuyEntry> _buyEntries = new();
     private readonly List<RangeTarget> _targets = new();
-    private NetMatch _netMatch;
-    private Room _room;
-    private VoiceChat _voice;
-    private double _netClock;
-    private readonly Dictionary<int, Queue<(double, float)>> _mouthQueue = new();
     private static readonly float[] ZoneSize = { 0.7f, 0.45f, 0.25f, 0.1f };
     private static readonly string[] BuyColumns = { "PISTOLAS", "SUBFUSILES", "FUSILES", "PRECISION", "EQUIPO", "GRANADAS" };
     private const float ChuteMinDrop = 30f;
@@ -47,12 +41,7 @@ public partial class Game1
     private float BrHalf => (_brMax.X - _brMin.X) * 0.5f;
     private bool BrAir => _br && _brStage != BrStage.Ground;
     private bool CanBuy => _defuse && _phase == Phase.Setup;
-    private int MySlotId => _netMatch?.MySlot ?? 0;
 
-    private void UpdateNetwork(float dt) { _netClock += dt; _room?.Update(); }
-    private void NetVehicleFire(Tank t, Vector3 origin, Vector3 dir) { }   // offline nobody else sees it; the network match sends it
-    private void RequestSeat(Vehicle v, int seat) => StartEnter(v, seat);
-    private string NetReturnHint() => "ENTER: VOLVER AL MENU";
     private void UpdateDefuse(float dt, KeyboardState keys) => _phaseTime = Math.Max(0f, _phaseTime - dt);
     private void UpdateRange(float dt) => _phaseTime += dt;
     private void UpdateBR(float dt, KeyboardState keys) => _brMapOpen = keys.IsKeyDown(_settings.Key("map"));

@@ -9,7 +9,7 @@ namespace FpsBase;
 // The screens besides the match: main menu, pause, options, key binding and the touch layout.
 public partial class Game1
 {
-    internal enum Screen { Main, Playing, Paused, Options, Controls, TouchLayout }
+    internal enum Screen { Main, Playing, Paused, Options, Controls, TouchLayout, Rooms, Servers, CreateRoom, Lobby }
 
     private sealed class ScreenManager
     {
@@ -51,6 +51,7 @@ public partial class Game1
                     new("TAMANO", () => (_size / 1000f).ToString("0.#", CultureInfo.InvariantCulture) + " KM",
                         Step: d => _size = Math.Clamp(_size + d * 500, 500, 4000)),
                     new("NOCHE", () => Yes(_night), null, _ => _night = !_night),
+                    new("MULTIJUGADOR", null, g.OpenMulti),
                     new("OPCIONES", null, () => { g._optionsReturn = Screen.Main; Go(g, Screen.Options); }),
                     new("SALIR", null, g.Exit),
                 },
@@ -107,7 +108,7 @@ public partial class Game1
             if (s == Screen.Paused) { g.Resume(); return; }
             if (s == Screen.Main) return;
             g._settings.Save();
-            if (s == Screen.Options) { g._screen = g._optionsReturn; Select(g._optionsReturn == Screen.Main ? 6 : 1); }
+            if (s == Screen.Options) { g._screen = g._optionsReturn; Select(g._optionsReturn == Screen.Main ? 7 : 1); }
             else { Go(g, Screen.Options); _sel = s == Screen.Controls ? 6 : 7; }
         }
 
@@ -123,6 +124,7 @@ public partial class Game1
         public void Update(Game1 g, Screen s, float dt, KeyboardState k, MouseState m)
         {
             if (s == Screen.Playing) { g.UpdatePlaying(dt, k, m); return; }
+            if (s >= Screen.Rooms) { g.UpdateMulti(k, m); return; }
             g._clock += dt;
             bool Hit(Keys key) => k.IsKeyDown(key) && g._prevKeys.IsKeyUp(key);
             bool click = m.LeftButton == ButtonState.Pressed && g._uiPrevMouse.LeftButton == ButtonState.Released;
@@ -183,6 +185,7 @@ public partial class Game1
             int sc = Math.Max(2, vp.Height / 240);
             if (g._level == null) sb.Draw(g._px, vp.Bounds, new Color(16, 20, 28));
             else sb.Draw(g._px, vp.Bounds, Color.Black * 0.6f);
+            if (s >= Screen.Rooms) { g.DrawMulti(vp); return; }
             if (s == Screen.TouchLayout) { DrawTouch(g, vp, sc); return; }
             var items = Items(g, s);
             Row(0, items.Length, vp, out int ts);

@@ -35,12 +35,6 @@ public partial class Game1
     private void PlayAt(SoundEffect s, Vector3 at, float range, float volume) => Sfx.PlayAt(s, at, _camEye, EarRight, range, volume);
     private float EarsAt(Vector3 src, float range, out float gain) => Sfx.Ears(src, _camEye, EarRight, range, out gain);
 
-    private void ReleaseSeat(Vehicle v, int seat)
-    {
-        if (v.SeatSlot[seat] == MySlotId) v.SeatSlot[seat] = -1;
-        if (seat == 0) v.Driven = false;
-    }
-
     // Highest surface (box or terrain) under p.
     internal float GroundAt(Vector3 p)
     {
