@@ -91,6 +91,7 @@ public partial class Game1 : Game
         FreeWorldMesh();
         RebuildCollision();
         ResetMatch();
+        if (_br) StartBR(); else if (_range) StartRange();
         if (_netMatch != null) NetSetup();
         _screen = Screen.Playing;
         _skipMouse = true;

@@ -219,6 +219,13 @@ public partial class Game1
         if (id < BotIds) net.Pos[id] = pos;
     }
 
+    private int NetAlive()
+    {
+        int n = 0;
+        if (_netMatch != null) foreach (var b in _netMatch.Bodies.Values) if (b.Alive) n++;
+        return n;
+    }
+
     private void BodyDown(Bot b)
     {
         b.Alive = false;

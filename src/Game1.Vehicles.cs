@@ -43,14 +43,6 @@ public partial class Game1
         return f != null && f.Inside(p.X, p.Z) ? f.Height(p.X, p.Z) : 0f;
     }
 
-    private float SurfaceAt(float x, float z) => GroundAt(new Vector3(x, (_level.Field?.MaxHeight ?? 0f) + 60f, z));
-
-    private bool IsLand(float x, float z)
-    {
-        var f = _level.Field;
-        return f == null || !f.Water || !f.Inside(x, z) || f.Height(x, z) > f.WaterLevel;
-    }
-
     private void AddVehicleBoxes(List<Box> to, Vector3 p)
     {
         foreach (var v in _vehicles)
