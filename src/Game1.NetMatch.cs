@@ -74,10 +74,13 @@ public partial class Game1
         _netStart = _netClock;
     }
 
-    // Leaving the match (GoMain): back to the lobby when the match ended and the room lives, else out of the room.
+    // Back to the lobby when the match ended (or a member is out of it for good) and the room lives; else out of the room.
+    private bool NetToLobby => _room?.Reason == RejectReason.None && (_netMatch.Over || !_room.IsHost && _playerDead && !NetRespawns);
+
+    // Leaving the match (GoMain); the host leaving mid-match closes the room.
     private Screen NetQuit()
     {
-        bool lobby = _netMatch is { Over: true } && _room?.Reason == RejectReason.None;
+        bool lobby = _netMatch != null && NetToLobby;
         _netMatch = null;
         if (lobby)
         {
@@ -90,7 +93,7 @@ public partial class Game1
         return Screen.Main;
     }
 
-    private string NetReturnHint() => _netMatch is { Over: true } && _room?.Reason == RejectReason.None ? "ENTER: VOLVER A LA SALA" : "ENTER: VOLVER AL MENU";
+    private string NetReturnHint() => NetToLobby ? "ENTER: VOLVER A LA SALA" : _room?.Reason == RejectReason.None ? "ENTER: CERRAR LA SALA" : "ENTER: VOLVER AL MENU";
 
     private void NetSync(float dt)
     {
@@ -118,34 +121,52 @@ public partial class Game1
         }
         if ((_netSend -= dt) > 0f) return;
         _netSend = 0.05f;
-        var relay = new List<int>();
-        if (host) foreach (int id in net.Bodies.Keys) if (id < BotIds && _netAnim.ContainsKey(id)) relay.Add(id);
-        var w = new NetWriter(Msg.State).Int(host ? _bots.Count : 0).Byte((byte)(1 + relay.Count + (host ? _bots.Count : 0)));
-        var me = new NetAnim
+        var ids = new List<int> { net.MySlot };
+        if (host)
         {
-            BodyYaw = _player.Yaw, AimPitch = _player.Pitch, Run = new Vector2(_player.Vel.X, _player.Vel.Z).Length() / 5f, Aim = Aiming ? 1f : 0f,
-            Crouch = _player.Crouching || _player.Prone ? 1f : 0f, Reload = _cur < _weapons.Count && _weapons[_cur].Reloading ? 0.5f : 0f,
-            InAir = !_player.OnGround, Downed = _downed, Seed = net.MySlot * 7919 + 3, VehId = _veh == null ? -1 : _vehicles.IndexOf(_veh), SeatIdx = Math.Max(0, _vehSeat),
-        };
-        Put(w, net.MySlot, _player.Pos, me, (_playerDead ? 0 : 1) | (BrAir ? _brStage == BrStage.Plane ? 8 : 16 : 0), PlayerTeam,
-            _cur < _weapons.Count ? _weapons[_cur].Def : null, _playerHealth);
-        foreach (int id in relay)
+            foreach (int id in net.Bodies.Keys) if (id < BotIds && _netAnim.ContainsKey(id)) ids.Add(id);
+            for (int i = 0; i < _bots.Count; i++) ids.Add(BotIds + i);
+        }
+        for (int at = 0; at < ids.Count; at += 16)   // a datagram holds about 20 soldiers: battle royale's squads take several
+        {
+            int n = Math.Min(16, ids.Count - at);
+            var w = new NetWriter(Msg.State).Int(host ? _bots.Count : 0).Byte((byte)n);
+            for (int k = at; k < at + n; k++) PutId(w, ids[k]);
+            var mine = _vehicles.FindAll(v => at + n >= ids.Count && (host || v.SeatSlot[0] == net.MySlot));
+            w.Byte((byte)mine.Count);
+            foreach (var v in mine)
+                w.Byte((byte)_vehicles.IndexOf(v)).Vec(v.Pos).Float(v.Yaw).Float(v.Pitch).Float(v.Roll).Float(v.Speed).Float(v is Tank t ? t.TurretYaw : 0f).Bool(v.Burnt);
+            if (host) _room.SendToAll(w.ToArray(), false);
+            else _room.SendToHost(w.ToArray(), false);
+        }
+    }
+
+    // One soldier into the state: mine, a member's relayed by the host, or one of the host's bots.
+    private void PutId(NetWriter w, int id)
+    {
+        var net = _netMatch;
+        if (id == net.MySlot)
+        {
+            var me = new NetAnim
+            {
+                BodyYaw = _player.Yaw, AimPitch = _player.Pitch, Run = new Vector2(_player.Vel.X, _player.Vel.Z).Length() / 5f, Aim = Aiming ? 1f : 0f,
+                Crouch = _player.Crouching || _player.Prone ? 1f : 0f, Reload = _cur < _weapons.Count && _weapons[_cur].Reloading ? 0.5f : 0f,
+                InAir = !_player.OnGround, Downed = _downed, Seed = id * 7919 + 3, VehId = _veh == null ? -1 : _vehicles.IndexOf(_veh), SeatIdx = Math.Max(0, _vehSeat),
+            };
+            Put(w, id, _player.Pos, me, (_playerDead ? 0 : 1) | (BrAir ? _brStage == BrStage.Plane ? 8 : 16 : 0), PlayerTeam,
+                _cur < _weapons.Count ? _weapons[_cur].Def : null, _playerHealth);
+        }
+        else if (id < BotIds)
         {
             var b = net.Bodies[id];
             Put(w, id, _netGoal[id], _netAnim[id], (b.Alive ? 1 : 0) | b.Air << 3, b.Team, b.Gun, _netHp.GetValueOrDefault(id, 100f));
         }
-        for (int i = 0; host && i < _bots.Count; i++)
+        else
         {
-            var b = _bots[i];
-            Put(w, BotIds + i, b.Pos, new NetAnim { BodyYaw = b.Yaw, AimPitch = b.AimPitch, Run = b.RunAmount, Aim = b.AimAmount, Crouch = b.CrouchAmount,
+            var b = _bots[id - BotIds];
+            Put(w, id, b.Pos, new NetAnim { BodyYaw = b.Yaw, AimPitch = b.AimPitch, Run = b.RunAmount, Aim = b.AimAmount, Crouch = b.CrouchAmount,
                 Reload = b.Reload, InAir = b.InAir, Seed = b.Seed, VehId = -1 }, (b.Alive ? 1 : 0) | b.Air << 3, b.Team, b.Gun, b.Health);
         }
-        var mine = _vehicles.FindAll(v => host || v.SeatSlot[0] == net.MySlot);
-        w.Byte((byte)mine.Count);
-        foreach (var v in mine)
-            w.Byte((byte)_vehicles.IndexOf(v)).Vec(v.Pos).Float(v.Yaw).Float(v.Pitch).Float(v.Roll).Float(v.Speed).Float(v is Tank t ? t.TurretYaw : 0f).Bool(v.Burnt);
-        if (host) _room.SendToAll(w.ToArray(), false);
-        else _room.SendToHost(w.ToArray(), false);
     }
 
     private static byte U8(float v) => (byte)(MathHelper.Clamp(v, 0f, 1f) * 255f);
