@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using FpsBase.Net;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -240,12 +241,7 @@ public partial class Game1
         if (id < BotIds) net.Pos[id] = pos;
     }
 
-    private int NetAlive()
-    {
-        int n = 0;
-        if (_netMatch != null) foreach (var b in _netMatch.Bodies.Values) if (b.Alive) n++;
-        return n;
-    }
+    private int NetAlive() => _netMatch?.Bodies.Values.Count(b => b.Alive) ?? 0;
 
     private void BodyDown(Bot b)
     {
