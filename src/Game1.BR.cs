@@ -27,7 +27,7 @@ public partial class Game1
     private float ZoneWait => 90f - 15f * _zonePhase;
     private bool InZone(Vector3 p) => Vector2.Distance(new Vector2(p.X, p.Z), _zoneC) <= _zoneR;
     private static string ClockText(string prefix, float t) { int s = Math.Max(0, (int)MathF.Ceiling(t)); return prefix + s / 60 + ":" + (s % 60).ToString("00"); }
-    private int BrAlive() => (_playerDead ? 0 : 1) + _bots.FindAll(b => b.Alive).Count;
+    private int BrAlive() => (_playerDead ? 0 : 1) + _bots.FindAll(b => b.Alive).Count + NetAlive();
     private bool BrFar(Bot b) => Vector3.DistanceSquared(b.Pos, _playerDead && _spec != null ? _spec.Pos : _player.Pos) > FarBot * FarBot;
 
     /// <summary>Dry ground at (x, z): above the water on the terrain, or on a box where there is no terrain.</summary>
@@ -125,7 +125,7 @@ public partial class Game1
         }
         if (_brOver) return;
         if (_playerDead) { _brOver = true; _brPlace = BrAlive() + 1; }
-        else if (!_bots.Exists(b => b.Alive && b.Team != PlayerTeam)) { _brOver = _brWon = true; _brPlace = 1; }
+        else if (_netMatch == null && !_bots.Exists(b => b.Alive && b.Team != PlayerTeam)) { _brOver = _brWon = true; _brPlace = 1; }
     }
 
     /// <summary>Rides the plane to its squad's point (mates jump with the player), falls to its spot, opens at 90 m, lands.</summary>

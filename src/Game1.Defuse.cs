@@ -82,6 +82,7 @@ public partial class Game1
     /// <summary>Buy time, the live round (plant, defuse, wipes, the fuse, the clock), the result, then the next round or ENTER to the menu.</summary>
     internal void UpdateDefuse(float dt, KeyboardState keys)
     {
+        if (_netMatch?.IsHost == false) return;   // a member's phase and clock come from the host
         if (_phase == Phase.Over)
         {
             if (!MatchOver) { if ((_phaseTime -= dt) <= 0f) StartRound(false); }

@@ -147,6 +147,7 @@ public partial class Game1
         float far2 = far * far;
         foreach (var b in _bots)
             if (b.Alive && Vector3.DistanceSquared(b.Pos, eye) < far2) BotModel.Build(_dyn, b);
+        AddNetBodies();
         foreach (var r in Bodies())
             if (Vector3.DistanceSquared(r.Pos, eye) < far2) BotModel.Build(_dyn, r);
         foreach (var v in _vehicles)
@@ -361,6 +362,7 @@ public partial class Game1
         }
         if (_defuse) DrawDefuseHud(s, sm, m, vp);
         DrawVoiceHud(s, sm, vp);
+        DrawNetHud(s, sm, vp);
         if (_invOpen) DrawInventory(s, sm, vp);
         if (_touchMode) DrawTouchPads(vp, false);
     }

@@ -93,6 +93,7 @@ public partial class Game1 : Game
         ResetMatch();
         if (_defuse) StartDefuse();
         if (_br) StartBR(); else if (_range) StartRange();
+        if (_netMatch != null) NetSetup();
         _screen = Screen.Playing;
         _skipMouse = true;
     }
@@ -126,7 +127,7 @@ public partial class Game1 : Game
         _level = null; _player = null; _map = null;
         _bots.Clear(); _vehicles.Clear();
         FreeWorldMesh();
-        _screen = Screen.Main;
+        _screen = NetQuit();
     }
 
     private void Pause()
