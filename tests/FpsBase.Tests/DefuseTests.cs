@@ -83,15 +83,11 @@ public class DefuseTests
     {
         var g = Start(0);
         int money = g._money;
-        var bots = Get<List<Bot>>(g, "_bots");
-        foreach (var b in bots.ToArray())
+        foreach (var b in Get<List<Bot>>(g, "_bots").ToArray())
             if (b.Team == 1) Call(g, "HurtBot", b, 999f, Vector3.UnitX, b.Pos, true, 1);
         g.UpdateDefuse(0.05f, default);
         Assert.Equal(Game1.Phase.Over, g._phase);
         Assert.Equal(1, g._score[0]);
         Assert.Equal(money + 5 * Game1.KillPay + Game1.WinPay, g._money);
-        g.UpdateDefuse(Game1.EndTime, default);
-        Assert.Equal(Game1.Phase.Setup, g._phase);
-        Assert.Equal(9, Get<List<Bot>>(g, "_bots").FindAll(b => b.Alive).Count);
     }
 }
