@@ -56,6 +56,7 @@ public partial class Game1
             _screenManager.Draw(this, _screen, vp);
         }
         _sb.End();
+        if (world && _buyOpen) DrawBuyModels();
         base.Draw(gameTime);
     }
 
@@ -146,6 +147,7 @@ public partial class Game1
         float far2 = far * far;
         foreach (var b in _bots)
             if (b.Alive && Vector3.DistanceSquared(b.Pos, eye) < far2) BotModel.Build(_dyn, b);
+        AddNetBodies();
         foreach (var r in Bodies())
             if (Vector3.DistanceSquared(r.Pos, eye) < far2) BotModel.Build(_dyn, r);
         foreach (var v in _vehicles)
@@ -153,6 +155,8 @@ public partial class Game1
         if (_tpBody != null && !_playerDead && (ThirdPersonView || InVehicle)) BotModel.Build(_dyn, _tpBody);
         AddBloodMeshes();
         AddWorldEffects();
+        if (_defuse) AddDefuseScene();
+        if (_br) AddBrScene(); else if (_range) AddTargets();
     }
 
     private void AddLoot(LootItem it)
@@ -349,13 +353,16 @@ public partial class Game1
         if (_toastTime > 0 && _toast != null)
             PixelFont.DrawCentered(_sb, _px, _toast, cx, hy + lh + 2 * s, s, new Color(255, 230, 140) * Math.Min(1f, _toastTime * 2f));
         if (_downed && !_playerDead) PixelFont.DrawCentered(_sb, _px, "CAIDO: ESPERA QUE UN COMPANERO TE REANIME", cx, m + 30 * s, s, new Color(255, 120, 90));
+        if (_range) DrawRangeHud(s, sm, m);
         if (_br) DrawBrHud(s, sm, m, vp);
         else
         {
             DrawKillFeed(sm, m, vp);
             if (_playerDead) PixelFont.DrawCentered(_sb, _px, SpectatorHint(), cx, vp.Height - 24 * s, sm, new Color(200, 205, 215));
         }
+        if (_defuse) DrawDefuseHud(s, sm, m, vp);
         DrawVoiceHud(s, sm, vp);
+        DrawNetHud(s, sm, vp);
         if (_invOpen) DrawInventory(s, sm, vp);
         if (_touchMode) DrawTouchPads(vp, false);
     }
