@@ -14,7 +14,8 @@ public class DefuseTests
 
     static Game1 Start(int team, bool live = true)
     {
-        var g = new Game1 { _defuse = true, _defuseTeam = team };
+        var g = Games.New();
+        g._defuse = true; g._defuseTeam = team;
         Call(g, "StartGame", WorldGen.Generate(new GeneratorData { Biome = "verde", Seed = 7, Size = 500 }, null));
         if (live) g.UpdateDefuse(Game1.SetupTime + 0.1f, default);
         return g;

@@ -6,6 +6,16 @@ using FpsBase;
 using Microsoft.Xna.Framework;
 using Xunit;
 
+// MonoGame's native start-up (SDL, OpenAL) is not safe from several threads at once: the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Every test's game stays referenced to the end of the run, so no game's finalizer shuts SDL down under the next one.
+public static class Games
+{
+    static readonly List<Game1> Alive = new();
+    public static Game1 New() { var g = new Game1(); Alive.Add(g); return g; }
+}
+
 // Game1's match without a window: StartGame on a generated map, then its gameplay members called directly.
 public class GameTests
 {
@@ -18,7 +28,8 @@ public class GameTests
 
     static Game1 Start()
     {
-        var g = new Game1();
+        var g = Games.New();
+        typeof(Game1).GetField("_rng", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(g, new Random(3));   // placements repeat run to run
         Call(g, "StartGame", WorldGen.Generate(new GeneratorData { Biome = "verde", Seed = 7, Size = 500 }, null));
         return g;
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using FpsBase;
 using Microsoft.Xna.Framework;
@@ -18,7 +19,8 @@ public class ModeTests
 
     static Game1 Start(string mode)
     {
-        var g = new Game1();
+        var g = Games.New();
+        typeof(Game1).GetField("_rng", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(g, new Random(3));   // placements repeat run to run
         Set(g, mode, true);
         Call(g, "StartGame", WorldGen.Generate(new GeneratorData { Biome = "verde", Seed = 7, Size = 500 }, null));
         return g;
@@ -104,9 +106,10 @@ public class ModeTests
     {
         var g = Start("_range");
         Assert.Empty(Get<List<Bot>>(g, "_bots"));
-        var tg = Get<IList>(g, "_targets")[1];
         var p = Get<Player>(g, "_player");
-        var d = Get<Vector3>(tg, "Pos") + Vector3.Up * 1.25f - p.EyePosition;
+        Vector3 D(object t) => Get<Vector3>(t, "Pos") + Vector3.Up * 1.25f - p.EyePosition;
+        var tg = Get<IList>(g, "_targets").Cast<object>().First(t => !Get<Level>(g, "_level").Grid.Cast(p.EyePosition, Vector3.Normalize(D(t)), D(t).Length(), out _));
+        var d = D(tg);
         p.Yaw = MathF.Atan2(-d.X, -d.Z);
         p.Pitch = MathF.Atan2(d.Y, new Vector2(d.X, d.Z).Length());
         Call(g, "Shoot", WeaponDefs.Awp);

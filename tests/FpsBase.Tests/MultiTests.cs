@@ -102,7 +102,7 @@ public class MultiTests
     {
         var room = Room.Open(new Wire(), new RoomConfig(), "A", "a", -1);
         foreach (var id in new[] { "b", "c" }) room.Authority.Admit(new object(), RoomConfig.CurrentProtocol, id, id, "", -1, out _);
-        var g = new Game1();
+        var g = Games.New();
         Set(g, "_room", room);
         Set(g, "_netMatch", new NetMatch(room));
         var jeep = new Jeep(Vector3.Zero, 0f);
@@ -129,7 +129,7 @@ public class MultiTests
         net.Pos[1] = new Vector3(10f, 0f, 0f);
         net.Pos[2] = new Vector3(80f, 0f, 0f);
         net.Pos[3] = Vector3.Zero;
-        var g = new Game1();
+        var g = Games.New();
         Set(g, "_room", room);
         Set(g, "_netMatch", net);
         Call(g, "RelayVoice", 3, Vector3.Zero, new byte[] { 1, 2 }, null);
