@@ -299,7 +299,7 @@ public partial class Game1
         if (_damageFlash > 0) _sb.Draw(_px, vp.Bounds, new Color(160, 0, 0) * Math.Min(0.45f, _damageFlash));
         if (_daze > 0) _sb.Draw(_px, vp.Bounds, Color.White * Math.Min(1f, _daze));
         var w = _cur < _weapons.Count ? _weapons[_cur] : null;
-        if (_zoom && w?.Def.Zoom >= 3f)   // scope: black round the sight, with its cross
+        if (_zoom)   // scope: black round the sight, with its cross
         {
             int r = vp.Height * 9 / 20;
             Fill(0, 0, cx - r, vp.Height, Color.Black); Fill(cx + r, 0, cx, vp.Height, Color.Black);

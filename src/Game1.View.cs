@@ -83,7 +83,7 @@ public partial class Game1
             float move = MathF.Min(1f, new Vector2(_player.Vel.X, _player.Vel.Z).Length() / 6f) * (_player.OnGround ? 1f : 0f);
             eye.Y += MathF.Abs(MathF.Sin(_sprintBob * 1.6f)) * 0.05f * move - _landDip;
             var w = _weapons[_cur];
-            if (_zoom && w.Def.Zoom > 1f) fovDeg = Fov / w.Def.Zoom;
+            if (_zoom) fovDeg = Fov * w.Def.Zoom;
             else fovDeg = Fov - 12f * _aimBlend;
             if (_tpBlend > 0f)
             {

@@ -26,7 +26,7 @@ public class WeaponDef
     public string Id, Name;
     public int Price;
     public Box[] Parts;                  // model boxes in hand space, barrel along -Z
-    public float Zoom = 1f;              // 1 = no scope
+    public float Zoom;                   // scope: field of view (and look speed) times this; 0 = no scope
     public bool Automatic, IsGun, Melee;
     public GrenadeKind Grenade;
     public AmmoType Ammo;
@@ -40,7 +40,7 @@ public static class WeaponDefs
     private static readonly Color Black = new(40, 40, 44), Steel = new(96, 100, 108), Wood = new(120, 80, 48), Olive = new(86, 96, 62), Tan = new(178, 150, 104);
 
     private static WeaponDef Gun(string id, string name, int price, AmmoType ammo, float dmg, float interval, float spread, int mag, int reserve,
-        float reload, float range, float recoil, bool auto, float len, float barrel, bool stock, Color body, float zoom = 1f, int pellets = 1)
+        float reload, float range, float recoil, bool auto, float len, float barrel, bool stock, Color body, float zoom = 0f, int pellets = 1)
     {
         var parts = new List<Box>
         {
@@ -50,7 +50,7 @@ public static class WeaponDefs
         };
         if (mag > 1) parts.Add(new(new Vector3(-0.014f, -0.12f, -len * 0.55f), new Vector3(0.014f, -0.02f, -len * 0.55f + 0.04f), Black));
         if (stock) parts.Add(new(new Vector3(-0.018f, -0.06f, 0.04f), new Vector3(0.018f, 0.03f, 0.26f), body));
-        if (zoom > 1f) parts.Add(new(new Vector3(-0.02f, 0.035f, -len * 0.7f), new Vector3(0.02f, 0.075f, -len * 0.2f), Black));
+        if (zoom > 0f) parts.Add(new(new Vector3(-0.02f, 0.035f, -len * 0.7f), new Vector3(0.02f, 0.075f, -len * 0.2f), Black));
         return new WeaponDef
         {
             Id = id, Name = name, Price = price, Parts = parts.ToArray(), Zoom = zoom, Automatic = auto, IsGun = true, Ammo = ammo,
@@ -73,15 +73,15 @@ public static class WeaponDefs
     public static readonly WeaponDef Smg = Gun("smg", "SUBFUSIL", 1200, AmmoType.Light, 20, 0.075f, 0.03f, 30, 120, 2.0f, 70, 0.02f, true, 0.3f, 0.06f, true, Black);
     public static readonly WeaponDef Mac10 = Gun("mac10", "MAC-10", 1050, AmmoType.Light, 18, 0.065f, 0.04f, 30, 100, 1.8f, 60, 0.02f, true, 0.22f, 0.04f, false, Steel);
     public static readonly WeaponDef P90 = Gun("p90", "P90", 2350, AmmoType.Light, 21, 0.07f, 0.03f, 50, 100, 2.8f, 75, 0.018f, true, 0.34f, 0.04f, true, Olive);
-    public static readonly WeaponDef Shotgun = Gun("shotgun", "ESCOPETA", 1100, AmmoType.Light, 14, 0.9f, 0.08f, 6, 24, 2.6f, 30, 0.1f, false, 0.45f, 0.2f, true, Wood, 1f, 9);
-    public static readonly WeaponDef Xm1014 = Gun("xm1014", "XM1014", 2000, AmmoType.Light, 12, 0.35f, 0.09f, 7, 28, 2.6f, 30, 0.08f, true, 0.45f, 0.18f, true, Black, 1f, 8);
+    public static readonly WeaponDef Shotgun = Gun("shotgun", "ESCOPETA", 1100, AmmoType.Light, 14, 0.9f, 0.08f, 6, 24, 2.6f, 30, 0.1f, false, 0.45f, 0.2f, true, Wood, 0f, 9);
+    public static readonly WeaponDef Xm1014 = Gun("xm1014", "XM1014", 2000, AmmoType.Light, 12, 0.35f, 0.09f, 7, 28, 2.6f, 30, 0.08f, true, 0.45f, 0.18f, true, Black, 0f, 8);
     public static readonly WeaponDef Rifle = Gun("rifle", "FUSIL", 2700, AmmoType.Rifle, 30, 0.1f, 0.018f, 30, 90, 2.4f, 200, 0.03f, true, 0.45f, 0.16f, true, Olive);
     public static readonly WeaponDef Ak47 = Gun("ak47", "AK-47", 2700, AmmoType.Rifle, 34, 0.1f, 0.02f, 30, 90, 2.5f, 200, 0.035f, true, 0.45f, 0.16f, true, Wood);
     public static readonly WeaponDef M4a4 = Gun("m4a4", "M4A4", 3100, AmmoType.Rifle, 31, 0.09f, 0.016f, 30, 90, 2.3f, 200, 0.028f, true, 0.44f, 0.15f, true, Black);
     public static readonly WeaponDef Lmg = Gun("lmg", "AMETRALLADORA", 5200, AmmoType.Rifle, 30, 0.08f, 0.035f, 100, 200, 4.5f, 180, 0.03f, true, 0.55f, 0.2f, true, Olive);
-    public static readonly WeaponDef Ssg08 = Gun("ssg08", "SSG 08", 1700, AmmoType.Sniper, 88, 1.1f, 0.004f, 10, 30, 3.0f, 400, 0.1f, false, 0.5f, 0.22f, true, Steel, 3f);
-    public static readonly WeaponDef Awp = Gun("awp", "AWP", 4750, AmmoType.Sniper, 115, 1.5f, 0.002f, 5, 20, 3.6f, 500, 0.14f, false, 0.55f, 0.25f, true, Olive, 4f);
-    public static readonly WeaponDef Sniper = Gun("sniper", "FRANCOTIRADOR", 4000, AmmoType.Sniper, 100, 1.3f, 0.003f, 5, 20, 3.2f, 500, 0.12f, false, 0.55f, 0.25f, true, Tan, 4f);
+    public static readonly WeaponDef Ssg08 = Gun("ssg08", "SSG 08", 1700, AmmoType.Sniper, 88, 1.1f, 0.004f, 10, 30, 3.0f, 400, 0.1f, false, 0.5f, 0.22f, true, Steel, 0.33f);
+    public static readonly WeaponDef Awp = Gun("awp", "AWP", 4750, AmmoType.Sniper, 115, 1.5f, 0.002f, 5, 20, 3.6f, 500, 0.14f, false, 0.55f, 0.25f, true, Olive, 0.25f);
+    public static readonly WeaponDef Sniper = Gun("sniper", "FRANCOTIRADOR", 4000, AmmoType.Sniper, 100, 1.3f, 0.003f, 5, 20, 3.2f, 500, 0.12f, false, 0.55f, 0.25f, true, Tan, 0.25f);
     public static readonly WeaponDef Rpg = Gun("rpg", "RPG", 4500, AmmoType.Rocket, 120, 1.5f, 0.005f, 1, 3, 3.0f, 300, 0.15f, false, 0.6f, 0.3f, false, Olive);
     public static readonly WeaponDef Knife = new()
     {
