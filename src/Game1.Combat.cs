@@ -338,16 +338,17 @@ public partial class Game1
         _level.PropsNear(p.X - radius, p.Z - radius, p.X + radius, p.Z + radius, _propsNear);
         foreach (var pr in _propsNear.ToArray())
             if (pr.Alive && pr.IsGlass && Vector3.Distance((pr.Min + pr.Max) * 0.5f, p) < radius * 0.6f) BreakProp(pr);
-        foreach (var b in _bots)
-        {
-            var at = b.Pos + Vector3.Up * 0.9f;
-            float d = Vector3.Distance(at, c);
-            if (b.Alive && d < radius && (b.Team != team || b == owner) && Clear(c, at)) HurtBot(b, dmg * (1f - d / radius), at - c, at, owner == null && team == PlayerTeam, 1);
-        }
         foreach (var v in _vehicles)
         {
             float d = Vector3.Distance(v.Center, c);
             if (d < radius + 2f) HurtVehicle(v, dmg * 2f * (1f - d / (radius + 2f)));
+        }
+        if (dmg <= 0f || _netMatch?.Bodies.ContainsValue(owner) == true) return;   // another machine's blast: it judges the soldiers
+        foreach (var b in AllBots)
+        {
+            var at = b.Pos + Vector3.Up * 0.9f;
+            float d = Vector3.Distance(at, c);
+            if (b.Alive && d < radius && (b.Team != team || b == owner) && Clear(c, at)) HurtBot(b, dmg * (1f - d / radius), at - c, at, owner == null && team == PlayerTeam, 1);
         }
         float dp = Vector3.Distance(PlayerChest, c);
         if (InVehicle || dp >= radius || !Clear(c, PlayerChest)) return;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using FpsBase.Net;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -55,7 +56,8 @@ public partial class Game1
         }
         _bots.Clear(); _botFrom.Clear(); _corpses.Clear(); _grenades.Clear(); _clouds.Clear(); _stepFrom.Clear();
         ClearBlood();
-        for (int i = 0; i < 9; i++)
+        if (_netMatch != null) foreach (var m in _room.Members) { _netSpawned.Add(m.Slot); _netHp[m.Slot] = 100f; }
+        for (int i = 0; i < (_netMatch?.IsHost == false ? 0 : 9); i++)
         {
             int t = i < 4 ? PlayerTeam : 1 - PlayerTeam;
             _bots.Add(new Bot(LandSpot(_teamSpawn[t], 2f, 12f, 0f), 0f, t, BotGuns[_rng.Next(_rounds == 0 ? 2 : BotGuns.Length)], _rng.Next()));
@@ -69,8 +71,35 @@ public partial class Game1
     private int TeamAlive(int t)
     {
         int n = t == PlayerTeam && !_playerDead && !_downed ? 1 : 0;
-        foreach (var b in _bots) if (b.Alive && b.Team == t) n++;
+        foreach (var b in AllBots) if (b.Alive && b.Team == t) n++;
         return n;
+    }
+
+    private bool ActDone => _playerActing && _actTime >= NeedTime(PlayerTeam == 0, _kit);
+
+    // A member's full USE bar (flag 32 of its state): the host plants or defuses for it.
+    private void NetActDone(Bot b)
+    {
+        if (!_defuse || _phase != Phase.Live || (b.Team == 0) == _bombSet) return;
+        if (_bombSet) EndRound(1, "BOMBA DESACTIVADA");
+        else Plant(b.Pos);
+    }
+
+    // The host's bomb and rounds on a member: a new round starts as offline, the blast is seen and heard, the round pays.
+    private void TakeDefuse(NetReader r, Phase ph, float pt)
+    {
+        bool set = r.Bool();
+        var at = r.Vec();
+        float left = r.Float();
+        int rounds = r.Int();
+        _score[0] = r.Byte(); _score[1] = r.Byte(); _winner = r.Byte(); _why = r.Str(24);
+        if (!_defuse) return;
+        if (rounds != _rounds) { StartRound(false); _rounds = rounds; }
+        if (ActDone && (set != _bombSet || ph == Phase.Over)) Earn(PlantPay);
+        if (ph == Phase.Over && _phase != Phase.Over) Earn(_winner == PlayerTeam ? WinPay : LosePay);
+        if (set && !_bombSet) Toast("BOMBA PLANTADA");
+        if (_bombSet && _bombTime > 0f && left <= 0f) Explode(at, 30f, 0f, null, -1, true);
+        _bombSet = set; _bombPos = at; _bombTime = left; _phase = ph; _phaseTime = pt;
     }
 
     private bool CanAct => !_playerDead && !_downed && !_knocked && !InVehicle && (PlayerTeam == 0
@@ -82,7 +111,15 @@ public partial class Game1
     /// <summary>Buy time, the live round (plant, defuse, wipes, the fuse, the clock), the result, then the next round or ENTER to the menu.</summary>
     internal void UpdateDefuse(float dt, KeyboardState keys)
     {
-        if (_netMatch?.IsHost == false) return;   // a member's phase and clock come from the host
+        if (_netMatch?.IsHost == false)   // a member's rounds and bomb come from the host, which plants or defuses when its USE bar is full
+        {
+            if (_kills > _paidKills) { Earn((_kills - _paidKills) * KillPay); _paidKills = _kills; }
+            _playerActing = _phase == Phase.Live && keys.IsKeyDown(_settings.Key("use")) && CanAct;
+            _actTime = _playerActing ? MathF.Min(_actTime + dt, NeedTime(PlayerTeam == 0, _kit)) : 0f;
+            if (_phase == Phase.Live && _bombSet && (_beep -= dt) <= 0f) { _beep = BeepLen; PlayAt(Sfx.DryFire, _bombPos, 40f, 0.8f); }
+            if (_phase == Phase.Over && MatchOver && keys.IsKeyDown(Keys.Enter) && _prevKeys.IsKeyUp(Keys.Enter)) GoMain();
+            return;
+        }
         if (_phase == Phase.Over)
         {
             if (!MatchOver) { if ((_phaseTime -= dt) <= 0f) StartRound(false); }

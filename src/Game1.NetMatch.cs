@@ -32,6 +32,7 @@ public partial class Game1
 
     private int MySlotId => _netMatch?.MySlot ?? 0;
     private bool NetRespawns => !_br && !_defuse;
+    private IEnumerable<Bot> AllBots => _netMatch == null ? _bots : _bots.Concat(_netMatch.Bodies.Values);
 
     private void UpdateNetwork(float dt)
     {
@@ -118,7 +119,8 @@ public partial class Game1
         {
             _netModeSend = 0.25f;
             _room.SendToAll(new NetWriter(Msg.Mode).Float(_planeT).Vec(new Vector3(_zoneC, _zoneR)).Vec(new Vector3(_zoneToC, _zoneToR))
-                .Float(_zoneTime).Int(_zonePhase).Bool(_zoneClosing).Byte((byte)_phase).Float(_phaseTime).ToArray(), false);
+                .Float(_zoneTime).Int(_zonePhase).Bool(_zoneClosing).Byte((byte)_phase).Float(_phaseTime)
+                .Bool(_bombSet).Vec(_bombPos).Float(_bombTime).Int(_rounds).Byte((byte)_score[0]).Byte((byte)_score[1]).Byte((byte)_winner).Str(_why).ToArray(), false);
         }
         if ((_netSend -= dt) > 0f) return;
         _netSend = 0.05f;
@@ -154,7 +156,7 @@ public partial class Game1
                 Crouch = _player.Crouching || _player.Prone ? 1f : 0f, Reload = _cur < _weapons.Count && _weapons[_cur].Reloading ? 0.5f : 0f,
                 InAir = !_player.OnGround, Downed = _downed, Seed = id * 7919 + 3, VehId = _veh == null ? -1 : _vehicles.IndexOf(_veh), SeatIdx = Math.Max(0, _vehSeat),
             };
-            Put(w, id, _player.Pos, me, (_playerDead ? 0 : 1) | (BrAir ? _brStage == BrStage.Plane ? 8 : 16 : 0), PlayerTeam,
+            Put(w, id, _player.Pos, me, (_playerDead ? 0 : 1) | (BrAir ? _brStage == BrStage.Plane ? 8 : 16 : 0) | (ActDone ? 32 : 0), PlayerTeam,
                 _cur < _weapons.Count ? _weapons[_cur].Def : null, _playerHealth);
         }
         else if (id < BotIds)
@@ -221,6 +223,7 @@ public partial class Game1
         {
             _netAnim[id] = a;
             if (!alive && b.Alive) NetKill(id, -1);                               // died on its own side: a fall, a fire
+            else if ((flags & 32) != 0 && b.Alive) NetActDone(b);
             else if (alive && !b.Alive && _netSpawned.Remove(id)) { b.Alive = true; b.Pos = pos; }
             if (_netClock - _netHitAt.GetValueOrDefault(id, -9) > 1) _netHp[id] = hp;
         }
@@ -230,7 +233,7 @@ public partial class Game1
             else BodyDown(b);
         }
         b.Yaw = a.BodyYaw; b.AimPitch = a.AimPitch; b.RunAmount = a.Run; b.AimAmount = a.Aim; b.CrouchAmount = a.Crouch;
-        b.Reload = a.Reload; b.InAir = a.InAir; b.Gun = gun; b.Air = flags >> 3; b.Seat = 0f;
+        b.Reload = a.Reload; b.InAir = a.InAir; b.Gun = gun; b.Air = flags >> 3 & 3; b.Seat = 0f;
         if (a.VehId >= 0 && a.VehId < _vehicles.Count)
         {
             var v = _vehicles[a.VehId];
@@ -411,7 +414,7 @@ public partial class Game1
             foreach (var m in _room.Members)
                 if (m != from) _room.SendTo(m, new NetWriter(Msg.Fire).Int(from.Slot).Byte((byte)i).Vec(o).Vec(dir).Byte((byte)team).ToArray());
         if (slot == MySlotId || i >= _vehicles.Count || _vehicles[i] is not Tank t) return;
-        _rockets.Add(new Rocket { Pos = o, Vel = dir * ShellSpeed, Team = team, Life = 5f, Puff = 1f, Shell = true, Ignore = t });
+        _rockets.Add(new Rocket { Pos = o, Vel = dir * ShellSpeed, Team = team, Life = 5f, Puff = 1f, Shell = true, Ignore = t, Owner = _netMatch.Bodies.GetValueOrDefault(slot) });
         t.Recoil = 1f;
         PlayAt(Sfx.Explosion, o, 300f, 0.8f);
     }
@@ -439,8 +442,9 @@ public partial class Game1
                 _planeT = r.Float();
                 var z = r.Vec(); var zt = r.Vec();
                 _zoneC = new Vector2(z.X, z.Y); _zoneR = z.Z; _zoneToC = new Vector2(zt.X, zt.Y); _zoneToR = zt.Z;
-                _zoneTime = r.Float(); _zonePhase = r.Int(); _zoneClosing = r.Bool(); _phase = (Phase)r.Byte(); _phaseTime = r.Float();
+                _zoneTime = r.Float(); _zonePhase = r.Int(); _zoneClosing = r.Bool();
                 if (_br) _planePos = _planeStart + _planeDir * (_planeLen * _planeT);
+                TakeDefuse(r, (Phase)r.Byte(), r.Float());
                 break;
         }
         return true;

@@ -42,10 +42,10 @@ public class MultiTests
     }
 
     // A host and a member through the lobby into a started practice match.
-    static (Game1, Game1) Match()
+    static (Game1, Game1) Match(int mode = 0)
     {
         Game1 host = new(), client = new();
-        Call(host, "NetHost", new RoomConfig { Capacity = 4, MapSeed = 3 });
+        Call(host, "NetHost", new RoomConfig { Capacity = 4, MapSeed = 3, Mode = mode });
         var room = (Room)Get(host, "_room");
         Call(client, "NetJoin", "127.0.0.1", ((LanTransport)room.Transport).Port);
         Assert.True(Pump(() => room.Members.Count == 2, host, client));
@@ -94,6 +94,16 @@ public class MultiTests
         Assert.True(Pump(() => (bool)Get(client, "_playerDead"), host, client));
         Assert.Contains("> TU", Feed(client));
         Assert.True(Pump(() => !(bool)Get(client, "_playerDead") && body.Alive, host, client));
+        Close(host, client);
+    }
+
+    [Fact]
+    public void TheHostsPlantedBombReachesTheMember()
+    {
+        var (host, client) = Match(2);
+        var at = new Vector3(5f, 2f, 7f);
+        host.Plant(at);
+        Assert.True(Pump(() => client._bombSet && (Vector3)Get(client, "_bombPos") == at && (float)Get(client, "_bombTime") > 0f, host, client));
         Close(host, client);
     }
 
