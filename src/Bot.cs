@@ -10,7 +10,7 @@ public class Bot
     public const float SightRange = 80f, WalkSpeed = 2.2f, RunSpeed = 4.5f, TurnRate = 5f, RespawnDelay = 5f, Reaction = 0.4f;
     public Vector3 Pos, SeatHandL, SeatHandR;
     public float Yaw, AimPitch, AnimTime, VelY, Vault, RunAmount, AimAmount, CrouchAmount, ActionAmount, LookYaw = float.NaN,
-        Mouth, MouthHold, MouthTarget, Seat, SeatLook, Reload, Health = 100f;
+        Mouth, MouthHold, MouthTarget, Seat, SeatLook, Reload, Health = 100f, Down, Revive;
     public bool Alive = true, InAir, SeatHands, HideHead;
     public int Air, Team, Seed, Mag, Nades = 2;
     public Matrix SeatFrame = Matrix.Identity;
@@ -40,17 +40,20 @@ public class Bot
     public Vector3 BodyMin => Pos - new Vector3(0.3f, 0f, 0.3f);
     public Vector3 BodyMax => Pos + new Vector3(0.3f, Height, 0.3f);
     /// <summary>Where it sees and shoots from.</summary>
+    /// <summary>Alive and not downed (Down: seconds left to bleed out).</summary>
+    public bool Up => Alive && Down <= 0f;
     public Vector3 Eye => Pos + Vector3.Up * (Height - 0.2f);
     Vector3 Chest => Pos + Vector3.Up * (Height - 0.45f);
     bool Engaged => _player || _target != null;
 
-    /// <summary>A hit in a zone (0 head, 1 body, 2 legs) taken through its kit; true when this one kills it.</summary>
-    public bool Damage(float amount, int zone, Vector3 push)
+    /// <summary>A hit in a zone (0 head, 1 body, 2 legs) taken through its kit; lethal downs it when it may go down, a hit while down kills; true when this one kills it.</summary>
+    public bool Damage(float amount, int zone, Vector3 push, bool mayDown = false)
     {
         if (!Alive) return false;
-        Health -= Kit.Absorb(zone, amount);
-        if (Health > 0f) return false;
-        Alive = false; _corpse = true; _push = push;
+        if (Down <= 0f && (Health -= Kit.Absorb(zone, amount)) > 0f) return false;
+        Health = 0f;
+        if (Down <= 0f && mayDown) { Down = 30f; Revive = 0f; _path.Clear(); return false; }
+        Alive = false; Down = 0f; _corpse = true; _push = push;
         return true;
     }
 
@@ -66,6 +69,7 @@ public class Bot
         BotModel.Ground = ctx.Nav;
         var r = ctx.Rng ?? _rng;
         if (!Alive) { Dead(dt, ctx); return; }
+        if (Down > 0f) { if ((Down -= dt) <= 0f) Alive = !(_corpse = true); CrouchAmount = 1f; AimAmount = RunAmount = 0f; Animate(dt); return; }
         _think -= dt; _fireCd -= dt; _nadeCd -= dt;
         ActionAmount = MathF.Max(0f, ActionAmount - dt * 2f);
         if (Reload > 0f && (Reload += dt / Gun.ReloadTime) >= 1f) { Reload = 0f; Mag = Gun.MagSize; }

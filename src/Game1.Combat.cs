@@ -106,7 +106,7 @@ public partial class Game1
         if (!b.Alive) return;
         SpillBlood(at, dir, dmg, b.Health <= dmg);
         if (byPlayer) { _hitMarker = 0.25f; Sfx.Play(Sfx.Hit, 0.5f); }
-        if (!b.Damage(dmg, zone, dir * 2f)) return;
+        if (!b.Damage(dmg, zone, dir * 2f, b.Team == PlayerTeam && !_br && (!_playerDead && !_downed || _bots.Exists(o => o.Up && o != b && o.Team == PlayerTeam)))) return;
         if (byPlayer && b.Team != PlayerTeam) _kills++;
         Feed((byPlayer ? "TU > " : "> ") + BotName(b));
     }
@@ -127,7 +127,7 @@ public partial class Game1
         if (_downed) { if ((_downHp -= dmg) <= 0f) Die(); return; }
         if ((_playerHealth -= dmg) > 0f) return;
         _playerHealth = 0f;
-        if (_br || !_bots.Exists(b => b.Alive && b.Team == PlayerTeam)) { Die(); return; }
+        if (_br || !_bots.Exists(b => b.Up && b.Team == PlayerTeam)) { Die(); return; }
         if (InVehicle) LeaveVehicleNow();
         _downed = true; _downHp = DownMax; _downT = _reviveT = 0f;
         CancelGrenadeHold();
@@ -181,39 +181,54 @@ public partial class Game1
         RespawnPlayer();
     }
 
-    // Downed: bleeding out, while the nearest mate comes over and kneels by you until you are up.
+    // Downed (you or a mate bot): bleeding out, while the nearest mate comes over and kneels by you until you are up.
     private void UpdateDowned(float dt)
     {
+        foreach (var b in _bots) if (b.Down > 0f && b.Team == PlayerTeam && Tend(b.Pos, ref b.Revive, dt)) { b.Down = 0f; b.Health = 30f; }
         if (!_downed || _playerDead) return;
         _downT += dt;
         if ((_downHp -= dt * 4f) <= 0f) { Die(); return; }
+        if (!Tend(_player.Pos, ref _reviveT, dt)) return;
+        _downed = false;
+        _playerHealth = 30f;
+        Toast("TE LEVANTARON");
+    }
+
+    // The nearest mate on its feet within 30 m runs to `at` and kneels there; true once it has knelt for 3 s (t).
+    private bool Tend(Vector3 at, ref float t, float dt)
+    {
         Bot mate = null;
         float best = 30f;
         foreach (var b in _bots)
-            if (b.Alive && b.Team == PlayerTeam && Vector3.Distance(b.Pos, _player.Pos) < best) { best = Vector3.Distance(b.Pos, _player.Pos); mate = b; }
-        if (mate == null) return;
-        var to = _player.Pos - mate.Pos; to.Y = 0f;
+            if (b.Up && b.Team == PlayerTeam && Vector3.Distance(b.Pos, at) < best) { best = Vector3.Distance(b.Pos, at); mate = b; }
+        if (mate == null) return false;
+        var to = at - mate.Pos; to.Y = 0f;
         mate.Yaw = MathF.Atan2(-to.X, -to.Z);
         if (best > 1.2f)
         {
             var p = mate.Pos + Vector3.Normalize(to) * MathF.Min(best - 1f, Bot.RunSpeed * dt);
             float g = _nav.GroundHeight(p.X, p.Z, mate.Pos.Y + NavGrid.StepUp);
             if (!float.IsNegativeInfinity(g)) mate.Pos = new Vector3(p.X, g, p.Z);
-            _reviveT = 0f;
-            return;
+            t = 0f;
+            return false;
         }
         mate.ActionAmount = 1f;
-        if ((_reviveT += dt) < 3f) return;
-        _downed = false;
-        _playerHealth = 30f;
-        Toast("TE LEVANTARON");
+        return (t += dt) >= 3f;
     }
 
-    // Reviving another player with USE; offline nobody else goes down (the network match brings downed players).
+    // Holding USE by the nearest downed mate bot (within 1.5 m) for 3 s revives it; true while reviving.
     private bool UpdateRevive(float dt, bool use)
     {
         _reviveNear = -1;
-        return false;
+        if (_downed || _playerDead) return false;
+        float best = 1.5f;
+        for (int i = 0; i < _bots.Count; i++)
+            if (_bots[i].Down > 0f && _bots[i].Team == PlayerTeam && Vector3.Distance(_bots[i].Pos, _player.Pos) < best) { best = Vector3.Distance(_bots[i].Pos, _player.Pos); _reviveNear = i; }
+        if (_reviveNear < 0 || !use) { _reviveT = 0f; return false; }
+        if ((_reviveT += dt) < 3f) return true;
+        _bots[_reviveNear].Down = _reviveT = 0f; _bots[_reviveNear].Health = 30f;
+        Toast("COMPANERO REVIVIDO");
+        return true;
     }
 
     private void Knock(Vector3 push)

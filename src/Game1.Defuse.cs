@@ -69,7 +69,7 @@ public partial class Game1
     private int TeamAlive(int t)
     {
         int n = t == PlayerTeam && !_playerDead && !_downed ? 1 : 0;
-        foreach (var b in _bots) if (b.Alive && b.Team == t) n++;
+        foreach (var b in _bots) if (b.Up && b.Team == t) n++;
         return n;
     }
 

@@ -349,6 +349,7 @@ public partial class Game1
         if (InVehicle) hint = _veh is Tank ? use + ": BAJAR   " + door + ": ASOMARSE   CLICK: DISPARAR" : use + ": BAJAR";
         else if (_aimVeh != null) hint = (_aimNear ? use + (_aimVeh is Tank ? ": SUBIR AL TANQUE   " : ": SUBIR   ") : "") + (_aimVeh is Tank ? "" : door + ": PUERTA");
         else if (_nearLoot != null) hint = use + ": " + _nearLoot.Label();
+        if (_reviveNear >= 0) hint = _reviveT > 0f ? "REVIVIENDO " + (int)(_reviveT * 33.4f) + "%" : use + ": REVIVIR";
         if (!string.IsNullOrEmpty(hint) && !_playerDead) PixelFont.DrawCentered(_sb, _px, hint, cx, hy, sm, Color.White);
         if (_toastTime > 0 && _toast != null)
             PixelFont.DrawCentered(_sb, _px, _toast, cx, hy + lh + 2 * s, s, new Color(255, 230, 140) * Math.Min(1f, _toastTime * 2f));

@@ -227,4 +227,21 @@ public class GameTests
         Call(g, "HurtPlayer", 150f, p.Pos, 1);
         Assert.True(g._playerDead);
     }
+
+    [Fact]
+    public void AMateBotDownedByLethalDamageIsRevivedWithUseAndDiesWithNoMateAlive()
+    {
+        var g = Start();
+        var p = Alone(g);
+        var mate = new Bot(p.Pos + Vector3.UnitX, 0f, 0, WeaponDefs.Rifle, 3);
+        Get<List<Bot>>(g, "_bots").Add(mate);
+        Call(g, "HurtBot", mate, 150f, Vector3.UnitX, mate.Pos, false, 1);
+        Assert.True(mate.Alive && mate.Down > 0f);
+        for (int i = 0; i < 40 && !mate.Up; i++) Assert.True((bool)Call(g, "UpdateRevive", 0.1f, true));
+        Assert.True(mate.Up && mate.Health > 0f);
+
+        g._playerDead = true;
+        Call(g, "HurtBot", mate, 150f, Vector3.UnitX, mate.Pos, false, 1);
+        Assert.False(mate.Alive);
+    }
 }
