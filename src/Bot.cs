@@ -69,7 +69,7 @@ public class Bot
         BotModel.Ground = ctx.Nav;
         var r = ctx.Rng ?? _rng;
         if (!Alive) { Dead(dt, ctx); return; }
-        if (Down > 0f) { if ((Down -= dt) <= 0f) Alive = !(_corpse = true); CrouchAmount = 1f; AimAmount = RunAmount = 0f; Animate(dt); return; }
+        if (Down > 0f) { if ((Down -= dt) <= 0f) Alive = !(_corpse = true); CrouchAmount = 1f; AimAmount = RunAmount = 0f; Move(Vector3.Zero, dt, ctx); Animate(dt); return; }
         _think -= dt; _fireCd -= dt; _nadeCd -= dt;
         ActionAmount = MathF.Max(0f, ActionAmount - dt * 2f);
         if (Reload > 0f && (Reload += dt / Gun.ReloadTime) >= 1f) { Reload = 0f; Mag = Gun.MagSize; }

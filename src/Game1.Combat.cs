@@ -204,14 +204,13 @@ public partial class Game1
         if (mate == null) return false;
         var to = at - mate.Pos; to.Y = 0f;
         mate.Yaw = MathF.Atan2(-to.X, -to.Z);
-        if (best > 1.2f)
+        if (best > 1f)
         {
             var p = mate.Pos + Vector3.Normalize(to) * MathF.Min(best - 1f, Bot.RunSpeed * dt);
             float g = _nav.GroundHeight(p.X, p.Z, mate.Pos.Y + NavGrid.StepUp);
             if (!float.IsNegativeInfinity(g)) mate.Pos = new Vector3(p.X, g, p.Z);
-            t = 0f;
-            return false;
         }
+        if (best > 1.2f) { t = 0f; return false; }
         mate.ActionAmount = 1f;
         return (t += dt) >= 3f;
     }
