@@ -71,7 +71,7 @@ public partial class Game1
     private int TeamAlive(int t)
     {
         int n = t == PlayerTeam && !_playerDead && !_downed ? 1 : 0;
-        foreach (var b in AllBots) if (b.Alive && b.Team == t) n++;
+        foreach (var b in AllBots) if (b.Up && b.Team == t) n++;
         return n;
     }
 
