@@ -10,7 +10,6 @@ namespace FpsBase;
 public static class Menu
 {
     public static readonly Color Accent = new(255, 176, 48), TextDim = new(160, 166, 180);
-    private static readonly string[] YesNo = { "NO", "SI" };
     private static SpriteBatch _sb;
     private static Texture2D _px;
     private static int _s;
@@ -23,8 +22,6 @@ public static class Menu
     }
 
     public static int Row => PixelFont.Height(_s) + 6 * _s;
-
-    public static Rectangle ItemRect(int cx, int y, int width, int i) => new(cx - width / 2, y + i * Row, width, Row - 2 * _s);
 
     public static bool Clicked(Rectangle r) => _m.LeftButton == ButtonState.Released && _pm.LeftButton == ButtonState.Pressed && r.Contains(_m.Position);
 
@@ -47,58 +44,6 @@ public static class Menu
     }
 
     private static void Value(Rectangle r, string text, Color c) => PixelFont.DrawRight(_sb, _px, text, r.Right - 4 * _s, r.Center.Y - PixelFont.Height(_s) / 2, _s, c);
-
-    public static int List(string[] items, ref int selected, int cx, int y, int width)
-    {
-        int n = items.Length;
-        if (Hit(Keys.Down)) selected = (selected + 1) % n;
-        if (Hit(Keys.Up)) selected = (selected + n - 1) % n;
-        int chosen = Hit(Keys.Enter) ? selected : -1;
-        for (int i = 0; i < n; i++)
-        {
-            var r = ItemRect(cx, y, width, i);
-            if (r.Contains(_m.Position) && _m.Position != _pm.Position) selected = i;
-            if (Clicked(r)) chosen = selected = i;
-            Item(r, items[i], i == selected);
-        }
-        return chosen;
-    }
-
-    public static bool Slider(Rectangle r, string label, ref float value, float min, float max, float step, bool lit)
-    {
-        float old = value;
-        var bar = new Rectangle(r.X + r.Width / 2, r.Center.Y - _s / 2, r.Width / 2 - PixelFont.Width("000.00", _s) - 8 * _s, _s);
-        if (_m.LeftButton == ButtonState.Pressed && new Rectangle(bar.X - 2 * _s, r.Y, bar.Width + 4 * _s, r.Height).Contains(_m.Position))
-            value = min + MathF.Round(Math.Clamp((_m.X - bar.X) / (float)bar.Width, 0f, 1f) * (max - min) / step) * step;
-        if (lit && Hit(Keys.Left)) value -= step;
-        if (lit && Hit(Keys.Right)) value += step;
-        value = Math.Clamp(value, min, max);
-        Item(r, label, lit, false);
-        _sb.Draw(_px, bar, TextDim * 0.6f);
-        int knob = bar.X + (int)((value - min) / (max - min) * bar.Width);
-        _sb.Draw(_px, new Rectangle(bar.X, bar.Y, knob - bar.X, bar.Height), Accent);
-        _sb.Draw(_px, new Rectangle(knob - _s, r.Center.Y - 2 * _s, 2 * _s, 4 * _s), Color.White);
-        Value(r, value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), Color.White);
-        return value != old;
-    }
-
-    public static bool Choice(Rectangle r, string label, ref int value, string[] options, bool lit)
-    {
-        int old = value, n = options.Length;
-        if (Clicked(r) || lit && (Hit(Keys.Enter) || Hit(Keys.Right))) value = (value + 1) % n;
-        else if (lit && Hit(Keys.Left)) value = (value + n - 1) % n;
-        Item(r, label, lit, false);
-        Value(r, "< " + options[value] + " >", lit ? Accent : Color.White);
-        return value != old;
-    }
-
-    public static bool Toggle(Rectangle r, string label, ref bool value, bool lit)
-    {
-        int v = value ? 1 : 0;
-        bool changed = Choice(r, label, ref v, YesNo, lit);
-        value = v == 1;
-        return changed;
-    }
 
     public static char Typed()
     {

@@ -18,8 +18,6 @@ public static class Sfx
     private static int _steal;
     private static readonly Random _rng = new();
 
-    public static bool Enabled => All != null;
-
     static Sfx()
     {
         try
