@@ -39,9 +39,9 @@ public class Bot
     public float Height => 1.8f - 0.5f * CrouchAmount;
     public Vector3 BodyMin => Pos - new Vector3(0.3f, 0f, 0.3f);
     public Vector3 BodyMax => Pos + new Vector3(0.3f, Height, 0.3f);
-    /// <summary>Where it sees and shoots from.</summary>
     /// <summary>Alive and not downed (Down: seconds left to bleed out).</summary>
     public bool Up => Alive && Down <= 0f;
+    /// <summary>Where it sees and shoots from.</summary>
     public Vector3 Eye => Pos + Vector3.Up * (Height - 0.2f);
     Vector3 Chest => Pos + Vector3.Up * (Height - 0.45f);
     bool Engaged => _player || _target != null;

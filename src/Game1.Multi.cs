@@ -72,7 +72,7 @@ public partial class Game1
         var r = MRect();
         bool lit = _mRow++ == _mSel;
         if (r.Contains(_mm.Position) && _mm.Position != _mpm.Position) _mSel = _mRow - 1;
-        Menu.Item(r, label, lit, false);
+        Menu.Item(r, label, lit);
         if (value != null)
             PixelFont.DrawRight(_sb, _px, value, r.Right - 4 * _ms, r.Center.Y - PixelFont.Height(_ms) / 2, _ms, dim ? Menu.TextDim : lit ? Menu.Accent : Color.White);
         return Menu.Clicked(r) || lit && Menu.Hit(Keys.Enter);

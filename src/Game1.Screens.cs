@@ -197,7 +197,7 @@ public partial class Game1
             {
                 var r = Row(i, items.Length, vp, out _);
                 bool sel = i == _sel;
-                Menu.Item(r, items[i].Label, sel, false);
+                Menu.Item(r, items[i].Label, sel);
                 if (items[i].Value == null) continue;
                 var v = items[i].Value();
                 PixelFont.DrawRight(sb, g._px, items[i].Step != null && sel ? "< " + v + " >" : v, r.Right - 4 * ts,

@@ -6,7 +6,7 @@ namespace FpsBase;
 /// <summary>Terrain: a grid of vertex heights with strata, bilinear between vertices.</summary>
 public class HeightField
 {
-    public float OriginX, OriginZ, Cell, WaterLevel, MinHeight, MaxHeight;
+    public float OriginX, OriginZ, Cell, WaterLevel, MaxHeight;
     public int W, D;
     public float[] Heights;
     public byte[] Types;
@@ -26,8 +26,8 @@ public class HeightField
 
     public void UpdateRange()
     {
-        MinHeight = float.MaxValue; MaxHeight = float.MinValue;
-        foreach (float h in Heights) { MinHeight = Math.Min(MinHeight, h); MaxHeight = Math.Max(MaxHeight, h); }
+        MaxHeight = float.MinValue;
+        foreach (float h in Heights) MaxHeight = Math.Max(MaxHeight, h);
     }
 
     /// <summary>Bilinear height; points outside take the nearest edge.</summary>

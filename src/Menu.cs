@@ -34,13 +34,11 @@ public static class Menu
         _sb.Draw(_px, new Rectangle(cx - w / 2, y + PixelFont.Height(_s * 3) + _s * 2, w, _s), Accent);
     }
 
-    public static void Item(Rectangle r, string text, bool lit, bool centered = true)
+    public static void Item(Rectangle r, string text, bool lit)
     {
         _sb.Draw(_px, r, lit ? Accent * 0.22f : Color.Black * 0.35f);
         if (lit) _sb.Draw(_px, new Rectangle(r.X, r.Y, _s, r.Height), Accent);
-        int y = r.Center.Y - PixelFont.Height(_s) / 2;
-        if (centered) PixelFont.DrawCentered(_sb, _px, text, r.Center.X, y, _s, lit ? Color.White : TextDim);
-        else PixelFont.Draw(_sb, _px, text, r.X + 4 * _s, y, _s, lit ? Color.White : TextDim);
+        PixelFont.Draw(_sb, _px, text, r.X + 4 * _s, r.Center.Y - PixelFont.Height(_s) / 2, _s, lit ? Color.White : TextDim);
     }
 
     private static void Value(Rectangle r, string text, Color c) => PixelFont.DrawRight(_sb, _px, text, r.Right - 4 * _s, r.Center.Y - PixelFont.Height(_s) / 2, _s, c);
@@ -62,14 +60,12 @@ public static class Menu
         return '\0';
     }
 
-    public static bool TextField(Rectangle r, string label, ref string text, int max, bool focused)
+    public static void TextField(Rectangle r, string label, ref string text, int max, bool focused)
     {
-        string old = text;
         char c = focused ? Typed() : '\0';
         if (c != '\0' && text.Length < max) text += c;
         if (focused && Hit(Keys.Back) && text.Length > 0) text = text[..^1];
-        Item(r, label, focused, false);
+        Item(r, label, focused);
         Value(r, focused ? text + "_" : text, Color.White);
-        return text != old;
     }
 }

@@ -17,7 +17,7 @@ public sealed class Settings
         { Keys.W, Keys.S, Keys.A, Keys.D, Keys.Space, Keys.LeftControl, Keys.Z, Keys.LeftShift, Keys.E, Keys.F, Keys.R,
           Keys.X, Keys.H, Keys.G, Keys.Tab, Keys.V, Keys.B, Keys.M, Keys.K };
 
-    // La carpeta de servidores.json (CommunityServerStore); se puede cambiar (pruebas).
+    // La carpeta de ajustes.json y tactil.json, la misma que la de servidores.json; se puede cambiar (pruebas).
     public static string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FpsBase");
     public static string FilePath => Path.Combine(Folder, "ajustes.json");
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };

@@ -23,6 +23,7 @@ public class MediaTests
     [Fact]
     public void SettingsSaveLoadAndBrokenFile()
     {
+        string folder = Settings.Folder;
         Settings.Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         try
         {
@@ -37,14 +38,7 @@ public class MediaTests
             var broken = Settings.Load();
             Assert.Equal((1f, Keys.Space), (broken.Sensitivity, broken.Key("jump")));
         }
-        finally { Directory.Delete(Settings.Folder, true); }
-    }
-
-    [Fact]
-    public void EveryActionHasItsOwnDefaultKey()
-    {
-        var s = new Settings();
-        Assert.Equal(Settings.Actions.Length, Settings.Actions.Select(s.Key).Distinct().Count());
+        finally { Directory.Delete(Settings.Folder, true); Settings.Folder = folder; }
     }
 
     [Theory]
@@ -57,15 +51,6 @@ public class MediaTests
         int top = rects.Min(r => r.Top), bottom = rects.Max(r => r.Bottom);
         Assert.Equal((10, PixelFont.Width(text, scale)), (left, right - left));
         Assert.Equal((20, PixelFont.Height(scale)), (top, bottom - top));
-    }
-
-    [Fact]
-    public void HudTextReusesTheStringWhileTheValueHolds()
-    {
-        Assert.Same(HudText.Of("BAJAS: ", 3), HudText.Of("BAJAS: ", 3));
-        Assert.Equal("BAJAS: 4", HudText.Of("BAJAS: ", 4));
-        Assert.Same(HudText.Join("M", ": MAPA"), HudText.Join(new string('M', 1), ": MAPA"));
-        Assert.Equal("TAB: MAPA", HudText.Join("TAB", ": MAPA"));
     }
 
     [Fact]

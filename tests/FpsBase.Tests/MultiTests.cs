@@ -44,7 +44,7 @@ public class MultiTests
     // A host and a member through the lobby into a started practice match.
     static (Game1, Game1) Match(int mode = 0)
     {
-        Game1 host = new(), client = new();
+        Game1 host = Games.New(), client = Games.New();
         Call(host, "NetHost", new RoomConfig { Capacity = 4, MapSeed = 3, Mode = mode });
         var room = (Room)Get(host, "_room");
         Call(client, "NetJoin", "127.0.0.1", ((LanTransport)room.Transport).Port);
