@@ -179,7 +179,7 @@ public partial class Game1
         for (int i = 0; i < _bots.Count; i++)
         {
             var b = _bots[i];
-            if (!b.Alive || b.AimAmount > 0f || !_botFrom.TryGetValue(b, out var from)) { _botFrom[b] = b.Pos; continue; }
+            if (!b.Up || b.AimAmount > 0f || !_botFrom.TryGetValue(b, out var from)) { _botFrom[b] = b.Pos; continue; }
             bool task = (b.Team == 0) != _bombSet;
             var goal = _bombSet ? _bombPos : b.Team == 0 ? _sites[_site] : _sites[i & 1];
             float dist = Flat(goal, from);

@@ -53,8 +53,11 @@ public class DefuseTests
     {
         var g = Start(0);
         Get<Player>(g, "_player").Pos = g._sites[1];
+        var downed = Get<List<Bot>>(g, "_bots").Find(b => b.Team == 0);
+        downed.Damage(999f, 1, Vector3.Zero, true);
+        var still = downed.Pos;
         Hold(g, Game1.PlantTime - 0.3f);
-        Assert.False(g._bombSet);
+        Assert.Equal((false, still), (g._bombSet, downed.Pos));
         Hold(g, 0.4f);
         Assert.True(g._bombSet);
         g.UpdateDefuse(Game1.BombTime - 1f, default);
