@@ -124,7 +124,7 @@ public partial class Game1
             if (BrFar(b)) b.Animate(dt);   // the near ones animate in their own update
         }
         if (_brOver) return;
-        if (_playerDead) { _brOver = true; _brPlace = BrAlive() + 1; }
+        if (_playerDead && (_netMatch != null || !_bots.Exists(b => b.Alive && b.Team == PlayerTeam))) { _brOver = true; _brPlace = BrAlive() + 1; }
         else if (_netMatch == null && !_bots.Exists(b => b.Alive && b.Team != PlayerTeam)) { _brOver = _brWon = true; _brPlace = 1; }
     }
 

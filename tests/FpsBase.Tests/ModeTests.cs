@@ -92,8 +92,10 @@ public class ModeTests
         foreach (var b in bots) if (b.Team != 0 && left++ >= 3) b.Damage(1000f, 1, Vector3.Zero);
         Call(g, "HurtPlayer", 500f, p.Pos, -1);
         Br(g, 0.02f);
-        Assert.False(Get<bool>(g, "_brWon"));
-        Assert.Equal(6, Get<int>(g, "_brPlace"));   // two mates and three enemies outlive the player
+        Assert.False(Get<bool>(g, "_brOver"));   // two mates live on: the player spectates
+        foreach (var b in bots) if (b.Team == 0) b.Damage(1000f, 1, Vector3.Zero);
+        Br(g, 0.02f);
+        Assert.Equal((false, 4), (Get<bool>(g, "_brWon"), Get<int>(g, "_brPlace")));   // three enemies outlive the squad
 
         var w = Start("_br");
         foreach (var b in Land(w).Item2) if (b.Team != 0) b.Damage(1000f, 1, Vector3.Zero);
