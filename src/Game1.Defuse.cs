@@ -151,6 +151,7 @@ public partial class Game1
         _phase = Phase.Over; _phaseTime = EndTime; _playerActing = false;
         _winner = winner; _why = why; _score[winner]++;
         Earn(winner == PlayerTeam ? WinPay : LosePay);
+        if (MatchOver && _netMatch != null) OnOver(winner);
     }
 
     internal void Plant(Vector3 p)

@@ -168,7 +168,7 @@ public partial class Game1
         {
             var b = _bots[id - BotIds];
             Put(w, id, b.Pos, new NetAnim { BodyYaw = b.Yaw, AimPitch = b.AimPitch, Run = b.RunAmount, Aim = b.AimAmount, Crouch = b.CrouchAmount,
-                Reload = b.Reload, InAir = b.InAir, Seed = b.Seed, VehId = -1 }, (b.Alive ? 1 : 0) | b.Air << 3, b.Team, b.Gun, b.Health);
+                Reload = b.Reload, InAir = b.InAir, Downed = b.Down > 0f, Seed = b.Seed, VehId = -1 }, (b.Alive ? 1 : 0) | b.Air << 3, b.Team, b.Gun, b.Health);
         }
     }
 
@@ -212,6 +212,8 @@ public partial class Game1
         var a = new NetAnim { BodyYaw = r.Float(), AimPitch = r.Float() };
         int flags = r.Byte(), team = r.Byte();
         a.Run = r.Byte() / 255f; a.Aim = r.Byte() / 255f; a.Crouch = r.Byte() / 255f; a.Reload = r.Byte() / 255f;
+        a.InAir = (flags & 2) != 0; a.Downed = (flags & 4) != 0;
+        if (a.Downed) { a.Crouch = 1f; a.Run = a.Aim = 0f; }   // downed: crouched and still, as a downed bot is drawn
         float hp = r.Byte();
         a.Seed = r.Int(); a.VehId = r.Byte() - 1; a.SeatIdx = r.Byte();
         var gun = WeaponDefs.ById(r.Str(16)) ?? WeaponDefs.Fists;
@@ -351,12 +353,13 @@ public partial class Game1
         foreach (var b in _bots) if (b.Alive) alive |= 1 << b.Team;
         if ((alive & (alive - 1)) != 0) return;
         int win = alive == 0 ? -1 : System.Numerics.BitOperations.Log2((uint)alive);
-        _room.SendToAll(new NetWriter(Msg.Over).Int(win).ToArray());
         OnOver(win);
     }
 
+    // The match is over (battle royale's last team, defuse's last round): the host tells the members.
     private void OnOver(int win)
     {
+        if (_netMatch.IsHost) _room.SendToAll(new NetWriter(Msg.Over).Int(win).ToArray());
         _netMatch.Over = true;
         _netWinner = win;
         if (_br) { _brOver = true; _brWon = win == PlayerTeam; _brPlace = _brWon ? 1 : Math.Max(2, _brPlace); }

@@ -72,8 +72,10 @@ public class MultiTests
         var (host, client) = Match();
         var p = (Player)Get(client, "_player");
         p.Pos += new Vector3(2f, 0f, 1f);
-        p.Yaw = 1.2f;
-        Assert.True(Pump(() => Net(host).Pos.GetValueOrDefault(1) == p.Pos && Net(host).Bodies[1].Yaw == 1.2f, host, client));
+        p.Yaw = 1.2f; p.OnGround = false;
+        Set(client, "_downed", true);
+        Assert.True(Pump(() => Net(host).Pos.GetValueOrDefault(1) == p.Pos && Net(host).Bodies[1].Yaw == 1.2f
+            && Net(host).Bodies[1].InAir && Net(host).Bodies[1].CrouchAmount == 1f, host, client));
         Assert.True(Pump(() => Net(client).Bodies.ContainsKey(0) && Net(client).Bodies.ContainsKey(100), host, client));
         Assert.Empty((List<Bot>)Get(client, "_bots"));
         Close(host, client);
@@ -98,12 +100,15 @@ public class MultiTests
     }
 
     [Fact]
-    public void TheHostsPlantedBombReachesTheMember()
+    public void TheHostsPlantedBombAndMatchEndReachTheMember()
     {
         var (host, client) = Match(2);
         var at = new Vector3(5f, 2f, 7f);
         host.Plant(at);
         Assert.True(Pump(() => client._bombSet && (Vector3)Get(client, "_bombPos") == at && (float)Get(client, "_bombTime") > 0f, host, client));
+        host._score[0] = Game1.WinRounds - 1;
+        Call(host, "EndRound", 0, "LA BOMBA EXPLOTO");
+        Assert.True(Net(host).Over && Pump(() => Net(client).Over && (int)Get(client, "_netWinner") == 0, host, client));
         Close(host, client);
     }
 
