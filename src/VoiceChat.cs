@@ -52,6 +52,7 @@ public sealed class VoiceChat : IDisposable
         try
         {
             _raw = new byte[_mic.GetSampleSizeInBytes(_mic.BufferDuration)];
+            _mic.BufferReady += (_, _) => { };   // sin un manejador, DesktopGL no entrega muestras a GetData
             _mic.Start();
         }
         catch (NoMicrophoneConnectedException) { _mic = null; Problem = "SIN MICROFONO"; return false; }
