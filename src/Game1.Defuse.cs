@@ -257,7 +257,7 @@ public partial class Game1
         else if (_phase == Phase.Setup && CanBuy) hint = KeyName(_settings.Key("buy")) + ": COMPRAR";
         else if (_phase == Phase.Live && CanAct) hint = "MANTENE " + use + (atk ? " PARA PLANTAR" : " PARA DESACTIVAR");
         if (hint != null) PixelFont.DrawCentered(_sb, _px, hint, cx, cy + 32 * s, sm, Color.White);
-        if (_phase != Phase.Over) return;
+        if (_phase != Phase.Over || _netMatch is { Over: true }) return;   // a network match's end: DrawNetHud's band
         string title = MatchOver ? (_winner == PlayerTeam ? "VICTORIA" : "DERROTA") : _winner == 0 ? "GANA EL ATAQUE" : "GANA LA DEFENSA";
         PixelFont.DrawCentered(_sb, _px, title, cx, cy - 40 * s, s * 3, _winner == PlayerTeam ? new Color(120, 230, 120) : red);
         PixelFont.DrawCentered(_sb, _px, _why, cx, cy - 22 * s, s, Color.White);
