@@ -21,7 +21,7 @@ public class BoxGrid
     private readonly List<Box> _boxes;
     private readonly Dictionary<long, List<int>> _cells = new();
     private int[] _stamp;
-    private readonly float _maxY;
+    private float _maxY;
     private int _query;
 
     /// <summary>
@@ -84,6 +84,8 @@ public class BoxGrid
     public void Add(int index)
     {
         Box b = _boxes[index];
+        if (b.Max.Y > _maxY)
+            _maxY = b.Max.Y;
         int x0 = CellOf(b.Min.X), x1 = CellOf(b.Max.X);
         int z0 = CellOf(b.Min.Z), z1 = CellOf(b.Max.Z);
         for (int z = z0; z <= z1; z++)

@@ -140,7 +140,7 @@ public class NavGrid
         for (int i = 0; i < 8; i++)
         {
             float a = (float)rng.NextDouble() * MathHelper.TwoPi, r = radius * MathF.Sqrt((float)rng.NextDouble());
-            p = new Vector3(near.X + MathF.Cos(a) * r, near.Y + 3f, near.Z + MathF.Sin(a) * r);
+            p = new Vector3(near.X + MathF.Cos(a) * r, near.Y, near.Z + MathF.Sin(a) * r);
             if (Step(p, p.X, p.Z, out p.Y) && p.Y > near.Y - 3f) return true;
         }
         p = near;

@@ -50,7 +50,7 @@ public class BotTests
     public void DoesNotFireAtWhatItCannotSee(string cover)
     {
         var (ctx, _) = cover == "wall" ? World(new Box(new Vector3(-5, 0, -8), new Vector3(5, 3, -7), C)) : World();
-        if (cover == "smoke") ctx.Smokes.Add(new Vector4(0, 1.5f, 0, 3f));   // the bot stands in it
+        if (cover == "smoke") ctx.Smokes.Add(new Vector4(0, 1.5f, 0, 6f));   // the bot stands in it, and stays in it as it roams
         if (cover == "door") ctx.DoorsBlock = (o, d, t) => true;
         if (cover == "mate") ctx.PlayerTeam = 1;
         var b = new Bot(Vector3.Zero, 0, 1, WeaponDefs.Rifle, 3);
@@ -136,6 +136,8 @@ public class BotTests
         Assert.True(nav.FindPath(a, z, path));
         Assert.Contains(path, p => MathF.Abs(p.X) > 4);
         Assert.Equal(z, path[^1]);
+        Assert.True(nav.RandomPoint(a, 10f, new Random(2), out var r));   // level ground
+        Assert.Equal(0f, r.Y);
         Assert.False(nav.FindPath(a, new Vector3(25, 0, 25), path));   // inside the block: no way
         Assert.False(nav.FindPath(a, new Vector3(25, 0, 25), path));
         Assert.False(nav.FindPath(a, new Vector3(0.5f, 0, -30), path)); // the frame's budget is spent

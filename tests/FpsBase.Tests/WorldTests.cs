@@ -60,6 +60,10 @@ public class WorldTests
         Assert.False(grid.Cast(new Vector3(0, 2, 0), Vector3.UnitX, 4.5f, out _));
         Assert.True(grid.Cast(new Vector3(0, 2, 0), Vector3.Normalize(new Vector3(1, -1, 0)), 100, out t));
         Assert.Equal(MathF.Sqrt(2), t, 3);
+        boxes.Add(new(new(-1, 0, 20), new(1, 9, 21), Color.Red));   // taller than the rest, added after the build
+        grid.Add(boxes.Count - 1);
+        Assert.True(grid.Cast(new Vector3(0, 2, 0), Vector3.Normalize(new Vector3(0, 6, 20)), 100, out t));
+        Assert.Equal(MathF.Sqrt(36 + 400), t, 3);
     }
 
     [Fact]
