@@ -28,11 +28,11 @@ public partial class Game1
 
     private void OpenMulti()
     {
+        MGo(Screen.Rooms);
         try { _disc ??= new LanDiscovery(); }
         catch (InvalidOperationException) { _netMsg = "NO SE PUDO BUSCAR SALAS EN LA RED"; }
         _servers ??= CommunityServerStore.Load();
         _searchAt = 0;
-        MGo(Screen.Rooms);
     }
 
     private void MGo(Screen s) { _screen = s; _mSel = 0; _netMsg = ""; _edit = -2; _joinAddr = null; }

@@ -97,6 +97,7 @@ namespace FpsBase
                 {
                     var pf = kv.Value;
                     if (pf == null || pf.Boxes == null || pf.Boxes.Count == 0) continue;
+                    if (!checkBiome && !string.Equals(pf.Kind, "house", StringComparison.OrdinalIgnoreCase)) continue;
                     if (checkBiome && pf.Biomes != null && pf.Biomes.Count > 0 && !pf.Biomes.Exists(b =>
                         string.Equals(b, biome.Id, StringComparison.OrdinalIgnoreCase))) continue;
                     var info = Info.Of(kv.Key, pf);

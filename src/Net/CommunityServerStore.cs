@@ -46,10 +46,21 @@ public static class CommunityServerStore
                 return result;
             }
 
-            FileData data = JsonSerializer.Deserialize<FileData>(File.ReadAllText(path));
-            List<CommunityServer> list = data?.Servers ?? new List<CommunityServer>();
-            foreach (CommunityServer s in list)
+            var data = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path));
+            List<JsonElement> list = data != null && data.TryGetValue("Servers", out JsonElement servers)
+                ? servers.Deserialize<List<JsonElement>>() ?? new List<JsonElement>() : new List<JsonElement>();
+            foreach (JsonElement e in list)
             {
+                CommunityServer s;
+                try
+                {
+                    s = e.Deserialize<CommunityServer>();
+                }
+                catch (JsonException)
+                {
+                    continue;
+                }
+
                 if (s == null)
                 {
                     continue;
