@@ -46,7 +46,7 @@ public static class CommunityServerStore
                 return result;
             }
 
-            var data = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path));
+            Dictionary<string, JsonElement> data = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path));
             List<JsonElement> list = data != null && data.TryGetValue("Servers", out JsonElement servers)
                 ? servers.Deserialize<List<JsonElement>>() ?? new List<JsonElement>() : new List<JsonElement>();
             foreach (JsonElement e in list)
