@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace FpsBase;
 
+// Battle royale's map and HUD, blood drops and stains, and the start of the night bloom.
 public partial class Game1 : Game
 {
     private bool BloomOn => Night;

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Input;
 
 namespace FpsBase;
 
+// The player in a vehicle: doors and boarding, getting out, driving and the tank's gun, the seated body and the seated view.
 public partial class Game1
 {
     /// <summary>
