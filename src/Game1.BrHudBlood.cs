@@ -62,7 +62,7 @@ public partial class Game1 : Game
     private void DrawBrBigMap(int s, int sm, int m, Viewport vp)
     {
         if (_brMapTex == null) return;
-        var size = Math.Min(vp.Width, vp.Height) - 2 * m - IconSize * sm;
+        var size = Math.Min(vp.Width, vp.Height) - 2 * m - 12 * sm;
         var r = new Rectangle((vp.Width - size) / 2, (vp.Height - size) / 2 + 4 * sm, size, size);
 
         Vector2 ToMap(float x, float z) => new(

@@ -13,7 +13,6 @@ namespace FpsBase;
 public partial class Game1 : Game
 {
     public static Action RequestMicPermission;
-    private const int IconSize = 12;
 
     private readonly GraphicsDeviceManager _graphics;
     private SpriteBatch _sb;

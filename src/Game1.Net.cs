@@ -333,7 +333,7 @@ public partial class Game1
         int s = Math.Max(2, vp.Height / 240);
         int gap = 4 * s;
         int left = (int)(vp.Width * 0.05f), right = vp.Width - left;
-        int top = (int)(vp.Height * 0.2f), bottom = vp.Height - IconSize * s;
+        int top = (int)(vp.Height * 0.2f), bottom = vp.Height - 12 * s;
         int cols = BuyColumns.Length;
         int cardW = (right - left - gap * (cols - 1)) / cols;
 

@@ -27,7 +27,7 @@ public partial class Game1
         {
             bool opening = _aimVeh.DoorTarget[_aimDoor] < 0.5f;
             SetDoor(_aimVeh, _aimDoor, opening ? 1f : 0f);
-            if (opening) PlayAt(Sfx.CarOpen, DoorCenter(_aimVeh, _aimDoor), 40f, VehCamBlend);
+            if (opening) PlayAt(Sfx.CarOpen, DoorCenter(_aimVeh, _aimDoor), 40f, 0.6f);
             return true;
         }
         if (!use) return false;
@@ -71,8 +71,8 @@ public partial class Game1
                 Matrix inv = Matrix.Invert(m);
                 var lo = Vector3.Transform(o, inv);
                 var ld = Vector3.TransformNormal(d, inv);
-                var (mn, mx) = (v.DoorMin(i) - new Vector3(MouthDelay, 0.05f, 0f),
-                    v.DoorMax(i) + new Vector3(MouthDelay, 0.05f, 0f));
+                var (mn, mx) = (v.DoorMin(i) - new Vector3(0.15f, 0.05f, 0f),
+                    v.DoorMax(i) + new Vector3(0.15f, 0.05f, 0f));
                 if (Raycast.RayAabb(lo, ld, mn, mx, out float t) && t < best)
                 { best = t; veh = v; door = i; }
             }
@@ -115,7 +115,7 @@ public partial class Game1
         _aimVeh = null;
         // The tank's hatch is not opened here; the clamber animation opens it.
         if (v is Tank) return;
-        if (v.DoorTarget[seat] < 0.5f) PlayAt(Sfx.CarOpen, DoorCenter(v, seat), 40, VehCamBlend);
+        if (v.DoorTarget[seat] < 0.5f) PlayAt(Sfx.CarOpen, DoorCenter(v, seat), 40, 0.6f);
         SetDoor(v, seat, 1f);
     }
     private void TryExit()
@@ -133,7 +133,7 @@ public partial class Game1
                 return;
             }
         _vehState = VehState.Exiting; _vehT = 0;
-        if (v.DoorTarget[_vehSeat] < 0.5f) PlayAt(Sfx.CarOpen, DoorCenter(v, _vehSeat), 40, VehCamBlend);
+        if (v.DoorTarget[_vehSeat] < 0.5f) PlayAt(Sfx.CarOpen, DoorCenter(v, _vehSeat), 40, 0.6f);
         SetDoor(v, _vehSeat, 1f);
     }
 
@@ -222,8 +222,8 @@ public partial class Game1
             // the hull's heading.
             body.Pos = Vector3.Lerp(_vehFrom, seat, p);
             body.Yaw = _vehFromYaw + MathHelper.WrapAngle(veh.Yaw - _vehFromYaw) * p;
-            body.Seat = MathHelper.Clamp((_vehT - AdsSpread) / 0.8f, 0f, 1f);
-            if (_vehT > DoorReach) SetDoor(veh, _vehSeat, 0f);
+            body.Seat = MathHelper.Clamp((_vehT - 0.3f) / 0.8f, 0f, 1f);
+            if (_vehT > 1f) SetDoor(veh, _vehSeat, 0f);
             if (_vehT >= EnterTime) _vehState = VehState.Seated;
         }
         else if (_vehState == VehState.Exiting)
@@ -256,8 +256,8 @@ public partial class Game1
         if (_vehState == VehState.Seated)
         {
             float d = MathHelper.WrapAngle(_player.Yaw - veh.Yaw);
-            if (MathF.Abs(d) > TpDistance)
-                d = MathF.Sign(d) * Math.Max(TpDistance, MathF.Abs(d) - StreakLength * dt);
+            if (MathF.Abs(d) > 2f)
+                d = MathF.Sign(d) * Math.Max(2f, MathF.Abs(d) - 3f * dt);
             _player.Yaw = veh.Yaw + d;
         }
         body.SeatFrame = veh.SeatMatrix(_vehSeat);
@@ -294,7 +294,7 @@ public partial class Game1
         var plate = t.HatchCenter;
         var atHatch = plate - new Vector3(0f, 0.5f + 1.4f, 0f);
         void Open(float v)                              // hatch noise only when it really opens
-        { if (v > 0.5f && t.DoorTarget[0] < 0.5f) PlayAt(Sfx.CarOpen, plate, 40, VehCamBlend); SetDoor(t, 0, v); }
+        { if (v > 0.5f && t.DoorTarget[0] < 0.5f) PlayAt(Sfx.CarOpen, plate, 40, 0.6f); SetDoor(t, 0, v); }
         var fl = plate - ring;
         float yaw = MathF.Atan2(-fl.X, -fl.Z);
         float t0 = _vehT;
@@ -304,7 +304,7 @@ public partial class Game1
             _tankOut = false; _tankRise = 0f;
             float rise = dish.Y - _vehFrom.Y;
             yaw = MathF.Atan2(-(plate.X - _vehFrom.X), -(plate.Z - _vehFrom.Z));
-            if (t0 < 0.45f) { float p = t0 / 0.45f; body.Pos = Hop(_vehFrom, dish, p, rise > 0.3f ? 0.35f : 0.08f); body.InAir = rise > 0.3f && p < VehCamBlend; }
+            if (t0 < 0.45f) { float p = t0 / 0.45f; body.Pos = Hop(_vehFrom, dish, p, rise > 0.3f ? 0.35f : 0.08f); body.InAir = rise > 0.3f && p < 0.6f; }
             else if (t0 < 0.7f) { body.Pos = dish; Open(1f); }   // a moment on the roof while the hatch opens
             else if (t0 < 1.4f)
             {
@@ -336,12 +336,12 @@ public partial class Game1
             else if (t0 < 1.4f)
             {
                 float p = (t0 - 0.95f) / 0.45f;
-                body.Pos = Hop(dish, ring, p, 0.4f); body.InAir = p < VehCamBlend;   // one step down
+                body.Pos = Hop(dish, ring, p, 0.4f); body.InAir = p < 0.6f;   // one step down
             }
             else if (t0 < 1.9f)
             {
                 float p = (t0 - 1.4f) / 0.5f;
-                body.Pos = Hop(ring, below, p, 0.45f); body.InAir = p < VehCamBlend; // fender down to the ground
+                body.Pos = Hop(ring, below, p, 0.45f); body.InAir = p < 0.6f; // fender down to the ground
             }
             else
             {
@@ -360,7 +360,7 @@ public partial class Game1
             // Standing out waits for the hatch to open first
             if (_tankOut && t.Door[0] < .95f) Open(1f);
             else _tankRise += MathHelper.Clamp((_tankOut ? 1f : 0f) - _tankRise,
-                -dt * BodyHeight, dt * BodyHeight);
+                -dt * 1.8f, dt * 1.8f);
             if (!_tankOut && _tankRise <= .001f) Open(0f);
             float r = _tankRise * _tankRise * (3f - 2f * _tankRise);
             // The body turns with your look.
@@ -408,7 +408,7 @@ public partial class Game1
         var origin = t.Muzzle;
         var dir = t.BarrelDir;
         _rockets.Add(new Rocket { Pos = origin, Vel = dir * ShellSpeed, Owner = null, Team = _botCtx.PlayerTeam, Life = 5f, Puff = 1f, Shell = true, Ignore = t });
-        t.Reload = FireRadius;                   // one shell a few seconds
+        t.Reload = 3f;                   // one shell a few seconds
         t.Recoil = 1f;
         NetVehicleFire(t, origin, dir);          // crew gun: everyone sees the round
         t.SuspV -= 1.2f;                         // kick on the suspension

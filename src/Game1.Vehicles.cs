@@ -9,12 +9,12 @@ namespace FpsBase;
 public partial class Game1
 {
     private enum VehState { None, Entering, Seated, Exiting }
-    // Reach to a door's stand point (m) and when the door swings shut behind you (s).
+    // Reach to a door's stand point (m).
     private const float DoorReach = 1f;
-    private const float EnterTime = 1.2f, ExitOutAt = 1.1f, VehCamBlend = 0.6f, BodyHeight = 1.8f, ShellSpeed = 150f, VehicleLife = 300f;
-    // A fire's burning radius (m) and the tank's reload (s).
+    private const float EnterTime = 1.2f, ExitOutAt = 1.1f, ShellSpeed = 150f, VehicleLife = 300f;
+    // A fire's burning radius (m).
     private const float FireRadius = 3f;
-    // Delay of a voice's mouth (s) and margin round a vehicle door's box (m).
+    // Delay of a voice's mouth (s).
     private const float MouthDelay = 0.15f;
     private Vehicle _veh, _aimVeh;
     private VehState _vehState;

@@ -8,11 +8,11 @@ namespace FpsBase;
 // The camera and the view model: sights, zoom, sway, bob, landing dip, third person, spectating, and the arms in view.
 public partial class Game1
 {
-    // A fire buffer time (s), a knocked eye height and a climb eye lift (m), and the seat's delay (s).
-    private const float AdsSpread = 0.3f;
-    // Third-person camera distance (m) and the jeep's look limit off the hull (rad).
+    // The eye's height off the ground while knocked down (m).
+    private const float KnockedEyeHeight = 0.3f;
+    // Third-person camera distance (m).
     private const float TpDistance = 2f;
-    // Tracer streak length (m) and the rate (rad/s) a look past the jeep's limit eases back.
+    // Tracer streak length (m).
     private const float StreakLength = 3f;
     private const float Fov = 70f;
     private static readonly Vector3 Hold = new(0.1275f, -0.225f, -0.29f);   // the knife's hold (its grip in view space)
@@ -79,7 +79,7 @@ public partial class Game1
         }
         else
         {
-            if (_knocked) eye = _player.Pos + new Vector3(0f, AdsSpread, 0f);
+            if (_knocked) eye = _player.Pos + new Vector3(0f, KnockedEyeHeight, 0f);
             float move = MathF.Min(1f, new Vector2(_player.Vel.X, _player.Vel.Z).Length() / 6f) * (_player.OnGround ? 1f : 0f);
             eye.Y += MathF.Abs(MathF.Sin(_sprintBob * 1.6f)) * 0.05f * move - _landDip;
             var w = _weapons[_cur];

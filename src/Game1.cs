@@ -274,7 +274,7 @@ namespace FpsBase
                     // dry trigger click on an empty mag
                     if (pressedFire && canFireNow && w.Def.IsGun && w.Mag <= 0 && !w.Reloading) Sfx.Play(Sfx.DryFire, 0.7f);
                     // buffered press: finish raising the gun then fire
-                    if (pressedFire && (_sprintLock > 0 || GunRaising)) _fireBuffer = AdsSpread;
+                    if (pressedFire && (_sprintLock > 0 || GunRaising)) _fireBuffer = 0.3f;
                     else if (_fireBuffer > 0) _fireBuffer -= dt;
                     if ((w.Def.Automatic ? shooting : (pressedFire || _fireBuffer > 0))
                         && canFireNow && _sprintLock <= 0 && !GunRaising && w.TryFire())
@@ -302,8 +302,8 @@ namespace FpsBase
             _botCtx.PlayerVel = _player.Vel;
             _botCtx.PlayerAlive = !_playerDead && !BrAir;
             _botCtx.PlayerCrouch = _player.Crouching;
-            _botCtx.PlayerEye = _knocked ? AdsSpread
-                : _player.EyeHeight + (_player.Climbing ? AdsSpread : 0f);
+            _botCtx.PlayerEye = _knocked ? KnockedEyeHeight
+                : _player.EyeHeight + (_player.Climbing ? 0.3f : 0f);
             _botCtx.Ragdolls.Clear();
             _botCtx.Ragdolls.AddRange(Bodies());
             UpdateCorpses(dt);
