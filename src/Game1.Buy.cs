@@ -48,7 +48,7 @@ public partial class Game1
 
     internal void BuyWeapon(WeaponDef d) { if (Pay(d.Price, !OwnsWeapon(d))) PickWeapon(LootItem.ForWeapon(d, _player.Pos)); }
     private void BuyGrenade(WeaponDef d) { if (Pay(d.Price, !GrenadeFull(d))) AddGrenade(d); }
-    internal void BuyArmor() { if (Pay(ArmorPrice, _armor < DownMax)) _armor = DownMax; }
+    internal void BuyArmor() { if (Pay(ArmorPrice, _armor < MaxHealth)) _armor = MaxHealth; }
     internal void BuyKit() { if (Pay(KitPrice, !_kit && PlayerTeam == 1)) _kit = true; }
 
     /// <summary>Each card's model in its box, turning on the selected card (drawn over the buy panel).</summary>

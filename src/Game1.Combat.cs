@@ -13,8 +13,8 @@ public partial class Game1
     private sealed class Impact { public Vector3 Pos; public Color Color; public float Life; }
     private sealed class Cloud { public Vector3 Pos; public float Age, Life; public bool Fire; public Bot Owner; public int Team; }
 
-    private const float DownMax = 100f, SafeFall = 11f;
-    internal float _playerHealth = DownMax, _armor;
+    private const float MaxHealth = 100f, SafeFall = 11f;
+    internal float _playerHealth = MaxHealth, _armor;
     internal bool _playerDead, _downed, _knocked;
     private bool _punchLeft, _nadeHold, _nadeLong;
     private float _respawnTimer, _hitMarker, _damageFlash, _daze, _downHp, _downT, _knockT, _reviveT, _fallVy, _nadeHoldBlend;
@@ -129,7 +129,7 @@ public partial class Game1
         _playerHealth = 0f;
         if (_br || !_bots.Exists(b => b.Up && b.Team == PlayerTeam)) { Die(); return; }
         if (InVehicle) LeaveVehicleNow();
-        _downed = true; _downHp = DownMax; _downT = _reviveT = 0f;
+        _downed = true; _downHp = MaxHealth; _downT = _reviveT = 0f;
         CancelGrenadeHold();
         _ads = _zoom = false;
     }
@@ -152,7 +152,7 @@ public partial class Game1
         _player.Pos = LandSpot(_teamSpawn[PlayerTeam], 1f, 10f, 0f);
         _player.Vel = Vector3.Zero; _player.Yaw = _level.SpawnYaw; _player.Pitch = 0f;
         _playerDead = _downed = _knocked = false;
-        _playerHealth = DownMax; _armor = 0f;
+        _playerHealth = MaxHealth; _armor = 0f;
         _gear.Clear();
         Array.Clear(_ammo);
         _weapons.Clear();

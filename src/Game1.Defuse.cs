@@ -52,7 +52,7 @@ public partial class Game1
         else
         {
             _player.Pos = LandSpot(_teamSpawn[PlayerTeam], 1f, 10f, 0f); _player.Vel = Vector3.Zero;
-            _playerHealth = DownMax; _downed = _knocked = false;
+            _playerHealth = MaxHealth; _downed = _knocked = false;
         }
         _bots.Clear(); _botFrom.Clear(); _corpses.Clear(); _grenades.Clear(); _clouds.Clear(); _stepFrom.Clear();
         ClearBlood();

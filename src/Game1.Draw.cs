@@ -319,7 +319,7 @@ public partial class Game1
         // health, armour and ammo
         var bar = new Rectangle(m, vp.Height - m - 6 * s, 70 * s, 6 * s);
         Panel(new Rectangle(bar.X - s, bar.Y - s, bar.Width + 2 * s, bar.Height + 2 * s), 0.6f);
-        float hp = MathHelper.Clamp((float)_playerHealth / DownMax, 0f, 1f);
+        float hp = MathHelper.Clamp((float)_playerHealth / MaxHealth, 0f, 1f);
         Fill(bar.X, bar.Y, (int)(bar.Width * hp), bar.Height, hp > 0.3f ? new Color(90, 210, 100) : new Color(230, 70, 60));
         PixelFont.DrawShadow(_sb, _px, HudText.Of("VIDA ", (int)Math.Ceiling(_playerHealth)), bar.X, bar.Y - lh - s, sm, Color.White);
         if (_gear.Vest + _gear.Helmet > 0)

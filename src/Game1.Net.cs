@@ -43,7 +43,7 @@ public partial class Game1
                 -0.4f - 0.08f * MathF.Sin(MathF.PI * MathHelper.Clamp(fresh * 1.25f, 0, 1)));
             var rk = R(0.15f + 0.9f * kk, 0.25f - 0.15f * kk, 0.2f + 0.5f * kk);  // borde descendente al chocar
             rk.Translation = P(holdk);
-            HeldModel(d, new Vector3(0.1275f, -0.225f, -0.29f), rk);    // mango apoyado en la muñeca
+            HeldModel(d, Hold, rk);    // mango apoyado en la muñeca
             BareArm(P(holdk), stock, rk, sleeve, skin, hand: true);     // la mano baja y el codo la sigue
             BareArm(P(new Vector3(-0.16f, -0.26f, -0.42f) + new Vector3(0f, -0.04f, 0.03f) * kk),
                 fore, R(0.25f, 0.1f, -0.3f), sleeve, skin, hand: true);
@@ -222,7 +222,7 @@ public partial class Game1
         var net = _netMatch;
         int ownerSlot = r.Int();
         r.Byte();                               // número de trozo: no se usa
-        var data = r.Bytes(960);
+        var data = r.Bytes(VoiceChat.Chunk);
 
         if (net.IsHost)                         // aquí viene de un soldado: se le pone su número
         {
@@ -307,11 +307,11 @@ public partial class Game1
         _buyEntries.Add(new BuyEntry
         {
             Name = "CHALECO", Price = ArmorPrice, Column = 4, Parts = VestParts,
-            Owned = () => _armor >= DownMax, Allowed = () => true, Buy = BuyArmor,
+            Owned = () => _armor >= MaxHealth, Allowed = () => true, Buy = BuyArmor,
         });
         _buyEntries.Add(new BuyEntry
         {
-            Name = "KIT DE DESACTIVACION", Price = 400, Column = 4, Parts = KitParts,
+            Name = "KIT DE DESACTIVACION", Price = KitPrice, Column = 4, Parts = KitParts,
             Owned = () => _kit, Allowed = () => _playerTeam == 1, Buy = BuyKit,   // solo la defensa
         });
         foreach (var def in WeaponDefs.Grenades)
@@ -340,7 +340,7 @@ public partial class Game1
         var perColumn = new int[BuyColumns.Length];
         foreach (var e in _buyEntries) perColumn[e.Column]++;
         int rows = 4;                                 // al menos cuatro filas de alto
-        for (int i = 0; i < 6; i++) rows = Math.Max(rows, perColumn[i]);
+        for (int i = 0; i < BuyColumns.Length; i++) rows = Math.Max(rows, perColumn[i]);
         int cardH = Math.Min((int)(cardW * 0.8f), (bottom - top - gap * (rows - 1)) / rows);
         int label = PixelFont.Height(s) + PixelFont.Height(Math.Max(1, s - 1)) + 6 * s;   // nombre y precio
 

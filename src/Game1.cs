@@ -431,8 +431,8 @@ namespace FpsBase
         private bool PlayerTouches(Prop pr)
         {
             var p = _player.Pos;
-            return pr.Overlaps(new Vector3(p.X - 0.3f, p.Y, p.Z - 0.3f),
-                               new Vector3(p.X + 0.3f, p.Y + _player.Height, p.Z + 0.3f));
+            return pr.Overlaps(new Vector3(p.X - Player.Radius, p.Y, p.Z - Player.Radius),
+                               new Vector3(p.X + Player.Radius, p.Y + _player.Height, p.Z + Player.Radius));
         }
 
         private void UpdateProps(float dt)
@@ -534,8 +534,8 @@ namespace FpsBase
         {
             if (it.Kind == LootKind.Health)
             {
-                if (_playerHealth >= DownMax) return false;  // full health: leave it
-                _playerHealth = Math.Min(DownMax, _playerHealth + it.Amount);
+                if (_playerHealth >= MaxHealth) return false;  // full health: leave it
+                _playerHealth = Math.Min(MaxHealth, _playerHealth + it.Amount);
                 Toast("+" + (int)it.Amount + " VIDA");
                 it.Taken = true;
                 return true;

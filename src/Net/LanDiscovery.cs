@@ -21,7 +21,7 @@ public sealed class RoomInfo
     public string RoomId;
     public ulong SteamOwner; // 0 = sala que se anuncia por LAN
 
-    public bool Compatible => Config.Protocol == 9;
+    public bool Compatible => Config.Protocol == RoomConfig.CurrentProtocol;
     public bool HasRoom => Players < Config.Capacity;
     public bool Joinable => State == RoomState.Lobby && Compatible && HasRoom;
 
