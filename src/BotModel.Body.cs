@@ -76,14 +76,14 @@ public static partial class BotModel
         for (int i = 0; i < 2; i++)
         {
             int side = i * 2 - 1;
-            ank[i] = K.OutPos[i] + K.OutNormal[i] * FootLen;
+            ank[i] = K.OutPos[i] + K.OutNormal[i] * AnkleHeight;
             float fy = K.OutYaw[i], fp = K.OutPitch[i];
             if (b.Seat > 0f)
             {
                 ank[i] = Vector3.Lerp(ank[i], Vector3.Transform(new Vector3(side * 0.13f, -0.42f, -0.4f), b.SeatFrame), b.Seat);
                 fy += MathHelper.WrapAngle(yaw - fy) * b.Seat; fp *= 1f - b.Seat;
             }
-            foot[i] = Matrix.CreateRotationX(fp) * Matrix.CreateRotationY(fy) * Matrix.CreateTranslation(ank[i] - Vector3.Up * FootLen);
+            foot[i] = Matrix.CreateRotationX(fp) * Matrix.CreateRotationY(fy) * Matrix.CreateTranslation(ank[i] - Vector3.Up * AnkleHeight);
             var sh = Vector3.Transform(new Vector3(side * 0.24f, Shoulder - 0.05f, 0), u);
             hand[i] = sh + Vector3.Down * 0.55f + new Vector3(-MathF.Sin(yaw), 0, -MathF.Cos(yaw)) * (swing * -side) + u.Right * (side * 0.06f);
         }
@@ -111,7 +111,7 @@ public static partial class BotModel
         for (int i = 0; i < 2; i++)
         {
             int side = i * 2 - 1;
-            ank[i] = Vector3.Transform(new Vector3(side * 0.12f, FootLen, 0), w);
+            ank[i] = Vector3.Transform(new Vector3(side * 0.12f, AnkleHeight, 0), w);
             foot[i] = Matrix.CreateTranslation(side * 0.12f, 0, 0) * w;
             hand[i] = Vector3.Transform(new Vector3(side * 0.38f, hy + 0.05f, -0.05f), w);
         }

@@ -47,8 +47,8 @@ public static class FallTune
 
 public static partial class BotModel
 {
-    // FootLen: ankle height and foot splay (rad); ShinLen: half the leg (0.755 m, squared 0.57002497)
-    public const float FootLen = 0.1f, ShinLen = 0.3775f, Shoulder = 0.55f, AimRaise = 0.18f, CrouchWalkBend = 0.7f, CrouchWalkLean = 0.2f;
+    // AnkleHeight: the ankle above the sole; ShinLen: half the leg (0.755 m, squared 0.57002497)
+    public const float AnkleHeight = 0.1f, ShinLen = 0.3775f, Shoulder = 0.55f, AimRaise = 0.18f, CrouchWalkBend = 0.7f, CrouchWalkLean = 0.2f;
 
     /// <summary>The ground the feet read; Bot.Update sets it from BotContext.Nav.</summary>
     [ThreadStatic] public static NavGrid Ground;
@@ -92,7 +92,7 @@ public static partial class BotModel
     static float CrouchMove(Bot b) => b.CrouchAmount * MathHelper.Clamp(new Vector2(b.Rig.Vel.X, b.Rig.Vel.Z).Length() / 1.5f, 0f, 1f);
     /// <summary>Thigh angle from vertical (rad).</summary>
     static float LegBend(Bot b, AnimProfile P) => MathHelper.Lerp(0.1f + 0.06f * b.AimAmount, MathHelper.Lerp(0.95f, CrouchWalkBend, CrouchMove(b)), b.CrouchAmount);
-    static float HipHeight(float bend) => FootLen + 2f * ShinLen * MathF.Cos(bend);
+    static float HipHeight(float bend) => AnkleHeight + 2f * ShinLen * MathF.Cos(bend);
 
     /// <summary>Upper body at the hip (leaning, facing the aim; the seat's frame when seated), and the head at the neck.</summary>
     static Matrix RigUpper(Bot b, Rig K, AnimProfile P, Vector3 hip, out Matrix head)
@@ -112,7 +112,7 @@ public static partial class BotModel
         for (int i = 0; i < 2; i++)
         {
             var p = Home(b, K, P, i * 2 - 1, 0f);
-            K.Feet[i] = new Foot { Pos = p, Normal = GroundNormal(p, b.Pos.Y), Yaw = b.Yaw + (i * 2 - 1) * FootLen };
+            K.Feet[i] = new Foot { Pos = p, Normal = GroundNormal(p, b.Pos.Y), Yaw = b.Yaw + (i * 2 - 1) * 0.1f };
             K.FootGround[i] = p.Y; K.OutPos[i] = p; K.OutNormal[i] = K.Feet[i].Normal; K.OutYaw[i] = K.Feet[i].Yaw;
         }
         K.ChestOff = Vector3.Transform(new Vector3(0, Shoulder, 0), RigUpper(b, K, P, new Vector3(b.Pos.X, K.PelvisY, b.Pos.Z), out _)) - b.Pos;

@@ -51,7 +51,7 @@ public static partial class BotModel
             float softFall = Math.Min(fall, 14f);
             K.PelvisVY = -0.6f * softFall;
             K.Land = Math.Max(K.Land, FallTune.LandFlex * softFall + FallTune.LandFlexBig * (fall - softFall));
-            K.LeanV += FootLen * softFall + 0.05f * (fall - softFall);
+            K.LeanV += 0.1f * softFall + 0.05f * (fall - softFall);
             for (int i = 0; i < 2; i++)
             {
                 ref var F = ref K.Feet[i];
@@ -100,9 +100,9 @@ public static partial class BotModel
             if (!F.Swing) continue;
             int side = i == 0 ? -1 : 1;
             F.T += dt / Math.Min(F.Dur, an);
-            if (F.T < 0.75f) { F.To = i == 0 ? hipL : hipR; F.ToYaw = K.PelvisYaw + side * FootLen; }   // re-target until near plant
+            if (F.T < 0.75f) { F.To = i == 0 ? hipL : hipR; F.ToYaw = K.PelvisYaw + side * 0.1f; }   // re-target until near plant
             if (F.T >= 1f) { F.Swing = false; F.Pos = F.To; F.Yaw = F.ToYaw; F.Normal = GroundNormal(F.To, b.Pos.Y); K.Last = i; K.SinceStep = 0f;
-                K.PelvisVY -= 0.12f * s; K.LeanV += FootLen * s; }   // footfall compliance -> pelvis settles, body dips
+                K.PelvisVY -= 0.12f * s; K.LeanV += 0.1f * s; }   // footfall compliance -> pelvis settles, body dips
             else
             {
                 float e = Smooth(F.T);
@@ -128,7 +128,7 @@ public static partial class BotModel
             float d = new Vector2(F.Pos.X - own.X, F.Pos.Z - own.Z).Length();                       // near where it normally stands
             bool dirty = new Vector2(F.Pos.X - b.Pos.X, F.Pos.Z - b.Pos.Z).Length() > 0.55f;         // stranded beside the body
             if (Sw.Swing && !dirty) continue;                      // teammate swings, we're clean: defer
-            float yr = Math.Abs(MathHelper.WrapAngle(F.Yaw - (K.PelvisYaw + side * FootLen)));       // yawed away from its forward pose
+            float yr = Math.Abs(MathHelper.WrapAngle(F.Yaw - (K.PelvisYaw + side * 0.1f)));       // yawed away from its forward pose
             float dz = K.SinceStep > 0.35f ? 0.07f : 0.16f;
             bool bad = Math.Abs(F.Pos.Y - b.Pos.Y) > 0.45f || d > 1.4f;
             if (d < dz && yr < 0.45f && !bad) continue;
@@ -139,7 +139,7 @@ public static partial class BotModel
         if (plant >= 0)
         {
             ref var F = ref K.Feet[plant]; Vector3 p = plant == 0 ? hipL : hipR;
-            F.From = F.Pos; F.FromYaw = F.Yaw; F.FromN = F.Normal; F.To = p; F.ToYaw = K.PelvisYaw + (plant == 0 ? -0.1f : FootLen);
+            F.From = F.Pos; F.FromYaw = F.Yaw; F.FromN = F.Normal; F.To = p; F.ToYaw = K.PelvisYaw + (plant == 0 ? -0.1f : 0.1f);
             F.Stride = new Vector2(p.X - F.Pos.X, p.Z - F.Pos.Z).Length(); F.Dur = 0.24f;
             F.Lift = 0.04f + Math.Min(0.06f, F.Stride * 0.15f) + MathF.Max(0f, p.Y - F.Pos.Y) * 0.5f;
             F.T = 0f; F.Swing = true;
@@ -155,7 +155,7 @@ public static partial class BotModel
         Vector3 ft = speed > 0.05f ? new Vector3(K.Vel.X, 0f, K.Vel.Z) / speed : fwd;
         float vSpdFwd = Vector3.Dot(ft, fwd);
         float aStr = speed * duty / cadence * (1f - 0.35f * Math.Abs(Vector3.Dot(ft, lat)));   // planted-foot slip per legwork
-        float reachZ = MathHelper.Lerp(FootLen, AimRaise + 0.02f * speed, wr) * MathHelper.Clamp(speed / 1.2f, 0f, 1f) * (1f - 0.4f * crouchK);
+        float reachZ = MathHelper.Lerp(0.1f, 0.18f + 0.02f * speed, wr) * MathHelper.Clamp(speed / 1.2f, 0f, 1f) * (1f - 0.4f * crouchK);
         float halfW = P.HipWidth + 0.01f - 0.03f * wr + 0.06f * crouchK;
         float gAmt = MathHelper.Clamp(speed / 1.5f, 0f, 1f);
 
@@ -192,10 +192,10 @@ public static partial class BotModel
             Vector3 p0 = b.Pos + lat * (side * halfW) + ft * (p - 0.12f * wr * gAmt * Math.Max(0f, vSpdFwd));
             float srf = GroundY(p0, b.Pos.Y);                            // stairs carved into floors read as floor
             if (K.MoveBlend <= 0.001f) K.FootGround[i] = srf;            // (re)anchor while world-stand; further changes lag
-            K.FootGround[i] = MathHelper.Clamp(K.FootGround[i] + (srf - K.FootGround[i]) * (1f - MathF.Exp(-dt * 20f)), srf - FootLen, srf + FootLen);
+            K.FootGround[i] = MathHelper.Clamp(K.FootGround[i] + (srf - K.FootGround[i]) * (1f - MathF.Exp(-dt * 20f)), srf - 0.1f, srf + 0.1f);
             p0.Y = K.FootGround[i] + hump;
             Vector3 pn = Vector3.Normalize(Vector3.Lerp(K.CycleNormal[i], Vector3.Up, MathHelper.Clamp(hump * 6, 0, 1)));
-            float pYaw = K.PelvisYaw + side * FootLen;
+            float pYaw = K.PelvisYaw + side * 0.1f;
             ref var Q = ref K.Feet[i];
             float wp = 0f;
             if (Q.Swing) { float k = MathHelper.Clamp(Q.Stride / 0.4f, 0.3f, 1f); wp = Q.T < 0.5f ? -0.5f * MathF.Sin(MathF.PI * Q.T * 2) * k : 0.3f * MathF.Sin(MathF.PI * (Q.T - 0.5f) * 2) * k; }
@@ -211,7 +211,7 @@ public static partial class BotModel
         float cycBob = MathHelper.Lerp(-0.01f * MathF.Cos(2 * walkPh), -0.03f * MathF.Cos(2 * (walkPh - duty * MathF.PI)), wr) * gAmt;
         float cycSway = 0.05f * swayAmt * MathF.Sin(walkPh) * gAmt;
         float cycRoll = 0.025f * (1f - 0.6f * wr) * MathF.Sin(walkPh) * gAmt;
-        K.CycleYaw = MathHelper.Lerp(0.07f, FootLen, wr) * MathF.Cos(walkPh) * gAmt * K.MoveBlend;
+        K.CycleYaw = MathHelper.Lerp(0.07f, 0.1f, wr) * MathF.Cos(walkPh) * gAmt * K.MoveBlend;
         K.CycleCounter = -1.3f * K.CycleYaw;
         K.Gait = MathHelper.Lerp(gait, -MathF.Cos(walkPh - 0.25f), K.MoveBlend);
 
@@ -230,7 +230,7 @@ public static partial class BotModel
         {
             Vector3 hip = new(b.Pos.X + K.Shift.X, 0f, b.Pos.Z + K.Shift.Y);
             hip += lat * ((i == 0 ? -1 : 1) * P.HipWidth);
-            Vector3 ank = K.OutPos[i] + K.OutNormal[i] * FootLen;
+            Vector3 ank = K.OutPos[i] + K.OutNormal[i] * AnkleHeight;
             float dh = new Vector2(ank.X - hip.X, ank.Z - hip.Z).Length();
             reach = Math.Min(reach, ank.Y + MathF.Sqrt(MathF.Max(0.01f, 0.57002497f - dh * dh)));
         }
@@ -254,7 +254,7 @@ public static partial class BotModel
         {
             float ak = K.AirBlend;
             // hop (small takeoff) keeps mid-air bend to stay clear of wide asymmetric obstacles; full jump uncoils.
-            float legPhi = K.AirVY > 0f ? MathHelper.Lerp(1f, 0.25f, Smooth(K.AirTime / 0.22f)) : MathHelper.Lerp(K.Jumped ? 0.25f : 0.6f, CrouchWalkBend, Smooth(-K.AirVY / 5f));
+            float legPhi = K.AirVY > 0f ? MathHelper.Lerp(1f, 0.25f, Smooth(K.AirTime / 0.22f)) : MathHelper.Lerp(K.Jumped ? 0.25f : 0.6f, 0.7f, Smooth(-K.AirVY / 5f));
             legPhi = MathHelper.Lerp(legPhi, 0.05f, b.Vault);
             Vector3 pel = new(b.Pos.X + K.Shift.X, K.PelvisY, b.Pos.Z + K.Shift.Y);
             Vector3 fd = speed > 0.3f ? new Vector3(K.Vel.X, 0, K.Vel.Z) / speed : fwd;
@@ -264,13 +264,13 @@ public static partial class BotModel
                 int side = i == 0 ? -1 : 1;
                 Vector3 hip = pel + lat * (side * P.HipWidth);
                 float shin = MathHelper.Lerp(ShinLen, 0.735f, legPhi);
-                float stepZ = (i == K.Lead ? AimRaise : -0.16f) * sp * (1f - 0.5f * legPhi) - 0.07f * (1f - legPhi) * (1f - sp);
+                float stepZ = (i == K.Lead ? 0.18f : -0.16f) * sp * (1f - 0.5f * legPhi) - 0.07f * (1f - legPhi) * (1f - sp);
                 stepZ = MathHelper.Clamp(stepZ, -shin * 0.8f, shin * 0.8f);
                 Vector3 ankle = hip + fd * stepZ + Vector3.Down * MathF.Sqrt(shin * shin - stepZ * stepZ);
-                ankle += (lat * 0.3f + fd * 0.08f + Vector3.Up * FootLen) * b.Vault;   // knee clears the top edge mid-vault
-                if (!air) ankle.Y = Math.Max(ankle.Y, K.Feet[i].Pos.Y + FootLen);         // never below where that foot stands: no dive through steps
-                float aPitch = K.AirVY > 0f ? -0.7f * (1f - Smooth(K.AirTime / 0.3f)) - 0.25f : -0.3f + AimRaise * legPhi;
-                K.OutPos[i] = Vector3.Lerp(K.OutPos[i], ankle - Vector3.Up * FootLen, ak);
+                ankle += (lat * 0.3f + fd * 0.08f + Vector3.Up * AnkleHeight) * b.Vault;   // knee clears the top edge mid-vault
+                if (!air) ankle.Y = Math.Max(ankle.Y, K.Feet[i].Pos.Y + AnkleHeight);         // never below where that foot stands: no dive through steps
+                float aPitch = K.AirVY > 0f ? -0.7f * (1f - Smooth(K.AirTime / 0.3f)) - 0.25f : -0.3f + 0.18f * legPhi;
+                K.OutPos[i] = Vector3.Lerp(K.OutPos[i], ankle - Vector3.Up * AnkleHeight, ak);
                 K.OutNormal[i] = Vector3.Normalize(Vector3.Lerp(K.OutNormal[i], Vector3.Up, ak));
                 K.OutPitch[i] = MathHelper.Lerp(K.OutPitch[i], aPitch, ak);
             }
@@ -307,7 +307,7 @@ public static partial class BotModel
         Spring(ref K.Side, ref K.SideV, MathHelper.Clamp(leanSid, -0.3f, 0.3f), 2.2f, 0.45f, dt);
         if (b.Vault > 0f)   // a vault overpowers all locomotion lean: folded over, shoulder down, head and gun look up
         {
-            K.Lean = MathHelper.Lerp(K.Lean, CrouchWalkBend, b.Vault);
+            K.Lean = MathHelper.Lerp(K.Lean, 0.7f, b.Vault);
             K.Side = MathHelper.Lerp(K.Side, 0.32f, b.Vault);
         }
         // ---------- look: spring toward aimed direction, relative to the body ----------
