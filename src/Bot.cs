@@ -77,7 +77,7 @@ public class Bot
         if (_think <= 0f) { _think = 0.2f + 0.1f * (float)r.NextDouble(); Spot(ctx); }
         else if (_player ? !ctx.PlayerAlive : _target != null && !_target.Alive) { _player = false; _target = null; }
 
-        Vector3 wish = Vector3.Zero;
+        Vector3 wish;
         bool run = false;
         if (Engaged)
         {

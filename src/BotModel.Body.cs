@@ -98,7 +98,7 @@ public static partial class BotModel
         hand[0] = Vector3.Lerp(hand[0], Vector3.Transform(Vector3.Lerp(new Vector3(0, -0.03f, -reach), new Vector3(0, -0.12f, -reach * 0.5f), rel), gun), K.CarryK);
         if (b.SeatHands) { hand[0] = b.SeatHandL; hand[1] = b.SeatHandR; }
         else foreach (var p in parts) mb.AddBox(p.Min, p.Max, p.Color, gun);
-        Body(mb, b.Look, b.Kit, P.HipWidth, pel, u, b.HideHead ? (Matrix?)null : head, b.Mouth, ank, foot, hand);
+        Body(mb, b.Look, b.Kit, P.HipWidth, pel, u, b.HideHead ? null : head, b.Mouth, ank, foot, hand);
     }
 
     /// <summary>A ragdoll's body lying where it fell.</summary>

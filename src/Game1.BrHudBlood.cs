@@ -37,7 +37,7 @@ public partial class Game1 : Game
                     {
                         var ix = Math.Clamp((int)MathF.Round((x - field.OriginX) / field.Cell), 0, field.W);
                         var iz = Math.Clamp((int)MathF.Round((z - field.OriginZ) / field.Cell), 0, field.D);
-                        c = field.Palette[Math.Min((int)field.Types[field.Index(ix, iz)], field.Palette.Length - 1)];
+                        c = field.Palette[Math.Min(field.Types[field.Index(ix, iz)], field.Palette.Length - 1)];
                         var shade = 0.85f + MathHelper.Clamp((h - field.Height(x + cellX, z + cellZ)) * 0.06f + h / 250f, -0.25f, 0.35f);
                         c = new Color(Math.Min(255, (int)(c.R * shade)), Math.Min(255, (int)(c.G * shade)), Math.Min(255, (int)(c.B * shade)));
                     }

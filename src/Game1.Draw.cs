@@ -240,7 +240,7 @@ public partial class Game1
         int i = f.Index(ix, iz);
         float x = f.OriginX + ix * f.Cell, z = f.OriginZ + iz * f.Cell;
         float k = 0.58f + 0.45f * Math.Max(0f, Vector3.Dot(f.Normal(x, z), Sun)) + (ix * 7 + iz * 13) % 5 * 0.012f;
-        return new VertexPositionColor(new Vector3(x, f.Heights[i], z), MeshBuilder.Shade(f.Palette[Math.Min((int)f.Types[i], f.Palette.Length - 1)], k));
+        return new VertexPositionColor(new Vector3(x, f.Heights[i], z), MeshBuilder.Shade(f.Palette[Math.Min(f.Types[i], f.Palette.Length - 1)], k));
     }
 
     private void StaticBox(in Box b)
@@ -319,7 +319,7 @@ public partial class Game1
         // health, armour and ammo
         var bar = new Rectangle(m, vp.Height - m - 6 * s, 70 * s, 6 * s);
         Panel(new Rectangle(bar.X - s, bar.Y - s, bar.Width + 2 * s, bar.Height + 2 * s), 0.6f);
-        float hp = MathHelper.Clamp((float)_playerHealth / MaxHealth, 0f, 1f);
+        float hp = MathHelper.Clamp(_playerHealth / MaxHealth, 0f, 1f);
         Fill(bar.X, bar.Y, (int)(bar.Width * hp), bar.Height, hp > 0.3f ? new Color(90, 210, 100) : new Color(230, 70, 60));
         PixelFont.DrawShadow(_sb, _px, HudText.Of("VIDA ", (int)Math.Ceiling(_playerHealth)), bar.X, bar.Y - lh - s, sm, Color.White);
         if (_gear.Vest + _gear.Helmet > 0)

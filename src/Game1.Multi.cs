@@ -188,7 +188,7 @@ public partial class Game1
         if ((d = MStep("MAPA", WorldGen.BiomeLabel(WorldGen.BiomeIds[_biomeIx]))) != 0) _biomeIx = (_biomeIx + d + n) % n;
         if ((d = MStep("SEMILLA", c.MapSeed.ToString())) != 0) c.MapSeed = Math.Max(0, c.MapSeed + d);
         if ((d = MStep("JUGADORES", c.Capacity.ToString())) != 0) c.Capacity = Math.Clamp(c.Capacity + d, 2, 8);
-        if ((d = MStep("EQUIPOS", c.TeamCount.ToString())) != 0) c.TeamCount = 3 - c.TeamCount;
+        if (MStep("EQUIPOS", c.TeamCount.ToString()) != 0) c.TeamCount = 3 - c.TeamCount;
         MField("CONTRASENA", ref c.Password, 16);
         if (MRow("CREAR")) { c.Biome = WorldGen.BiomeIds[_biomeIx]; NetHost(c); }
         if (MRow("VOLVER") || esc) MGo(Screen.Rooms);

@@ -37,15 +37,14 @@ public partial class Game1
         }
         else if (d == WeaponDefs.Knife)
         {
-            float kk = m;
             // la mano derecha baja y gira con el golpe
-            var holdk = new Vector3(0.17f - 0.2f * kk, -0.22f + 0.04f * kk,
+            var holdk = new Vector3(0.17f - 0.2f * m, -0.22f + 0.04f * m,
                 -0.4f - 0.08f * MathF.Sin(MathF.PI * MathHelper.Clamp(fresh * 1.25f, 0, 1)));
-            var rk = R(0.15f + 0.9f * kk, 0.25f - 0.15f * kk, 0.2f + 0.5f * kk);  // borde descendente al chocar
+            var rk = R(0.15f + 0.9f * m, 0.25f - 0.15f * m, 0.2f + 0.5f * m);  // borde descendente al chocar
             rk.Translation = P(holdk);
             HeldModel(d, Hold, rk);    // mango apoyado en la muñeca
             BareArm(P(holdk), stock, rk, sleeve, skin, hand: true);     // la mano baja y el codo la sigue
-            BareArm(P(new Vector3(-0.16f, -0.26f, -0.42f) + new Vector3(0f, -0.04f, 0.03f) * kk),
+            BareArm(P(new Vector3(-0.16f, -0.26f, -0.42f) + new Vector3(0f, -0.04f, 0.03f) * m),
                 fore, R(0.25f, 0.1f, -0.3f), sleeve, skin, hand: true);
             return;
         }
@@ -257,7 +256,7 @@ public partial class Game1
         if (_netMatch == null || _voice == null || _settings.VoiceMode == 2) return;   // mutismo: no se oye tampoco
         int x = 4 * s, y = vp.Height - 4 * s - 4 * s - PixelFont.Height(sm) * 3 - 14 * s;
         string micHint;
-        Microsoft.Xna.Framework.Color col;
+        Color col;
         if (!_voice.Capturing) { micHint = "MIC: " + (_voice.Problem.Length > 0 ? _voice.Problem : "APAGADO"); col = new(230, 120, 100); }
         else if (_talking) { micHint = "((( HABLANDO )))"; col = new(140, 255, 150); }
         else

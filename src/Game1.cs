@@ -18,7 +18,6 @@ namespace FpsBase
             float dt = MathF.Min((float)gameTime.ElapsedGameTime.TotalSeconds, 0.05f);
             UpdateNetwork((float)gameTime.ElapsedGameTime.TotalSeconds);
             ReadInput(out var keys, out var mouse);
-            var vp = GraphicsDevice.Viewport;
 
             if (_pendingMap != null)
             {
@@ -164,9 +163,8 @@ namespace FpsBase
             else if (!_playerDead)
             {
                 // defusal pause/actions freeze only manual input (move, jump, revive), not the physics
-                bool frozenInput = defusePaused;
                 var move = Vector2.Zero;
-                if (!frozenInput)
+                if (!defusePaused)
                 {
                     if (down("forward")) move.Y += 1;
                     if (down("back")) move.Y -= 1;
@@ -174,7 +172,7 @@ namespace FpsBase
                     if (down("left")) move.X -= 1;
                     if (_touchMode && _touchMove != Vector2.Zero) move = _touchMove;
                 }
-                if (UpdateRevive(dt, down("use") && !frozenInput)) move = Vector2.Zero;
+                if (UpdateRevive(dt, down("use") && !defusePaused)) move = Vector2.Zero;
                 // settling into or out of the downed pose: no walking
                 if (DownSettling) move = Vector2.Zero;
                 WeaponDef curDef = _weapons[_cur].Def;
@@ -187,7 +185,7 @@ namespace FpsBase
                 bool wantFire = curDef.IsGun && aimMouse.LeftButton == ButtonState.Pressed && !_ignoreFire;
                 // firing or aiming down sights overrides sprint
                 bool sprint = down("sprint") && !wantFire && !Aiming;
-                bool jump = down("jump") && !frozenInput && !_downed;
+                bool jump = down("jump") && !defusePaused && !_downed;
                 if (!jump) _jumpBlock = false;
                 // prone and crouch are exclusive (toggling one drops the other); jumping exits both,
                 // and sprinting forward stands you up

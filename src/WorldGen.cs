@@ -253,7 +253,7 @@ namespace FpsBase
                     else
                     {
                         float m = noise.Value(x * 0.015f + 50, z * 0.015f + 50);
-                        t = (byte)(m < 0.38f ? dirt : m < 0.66f ? grass : snow);
+                        t = m < 0.38f ? dirt : m < 0.66f ? grass : snow;
                     }
                     field.Types[i] = t;
                 }
