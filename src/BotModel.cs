@@ -89,7 +89,7 @@ public static partial class BotModel
         Vector3 lat = new(MathF.Cos(K.PelvisYaw), 0, -MathF.Sin(K.PelvisYaw));
 
         // ---------- ground: gait phase + two feet ----------
-        float an = StepTime(b, speed);
+        float stepTime = StepTime(b, speed);
         Vector3 hipL = Home(b, K, P, -1, speed), hipR = Home(b, K, P, 1, speed);
         K.SinceStep += dt;
         // release + ground track: feet stay world-parked, lift AND plant from where each foot IS
@@ -99,7 +99,7 @@ public static partial class BotModel
             ref var F = ref K.Feet[i];
             if (!F.Swing) continue;
             int side = i == 0 ? -1 : 1;
-            F.T += dt / Math.Min(F.Dur, an);
+            F.T += dt / Math.Min(F.Dur, stepTime);
             if (F.T < 0.75f) { F.To = i == 0 ? hipL : hipR; F.ToYaw = K.PelvisYaw + side * 0.1f; }   // re-target until near plant
             if (F.T >= 1f) { F.Swing = false; F.Pos = F.To; F.Yaw = F.ToYaw; F.Normal = GroundNormal(F.To, b.Pos.Y); K.Last = i; K.SinceStep = 0f;
                 K.PelvisVY -= 0.12f * s; K.LeanV += 0.1f * s; }   // footfall compliance -> pelvis settles, body dips
@@ -218,8 +218,8 @@ public static partial class BotModel
         // pelvis target: blend of the planted feet heights and the capsule height
         var F0 = K.Feet[0]; var F1 = K.Feet[1];
         float planted = MathHelper.Lerp(Math.Min(F0.Pos.Y, F1.Pos.Y), Math.Max(F0.Pos.Y, F1.Pos.Y), 0.35f);
-        float planted2 = MathHelper.Lerp(Math.Min(K.FootGround[0], K.FootGround[1]), Math.Max(K.FootGround[0], K.FootGround[1]), 0.35f);
-        float bt = MathHelper.Lerp(MathHelper.Lerp(planted, planted2, K.MoveBlend), b.Pos.Y, 0.35f);
+        float plantedGround = MathHelper.Lerp(Math.Min(K.FootGround[0], K.FootGround[1]), Math.Max(K.FootGround[0], K.FootGround[1]), 0.35f);
+        float bt = MathHelper.Lerp(MathHelper.Lerp(planted, plantedGround, K.MoveBlend), b.Pos.Y, 0.35f);
         K.BaseY += (bt - K.BaseY) * (1f - MathF.Exp(-dt * 8f));
         float swAmt = F0.Swing ? MathF.Sin(MathF.PI * F0.T) : F1.Swing ? MathF.Sin(MathF.PI * F1.T) : 0f;
         float pelBob = MathHelper.Lerp(-P.HipBob * (1f - swAmt) * (F0.Swing || F1.Swing ? 1f : 0f), cycBob, K.MoveBlend);
@@ -330,8 +330,8 @@ public static partial class BotModel
 
         // chest holds rotation like every other bone: a critically-damped follower of the skin
         // offset the Spine pivot produces, started on free rails (no snap from where it sat)
-        Vector3 hipR3 = new(b.Pos.X + K.Shift.X, K.PelvisY, b.Pos.Z + K.Shift.Y);
-        Vector3 spSkin = Vector3.Transform(new Vector3(0, Shoulder, 0), RigUpper(b, K, P, hipR3, out Matrix _)) - new Vector3(b.Pos.X, K.BaseY, b.Pos.Z);
+        Vector3 pelvis = new(b.Pos.X + K.Shift.X, K.PelvisY, b.Pos.Z + K.Shift.Y);
+        Vector3 spSkin = Vector3.Transform(new Vector3(0, Shoulder, 0), RigUpper(b, K, P, pelvis, out Matrix _)) - new Vector3(b.Pos.X, K.BaseY, b.Pos.Z);
         Spring(ref K.ChestOff, ref K.ChestOffV, spSkin, MathHelper.Lerp(7f, 3.5f, aimK), 1f, dt);
         Vector3 miss = K.ChestOff - spSkin;   // clamp AFTER the spring: a hard overwrite would zero the velocity against the wall
         if (miss.LengthSquared() > 0.12f * 0.12f) K.ChestOff = spSkin + Vector3.Normalize(miss) * 0.12f;

@@ -28,12 +28,12 @@ public partial class Game1
         {
             bool right = !_punchLeft;        // golpea la mano derecha o la izquierda
             float pr = right ? m : 0, pl = right ? 0 : m;
-            var hipR = new Vector3(-0.13f, -0.19f, -0.45f) + new Vector3(0.07f, 0.04f, -0.16f) * pr
+            var fistR = new Vector3(-0.13f, -0.19f, -0.45f) + new Vector3(0.07f, 0.04f, -0.16f) * pr
                 + new Vector3(0f, -0.01f, 0.03f) * pl;                 // saca el puño hacia adelante
-            var hipL = new Vector3(0.15f, -0.21f, -0.39f) + new Vector3(-0.1f, 0.05f, -0.2f) * pl
+            var fistL = new Vector3(0.15f, -0.21f, -0.39f) + new Vector3(-0.1f, 0.05f, -0.2f) * pl
                 + new Vector3(0f, -0.01f, 0.03f) * pr;
-            BareArm(P(hipR), fore, R(0.25f - 0.2f * pr, 0.1f, -0.35f - 1.1f * pr), sleeve, skin, hand: true);
-            BareArm(P(hipL), stock, R(-0.3f + 0.25f * pl, 0.15f, 0.4f + 1.1f * pl), sleeve, skin, hand: true);
+            BareArm(P(fistR), fore, R(0.25f - 0.2f * pr, 0.1f, -0.35f - 1.1f * pr), sleeve, skin, hand: true);
+            BareArm(P(fistL), stock, R(-0.3f + 0.25f * pl, 0.15f, 0.4f + 1.1f * pl), sleeve, skin, hand: true);
         }
         else if (d == WeaponDefs.Knife)
         {
@@ -54,12 +54,12 @@ public partial class Game1
             float rf = w.Kick > 0.001f ? fresh : 1f;
             float wind = rf < 0.55f ? 1 - Ease(rf / 0.55f) : 0;
             float back = rf < 0.55f ? 0 : 1 - Ease((rf - 0.55f) / 0.45f);
-            float dur = _nadeHoldBlend;         // 0 tap, 1 sostenida
+            float held = _nadeHoldBlend;        // 0 tap, 1 sostenida
             // sostenida: la mano sube para el tiro largo y baja para el corto
             var tp = _nadeLong ? new Vector3(0.05f, 0.07f, 0.12f) : new Vector3(0f, -0.09f, 0f);
-            var hold = new Vector3(0.16f, -0.22f, -0.4f) + tp * dur
+            var hold = new Vector3(0.16f, -0.22f, -0.4f) + tp * held
                 + new Vector3(-0.03f, 0.12f, -0.2f) * wind + new Vector3(0.02f, -0.28f, 0.04f) * back;
-            var rn = R(-0.15f, 0.3f - 0.9f * wind + (_nadeLong ? -0.4f : 0.5f) * dur, 0.15f);
+            var rn = R(-0.15f, 0.3f - 0.9f * wind + (_nadeLong ? -0.4f : 0.5f) * held, 0.15f);
             rn.Translation = P(hold);
             // la granada se ve en reposo y otra vez pasada la mitad del gesto de tirar
             bool idle = w.Kick <= 0.001f || rf > 0.55f;
@@ -68,15 +68,15 @@ public partial class Game1
             bool fire = d.Grenade == GrenadeKind.Fire;
             // la otra mano acompaña el gesto
             var fingers = new Vector3(0.02f, -0.24f, -0.41f) + new Vector3(-0.18f, -0.1f, 0.05f) * MathF.Max(wind, back)
-                + (fire ? new Vector3(-0.1f, 0.05f, -0.1f) : new Vector3(-0.16f, 0.06f, -0.06f)) * dur;
+                + (fire ? new Vector3(-0.1f, 0.05f, -0.1f) : new Vector3(-0.16f, 0.06f, -0.06f)) * held;
             var rh = R(0.4f, 0.2f, -0.2f);
             BareArm(P(fingers), fore, rh, sleeve, skin, hand: true);
             if (fire)
             {
                 // la incendiaria lleva su llama
-                if (idle && dur > 0.3f) AddRagFlame(Matrix.CreateTranslation(-NadeGrip(d)) * rn, d);
+                if (idle && held > 0.3f) AddRagFlame(Matrix.CreateTranslation(-NadeGrip(d)) * rn, d);
             }
-            else if (dur > 0.3f)            // sostenida: un aro de aluminio entre los dedos de la otra mano
+            else if (held > 0.3f)           // sostenida: un aro de aluminio entre los dedos de la otra mano
             {
                 rh.Translation = P(fingers + new Vector3(0.03f, 0.03f, -0.03f));
                 var aluminio = new Color(190, 190, 195);
@@ -111,8 +111,8 @@ public partial class Game1
     /// <summary>Punto de agarre de la granada: el centro de su primera pieza.</summary>
     private static Vector3 NadeGrip(WeaponDef d)
     {
-        var w = d.Parts[0];
-        return (w.Min + w.Max) * 0.5f;
+        var part = d.Parts[0];
+        return (part.Min + part.Max) * 0.5f;
     }
 
     /// <summary>La matriz sin su traslación: solo el giro.</summary>
@@ -227,8 +227,8 @@ public partial class Game1
         {
             if (from == null) return true;      // sin remitente: nada que reenviar
             ownerSlot = from.Slot;
-            var at2 = net.Pos.TryGetValue(ownerSlot, out var p) ? p : _player.Pos;
-            RelayVoice(ownerSlot, at2, new NetWriter(Msg.Voice).Int(ownerSlot).Byte(0)
+            var at = net.Pos.TryGetValue(ownerSlot, out var p) ? p : _player.Pos;
+            RelayVoice(ownerSlot, at, new NetWriter(Msg.Voice).Int(ownerSlot).Byte(0)
                 .Bytes(data, data.Length).ToArray(), from);
         }
         if (ownerSlot == net.MySlot) return true;

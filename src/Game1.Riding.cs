@@ -122,12 +122,12 @@ public partial class Game1
     {
         var v = _veh!;
         if (MathF.Abs(v.Speed) > 3f) { Toast("FRENA PARA BAJAR"); return; }
-        var out_ = v.StandPoint(_vehSeat);
-        out_.Y = GroundAt(out_ + new Vector3(0, 1.2f, 0));
+        var stand = v.StandPoint(_vehSeat);
+        stand.Y = GroundAt(stand + new Vector3(0, 1.2f, 0));
         // Refuse to step out into a box: the body is placed at the stand
         // point and would end up inside it.
         for (float y = 0.4f; y <= 1.7f; y += 0.4f)
-            if (PointInBox(out_ + new Vector3(0, y, 0)))
+            if (PointInBox(stand + new Vector3(0, y, 0)))
             {
                 Toast(v is Tank ? "NO HAY LUGAR PARA BAJAR" : "LA PUERTA ESTA TAPADA");
                 return;
@@ -152,14 +152,14 @@ public partial class Game1
     private void LeaveVehicleNow()
     {
         if (_veh is null) { _vehState = VehState.None; return; }
-        var seat = _veh.StandPoint(Math.Max(0, _vehSeat));
-        seat.Y = GroundAt(seat + new Vector3(0, 1.2f, 0));
-        if (!_playerDead) _player.Pos = seat;
+        var stand = _veh.StandPoint(Math.Max(0, _vehSeat));
+        stand.Y = GroundAt(stand + new Vector3(0, 1.2f, 0));
+        if (!_playerDead) _player.Pos = stand;
         _player.Vel = Vector3.Zero;
         _veh.Driven = false;
         SetDoor(_veh, Math.Max(0, _vehSeat), 0f);
         ReleaseSeat(_veh, Math.Max(0, _vehSeat));
-        if (_tpBody is not null) { _tpBody.Seat = 0f; _tpBody.HideHead = false; _tpBody.SeatHands = false; _tpBody.InAir = false; _tpBody.Pos = seat; }
+        if (_tpBody is not null) { _tpBody.Seat = 0f; _tpBody.HideHead = false; _tpBody.SeatHands = false; _tpBody.InAir = false; _tpBody.Pos = stand; }
         _vehState = VehState.None;
         _veh = null; _vehSeat = -1;
     }
@@ -212,15 +212,15 @@ public partial class Game1
         if (_veh is Tank tkv) { UpdateTankSeat(tkv, dt); return; }
         var veh = (Jeep)_veh!;
         var body = _tpBody;
-        var seat = veh.StandPoint(_vehSeat);
-        seat.Y = GroundAt(seat + new Vector3(0, 1.2f, 0));
+        var stand = veh.StandPoint(_vehSeat);
+        stand.Y = GroundAt(stand + new Vector3(0, 1.2f, 0));
         if (_vehState == VehState.Entering)
         {
             float p = MathHelper.Clamp(_vehT / 0.35f, 0f, 1f);
             p = p * p * (3f - 2f * p);
             // Ease from where you stood to the door's stand point, turning to
             // the hull's heading.
-            body.Pos = Vector3.Lerp(_vehFrom, seat, p);
+            body.Pos = Vector3.Lerp(_vehFrom, stand, p);
             body.Yaw = _vehFromYaw + MathHelper.WrapAngle(veh.Yaw - _vehFromYaw) * p;
             body.Seat = MathHelper.Clamp((_vehT - 0.3f) / 0.8f, 0f, 1f);
             if (_vehT > 1f) SetDoor(veh, _vehSeat, 0f);
@@ -228,7 +228,7 @@ public partial class Game1
         }
         else if (_vehState == VehState.Exiting)
         {
-            body.Pos = seat;
+            body.Pos = stand;
             body.Yaw = veh.Yaw;
             body.Seat = 1f - MathHelper.Clamp((_vehT - 0.25f) / 0.8f, 0f, 1f);
             if (_vehT >= ExitOutAt)
@@ -236,7 +236,7 @@ public partial class Game1
                 SetDoor(veh, _vehSeat, 0f);
                 ReleaseSeat(veh, _vehSeat);
                 body.Seat = 0f; body.HideHead = false; body.SeatHands = false;
-                _player.Pos = seat; _player.Vel = Vector3.Zero;
+                _player.Pos = stand; _player.Vel = Vector3.Zero;
                 _vehState = VehState.None; _veh = null; _vehSeat = -1;
                 _skipMouse = true;
                 return;
@@ -284,8 +284,8 @@ public partial class Game1
     private void UpdateTankSeat(Tank t, float dt)
     {
         // A hop: eased along the line, plus an arc
-        Vector3 Hop(Vector3 a, Vector3 w, float p, float arc)
-            => Vector3.Lerp(a, w, p * p * (3f - 2f * p)) + Vector3.Up * (MathF.Sin(MathHelper.Pi * p) * arc);
+        Vector3 Hop(Vector3 a, Vector3 b, float p, float arc)
+            => Vector3.Lerp(a, b, p * p * (3f - 2f * p)) + Vector3.Up * (MathF.Sin(MathHelper.Pi * p) * arc);
         var body = _tpBody;
         var below = t.StandPoint(0);
         below.Y = GroundAt(below + new Vector3(0f, 1.2f, 0f));

@@ -80,7 +80,7 @@ namespace FpsBase
         {
             bool hit(Keys k) => keys.IsKeyDown(k) && _prevKeys.IsKeyUp(k);
             bool down(string action) => keys.IsKeyDown(_settings.Key(action));
-            bool hit2(string action) => hit(_settings.Key(action));
+            bool hitAction(string action) => hit(_settings.Key(action));
             // After match end (won or wiped), ENTER dismisses the result screen back to menu.
             if (_netMatch?.Over == true && !_br && hit(Keys.Enter)) { GoMain(); return; }
             if (_buyOpen)
@@ -99,7 +99,7 @@ namespace FpsBase
                 if (_invOpen) CloseInventory();
                 else { Pause(); return; }
             }
-            if (hit2("inventory") && !_playerDead)
+            if (hitAction("inventory") && !_playerDead)
             {
                 if (_invOpen) CloseInventory();
                 else OpenInventory();
@@ -117,7 +117,7 @@ namespace FpsBase
             {
                 UpdateDefuse(dt, keys);
                 if (_screen != Screen.Playing || _level == null || _phase == Phase.Over) return;
-                if (CanBuy && hit2("buy")) { OpenBuy(); return; }
+                if (CanBuy && hitAction("buy")) { OpenBuy(); return; }
                 defusePaused = _phase == Phase.Setup || _playerActing;  // timer/actions halt; look around
             }
             if (_br) { UpdateBR(dt, keys); if (_screen != Screen.Playing || _level == null) return; }
@@ -152,13 +152,13 @@ namespace FpsBase
             {
                 UpdatePlayerKnock(dt);
                 _zoom = false;
-                if (hit2("view")) ToggleView();
+                if (hitAction("view")) ToggleView();
             }
             else if (InVehicle)
             {
                 UpdateVehiclePlayer(keys, mouse);
                 _zoom = false;
-                if (hit2("view")) ToggleView();
+                if (hitAction("view")) ToggleView();
             }
             else if (!_playerDead)
             {
@@ -180,7 +180,7 @@ namespace FpsBase
                 var aimMouse = Swimming || _downed ? new MouseState(mouse.X, mouse.Y, mouse.ScrollWheelValue,
                     ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released,
                     ButtonState.Released) : mouse;
-                UpdateAim(dt, aimMouse, curDef, hit2("sprint"), down("sprint") && move.Y > 0);
+                UpdateAim(dt, aimMouse, curDef, hitAction("sprint"), down("sprint") && move.Y > 0);
 
                 bool wantFire = curDef.IsGun && aimMouse.LeftButton == ButtonState.Pressed && !_ignoreFire;
                 // firing or aiming down sights overrides sprint
@@ -189,12 +189,12 @@ namespace FpsBase
                 if (!jump) _jumpBlock = false;
                 // prone and crouch are exclusive (toggling one drops the other); jumping exits both,
                 // and sprinting forward stands you up
-                if (hit2("prone"))
+                if (hitAction("prone"))
                 {
                     _proneToggle = !_proneToggle;
                     if (_proneToggle) _crouchToggle = false;
                 }
-                if (hit2("crouch"))
+                if (hitAction("crouch"))
                 {
                     if (_proneToggle) { _proneToggle = false; _crouchToggle = true; }
                     else _crouchToggle = !_crouchToggle;
@@ -238,19 +238,19 @@ namespace FpsBase
                 // ---- weapon hotkeys ----
                 for (int i = 0; i < _weapons.Count && i < 9; i++)
                     if (hit(Keys.D1 + i)) SwitchWeapon(i);
-                if (hit2("holster"))
+                if (hitAction("holster"))
                 {
                     int fists = FistsIndex();
                     if (fists >= 0) SwitchWeapon(fists);
                 }
-                if (hit2("grenade")) NextGrenade();
-                if (hit2("drop")) DropHeld();
-                if (hit2("view")) ToggleView();
+                if (hitAction("grenade")) NextGrenade();
+                if (hitAction("drop")) DropHeld();
+                if (hitAction("view")) ToggleView();
                 int scroll = mouse.ScrollWheelValue - _prevMouse.ScrollWheelValue;
                 if (scroll != 0)
                     SwitchWeapon((_cur + (scroll > 0 ? 1 : -1) + _weapons.Count) % _weapons.Count);
                 w = _weapons[_cur];
-                if (hit2("reload") && !Swapping && !Swimming && !_downed) w.StartReload();
+                if (hitAction("reload") && !Swapping && !Swimming && !_downed) w.StartReload();
 
                 _zoom = w.Def.Zoom > 0 && _ads && !w.Reloading;
 
@@ -290,9 +290,9 @@ namespace FpsBase
 
             foreach (var tg in _targets) tg.Update(dt);
 
-            bool usePressed = hit2("use") && !_playerDead && !_downed && _reviveNear < 0;
+            bool usePressed = hitAction("use") && !_playerDead && !_downed && _reviveNear < 0;
             // a vehicle consumes E/G, shadowing the crate/door/item interactions
-            if (!VehicleUse(usePressed, hit2("vdoor") && !_playerDead) && !UpdateLoot(dt, usePressed) && usePressed)
+            if (!VehicleUse(usePressed, hitAction("vdoor") && !_playerDead) && !UpdateLoot(dt, usePressed) && usePressed)
                 ToggleDoorInView();
 
             // ---- bots ----

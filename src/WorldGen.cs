@@ -50,14 +50,14 @@ namespace FpsBase
         private class Info
         {
             public string Name;
-            public PrefabData P;
+            public PrefabData Prefab;
             public float Hw, Hd;      // half width (x) / half depth (z)
             public float Height;      // top of the tallest solid block
             public bool Big;          // taller than 5.5 units
 
             public static Info Of(string name, PrefabData pf)
             {
-                var info = new Info { Name = name, P = pf };
+                var info = new Info { Name = name, Prefab = pf };
                 foreach (var b in pf.Boxes)
                 {
                     if (b.Detail || b.Min == null || b.Max == null || b.Min.Length < 3 || b.Max.Length < 3) continue;
@@ -156,7 +156,7 @@ namespace FpsBase
             var palette = new Color[biome.Colors.Length];
             for (int i = 0; i < palette.Length; i++) palette[i] = new Color(biome.Colors[i][0], biome.Colors[i][1], biome.Colors[i][2]);
             field.Palette = palette;
-            var h0 = new float[(n + 1) * (n + 1)];
+            var coastDist = new float[(n + 1) * (n + 1)];
 
             // Towns: one near the centre, then a handful of flat round sites scattered over the
             // land, kept apart from each other and inside the coastline.
@@ -192,7 +192,7 @@ namespace FpsBase
                     float x = ox + gx * cell;
                     int i = field.Index(gx, gz);
                     field.Heights[i] = terrain(x, z, out float coast);
-                    h0[i] = coast;
+                    coastDist[i] = coast;
                 }
             }
             foreach (var t in towns)
@@ -233,10 +233,10 @@ namespace FpsBase
             }
 
             // ---- Strata: shore, roads, height bands, and noise-mixed ground elsewhere -------
-            byte dirt = 0, grass = 1, snow = 2, sand = 3, rock = 4, lava = 5, lavaHot = 6;
+            byte ground = 0, groundDark = 1, groundLight = 2, sand = 3, dirt = 4, rock = 5, peak = 6;
             bool snowy = biome.Id == "nieve";
-            float dirtTop = biome.Relief * (snowy ? 1.6f : 2.4f);
-            float lavaTop = biome.Relief * (snowy ? 2.0f : 3.4f);
+            float groundTop = biome.Relief * (snowy ? 1.6f : 2.4f);
+            float rockTop = biome.Relief * (snowy ? 2.0f : 3.4f);
             for (int gz = 0; gz <= n; gz++)
             {
                 float z = ox + gz * cell;
@@ -246,14 +246,14 @@ namespace FpsBase
                     float x = ox + gx * cell;
                     float h = field.Heights[i];
                     byte t;
-                    if (h0[i] < 12f || h < 0.9f) t = sand;                 // shore and below the waterline
-                    else if (road[i]) t = rock;                            // packed road
-                    else if (h > lavaTop) t = lavaHot;                     // the high peaks
-                    else if (h > dirtTop) t = lava;                        // mid-height ridges
+                    if (coastDist[i] < 12f || h < 0.9f) t = sand;          // shore and below the waterline
+                    else if (road[i]) t = dirt;                            // packed road
+                    else if (h > rockTop) t = peak;                        // the high peaks
+                    else if (h > groundTop) t = rock;                      // mid-height ridges
                     else
                     {
                         float m = noise.Value(x * 0.015f + 50, z * 0.015f + 50);
-                        t = m < 0.38f ? dirt : m < 0.66f ? grass : snow;
+                        t = m < 0.38f ? ground : m < 0.66f ? groundDark : groundLight;
                     }
                     field.Types[i] = t;
                 }
@@ -271,13 +271,13 @@ namespace FpsBase
             foreach (var t in towns)
             {
                 float spacing = 13f + (float)rng.NextDouble() * 5f;
-                int py = 0;
+                int lot = 0;
                 for (float ax = -t.R; ax <= t.R; ax += spacing)
                     for (float az = -t.R; az <= t.R; az += spacing)
                     {
                         if (ax * ax + az * az >= (t.R - 6f) * (t.R - 6f)) continue;
                         if (rng.NextDouble() < 0.12) continue;       // open court here and there
-                        bool tall = (py++ % 5) == 3;                 // one in five is the high-rise
+                        bool tall = (lot++ % 5) == 3;                // one in five is the high-rise
                         var pool = tall ? housesBig : housesSmall;
                         if (pool.Count == 0) pool = tall ? housesSmall : housesBig;   // library may only hold one
                         if (pool.Count == 0) continue;               // a library with no buildings: empty lots
@@ -316,17 +316,17 @@ namespace FpsBase
                     {
                         if (occupied[sz * cells + sx]) continue;
                         float px = ox + (sx + 0.5f) * 4;
-                        if (!OffRoad(px, pz)) continue;
+                        if (!DryLand(px, pz)) continue;
                         float cx = px + Jit(rng), cz = pz + Jit(rng);
                         float py = field.Height(cx, cz);
                         int gx = Math.Clamp((int)MathF.Round((cx - ox) / cell), 0, n);
                         int gz = Math.Clamp((int)MathF.Round((cz - ox) / cell), 0, n);
                         byte t = field.Types[field.Index(gx, gz)];
-                        if (t == sand || t == rock || t == lavaHot) continue;       // bare strata stay bare
+                        if (t == sand || t == dirt || t == peak) continue;          // bare strata stay bare
                         double roll = rng.NextDouble();
                         bool steep = field.Normal(cx, cz).Y < 0.78f;       // ~38 deg or more: bare rock
                         float sink = py - 0.12f;
-                        if ((t == lava) || steep)
+                        if ((t == rock) || steep)
                         {
                             if (roll < 0.07 && rocks.Count > 0) Emit(rocks[rng.Next(rocks.Count)], cx, sink, cz, rng.Next(360));
                         }
@@ -342,34 +342,34 @@ namespace FpsBase
                 }
 
             // ---- World loot: ground strewn around the open ground, well spread out --------
-            int want2 = (int)(70f * scale * scale);
-            for (int i = 0; i < want2; i++)
+            int lootCount = (int)(70f * scale * scale);
+            for (int i = 0; i < lootCount; i++)
             {
                 float a = (float)(rng.NextDouble() * Math.PI * 2);
                 float f = MathF.Sqrt((float)rng.NextDouble()) * baseR * 0.9f;
                 float x = MathF.Cos(a) * f, z = MathF.Sin(a) * f;
-                if (!OffRoad(x, z)) continue;
+                if (!DryLand(x, z)) continue;
                 loot.Add(new LootData { Type = rng.NextDouble() < 0.40 ? "ammo" : "health", Pos = new[] { x, field.Height(x, z) + 0.02f, z } });
             }
 
             // ---- Spawn spot: first level patch of land walking inward from a random bearing.
             float ang = (float)(rng.NextDouble() * Math.PI * 2);
-            float spawn = 0, spawnZ = 0, endY = 2f;
+            float spawnX = 0, spawnZ = 0, spawnY = 2f;
             for (float along = boundary(MathF.Cos(ang) * baseR, MathF.Sin(ang) * baseR) - 20f; along > 20f; along -= 4f)
             {
                 float x = MathF.Cos(ang) * along, z = MathF.Sin(ang) * along;
-                if (!RoomFor(x, z, 1f, 1f, 0.6f, out float fy)) continue;
-                spawn = x; spawnZ = z; endY = field.Height(x, z) + 0.05f;
+                if (!RoomFor(x, z, 1f, 1f, 0.6f, out _)) continue;
+                spawnX = x; spawnZ = z; spawnY = field.Height(x, z) + 0.05f;
                 break;
             }
-            float spawnYaw = MathHelper.ToDegrees(MathF.Atan2(spawn, spawnZ));
+            float spawnYaw = MathHelper.ToDegrees(MathF.Atan2(spawnX, spawnZ));
 
             field.UpdateRange();
             var map = new MapData
             {
                 Name = $"Mundo {g.Seed} - {biome.Label} {(size / 1000f).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)} KM",
                 Author = "Generador",
-                Spawn = new[] { spawn, endY, spawnZ }, SpawnYaw = spawnYaw,
+                Spawn = new[] { spawnX, spawnY, spawnZ }, SpawnYaw = spawnYaw,
                 Loadout = new List<string> { "pistol" }, MaxSlots = 3,
                 Heightmap = field.ToData(),
                 Instances = instances, Loot = loot,
@@ -378,7 +378,7 @@ namespace FpsBase
             return map;
 
             // ---- local helpers ----------------------------------------------------------
-            bool OffRoad(float x, float z)
+            bool DryLand(float x, float z)
             {
                 if (!field.Inside(x, z) || field.Height(x, z) <= 0.8f) return false;
                 return true;
@@ -393,7 +393,7 @@ namespace FpsBase
                     for (int b = -1; b <= 1; b++)
                     {
                         float x = cx + a * (hw + 0.6f), z = cz + b * (hd + 0.6f);
-                        if (!OffRoad(x, z)) return false;
+                        if (!DryLand(x, z)) return false;
                         float hh = field.Height(x, z);
                         lo = Math.Min(lo, hh); hi = Math.Max(hi, hh); sum += hh; taken++;
                     }
@@ -433,13 +433,13 @@ namespace FpsBase
             }
             void Emit(Info pf, float x, float y, float z, int rotDeg)
             {
-                used[pf.Name] = pf.P;
+                used[pf.Name] = pf.Prefab;
                 instances.Add(new InstanceData { Prefab = pf.Name, Pos = new[] { x, y, z }, Rot = rotDeg });
             }
             // Rolls each of the prefab's loot spots and places the result, rotated with the building.
             void SpawnLoot(Info pf, float x, float y, float z, int k)
             {
-                foreach (var s in pf.P.LootSpots)
+                foreach (var s in pf.Prefab.LootSpots)
                 {
                     if (s.Pos == null || s.Pos.Length < 3) continue;
                     var q = Level.RotPoint(new Vector3(s.Pos[0], s.Pos[1], s.Pos[2]), k);
