@@ -54,7 +54,7 @@ public partial class Game1
             float rf = w.Kick > 0.001f ? fresh : 1f;
             float wind = rf < 0.55f ? 1 - Ease(rf / 0.55f) : 0;
             float back = rf < 0.55f ? 0 : 1 - Ease((rf - 0.55f) / 0.45f);
-            float held = _nadeHoldBlend;        // 0 tap, 1 sostenida
+            float held = _nadeHoldBlend;         // 0 tap, 1 sostenida
             // sostenida: la mano sube para el tiro largo y baja para el corto
             var tp = _nadeLong ? new Vector3(0.05f, 0.07f, 0.12f) : new Vector3(0f, -0.09f, 0f);
             var hold = new Vector3(0.16f, -0.22f, -0.4f) + tp * held
@@ -76,7 +76,7 @@ public partial class Game1
                 // la incendiaria lleva su llama
                 if (idle && held > 0.3f) AddRagFlame(Matrix.CreateTranslation(-NadeGrip(d)) * rn, d);
             }
-            else if (held > 0.3f)           // sostenida: un aro de aluminio entre los dedos de la otra mano
+            else if (held > 0.3f)            // sostenida: un aro de aluminio entre los dedos de la otra mano
             {
                 rh.Translation = P(fingers + new Vector3(0.03f, 0.03f, -0.03f));
                 var aluminio = new Color(190, 190, 195);

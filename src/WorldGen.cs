@@ -322,7 +322,7 @@ namespace FpsBase
                         int gx = Math.Clamp((int)MathF.Round((cx - ox) / cell), 0, n);
                         int gz = Math.Clamp((int)MathF.Round((cz - ox) / cell), 0, n);
                         byte t = field.Types[field.Index(gx, gz)];
-                        if (t == sand || t == dirt || t == peak) continue;          // bare strata stay bare
+                        if (t == sand || t == dirt || t == peak) continue;       // bare strata stay bare
                         double roll = rng.NextDouble();
                         bool steep = field.Normal(cx, cz).Y < 0.78f;       // ~38 deg or more: bare rock
                         float sink = py - 0.12f;
