@@ -37,8 +37,8 @@ public class Bot
     }
 
     public float Height => 1.8f - 0.5f * CrouchAmount;
-    public Vector3 BodyMin => Pos - new Vector3(0.3f, 0f, 0.3f);
-    public Vector3 BodyMax => Pos + new Vector3(0.3f, Height, 0.3f);
+    public Vector3 BodyMin => Pos - new Vector3(NavGrid.Radius, 0f, NavGrid.Radius);
+    public Vector3 BodyMax => Pos + new Vector3(NavGrid.Radius, Height, NavGrid.Radius);
     /// <summary>Alive and not downed (Down: seconds left to bleed out).</summary>
     public bool Up => Alive && Down <= 0f;
     /// <summary>Where it sees and shoots from.</summary>
@@ -203,7 +203,7 @@ public class Bot
         Push(ref p, ctx.Boxes); Push(ref p, ctx.Doors);                                            // and the props'
         float g = ctx.Nav?.GroundHeight(p.X, p.Z, Pos.Y + NavGrid.StepUp) ?? Pos.Y;
         if (float.IsNegativeInfinity(g)) { p = Pos; g = Pos.Y; }   // no ground there: stay
-        VelY -= 18f * dt;
+        VelY -= Player.Gravity * dt;
         p.Y = Pos.Y + VelY * dt;
         if (p.Y <= g || !InAir && VelY <= 0f && p.Y - g < 0.3f) { p.Y = g; VelY = 0f; InAir = false; }
         else InAir = true;

@@ -66,7 +66,7 @@ public static partial class BotModel
     /// <summary>Walkable height under p near y; y itself where the ground is missing or far below.</summary>
     static float GroundY(Vector3 p, float y)
     {
-        float g = Ground?.GroundHeight(p.X, p.Z, y + 0.5f) ?? y;
+        float g = Ground?.GroundHeight(p.X, p.Z, y + NavGrid.StepUp) ?? y;
         return g > y - 0.7f ? g : y;
     }
 

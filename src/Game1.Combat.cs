@@ -72,7 +72,7 @@ public partial class Game1
             if (b != shooter && b.Alive && Raycast.RayAabb(o, d, b.BodyMin, b.BodyMax, out t) && t < best) { best = t; bot = b; veh = null; }
         NetTrace(o, d, ref best, ref bot, ref veh);
         if (shooter != null && !_playerDead && !InVehicle && !BrAir
-            && Raycast.RayAabb(o, d, _player.Pos - new Vector3(0.3f, 0f, 0.3f), _player.Pos + new Vector3(0.3f, _player.Height, 0.3f), out t) && t < best)
+            && Raycast.RayAabb(o, d, _player.Pos - new Vector3(Player.Radius, 0f, Player.Radius), _player.Pos + new Vector3(Player.Radius, _player.Height, Player.Radius), out t) && t < best)
         { best = t; bot = null; veh = null; player = true; }
         return best;
     }

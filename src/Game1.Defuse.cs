@@ -56,7 +56,7 @@ public partial class Game1
         }
         _bots.Clear(); _botFrom.Clear(); _corpses.Clear(); _grenades.Clear(); _clouds.Clear(); _stepFrom.Clear();
         ClearBlood();
-        if (_netMatch != null) foreach (var m in _room.Members) { _netSpawned.Add(m.Slot); _netHp[m.Slot] = 100f; }
+        if (_netMatch != null) foreach (var m in _room.Members) { _netSpawned.Add(m.Slot); _netHp[m.Slot] = MaxHealth; }
         for (int i = 0; i < (_netMatch?.IsHost == false ? 0 : 9); i++)
         {
             int t = i < 4 ? PlayerTeam : 1 - PlayerTeam;

@@ -113,7 +113,7 @@ public partial class Game1
             gd.BlendState = BlendState.Opaque;
             gd.DepthStencilState = DepthStencilState.Default;
             gd.Clear(ClearOptions.DepthBuffer, Color.Black, 1f, 0);
-            _fx.Projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(Math.Min(fov, 70f)), vp.AspectRatio, 0.02f, 10f);
+            _fx.Projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(Math.Min(fov, Fov)), vp.AspectRatio, 0.02f, 10f);
             _dyn.Clear();
             AddHandsView(_weapons[_cur], vm);
             _dyn.Draw(gd, _fx);

@@ -61,7 +61,7 @@ public partial class Game1
     private RoomInfo ServerRoom(CommunityServer c) => _disc?.Rooms.Values.FirstOrDefault(r => r.Port == c.Port
         && (r.Address == c.Address || !IPAddress.TryParse(c.Address, out var ip) || IPAddress.IsLoopback(ip)));
 
-    private static string RoomLine(RoomInfo r) => NetModes[Math.Clamp(r.Config.Mode, 0, 2)] + "  " + r.Players + "/" + r.Config.Capacity
+    private static string RoomLine(RoomInfo r) => NetModes[Math.Clamp(r.Config.Mode, 0, NetModes.Length - 1)] + "  " + r.Players + "/" + r.Config.Capacity
         + (r.Config.Locked ? "  CLAVE" : "") + "  " + (!r.Compatible ? "OTRA VERSION" : r.State != RoomState.Lobby ? "EN JUEGO" : !r.HasRoom ? "LLENA" : "ABIERTA");
 
     private Rectangle MRect() => new(_mArea.X, _mArea.Y + _mRow * Menu.Row, _mArea.Width, Menu.Row - 2 * _ms);
@@ -184,7 +184,7 @@ public partial class Game1
     {
         var c = _newRoom;
         int d, n = WorldGen.BiomeIds.Length;
-        if ((d = MStep("MODO", NetModes[c.Mode])) != 0) c.Mode = (c.Mode + d + 3) % 3;
+        if ((d = MStep("MODO", NetModes[c.Mode])) != 0) c.Mode = (c.Mode + d + NetModes.Length) % NetModes.Length;
         if ((d = MStep("MAPA", WorldGen.BiomeLabel(WorldGen.BiomeIds[_biomeIx]))) != 0) _biomeIx = (_biomeIx + d + n) % n;
         if ((d = MStep("SEMILLA", c.MapSeed.ToString())) != 0) c.MapSeed = Math.Max(0, c.MapSeed + d);
         if ((d = MStep("JUGADORES", c.Capacity.ToString())) != 0) c.Capacity = Math.Clamp(c.Capacity + d, 2, 8);
@@ -204,7 +204,7 @@ public partial class Game1
             return;
         }
         var c = room.Config;
-        PixelFont.DrawCentered(_sb, _px, NetModes[Math.Clamp(c.Mode, 0, 2)] + "   " + WorldGen.BiomeLabel(c.Biome) + "   SEMILLA " + c.MapSeed
+        PixelFont.DrawCentered(_sb, _px, NetModes[Math.Clamp(c.Mode, 0, NetModes.Length - 1)] + "   " + WorldGen.BiomeLabel(c.Biome) + "   SEMILLA " + c.MapSeed
             + "   " + room.Members.Count + "/" + c.Capacity + (c.Locked || c.Password.Length > 0 ? "   CON CLAVE" : ""),
             vp.Width / 2, _mArea.Y, _ms, Menu.TextDim);
         _mArea.Y += Menu.Row;

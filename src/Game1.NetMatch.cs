@@ -162,7 +162,7 @@ public partial class Game1
         else if (id < BotIds)
         {
             var b = net.Bodies[id];
-            Put(w, id, _netGoal[id], _netAnim[id], (b.Alive ? 1 : 0) | b.Air << 3, b.Team, b.Gun, _netHp.GetValueOrDefault(id, 100f));
+            Put(w, id, _netGoal[id], _netAnim[id], (b.Alive ? 1 : 0) | b.Air << 3, b.Team, b.Gun, _netHp.GetValueOrDefault(id, MaxHealth));
         }
         else
         {
@@ -298,7 +298,7 @@ public partial class Game1
             return;
         }
         if (!net.Bodies.TryGetValue(victim, out var b) || !b.Alive) return;
-        float hp = _netHp.GetValueOrDefault(victim, 100f) - dmg;
+        float hp = _netHp.GetValueOrDefault(victim, MaxHealth) - dmg;
         _netHp[victim] = hp; _netHitAt[victim] = _netClock;
         var m = _room.Members.Find(x => x.Slot == victim);
         if (m != null) _room.SendTo(m, new NetWriter(Msg.Hurt).Float(MathF.Max(0f, hp)).ToArray());
@@ -344,7 +344,7 @@ public partial class Game1
             if (kv.Key == net.MySlot) { RespawnPlayer(); _netLastHit = -1; continue; }
             var m = _room.Members.Find(x => x.Slot == kv.Key);
             if (m == null) continue;
-            _netSpawned.Add(m.Slot); _netHp[m.Slot] = 100f;
+            _netSpawned.Add(m.Slot); _netHp[m.Slot] = MaxHealth;
             _room.SendTo(m, new NetWriter(Msg.Spawn).ToArray());
         }
         if (!_br || net.Over || _netClock - _netStart < 5) return;

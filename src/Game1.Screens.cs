@@ -43,7 +43,7 @@ public partial class Game1
                 Screen.Main => _main ??= new Item[]
                 {
                     new("JUGAR", null, () => Play(g)),
-                    new("MODO", () => Modes[_mode], null, d => _mode = Wrap(_mode, d, 4)),
+                    new("MODO", () => Modes[_mode], null, d => _mode = Wrap(_mode, d, Modes.Length)),
                     new("EQUIPO", () => g._defuseTeam == 0 ? "ATAQUE" : "DEFENSA", null, _ => g._defuseTeam ^= 1),
                     new("MAPA", () => WorldGen.BiomeLabel(WorldGen.BiomeIds[_biome]),
                         Step: d => _biome = Wrap(_biome, d, WorldGen.BiomeIds.Length)),
@@ -70,7 +70,7 @@ public partial class Game1
                         Step: d => st.ZoomSensitivity = Math.Clamp(st.ZoomSensitivity + d * 0.1f, 0.1f, 3f)),
                     new("INVERTIR Y", () => Yes(st.InvertY), null, _ => st.InvertY = !st.InvertY),
                     new("CHAT DE VOZ", () => Voice[st.VoiceMode],
-                        Step: d => st.VoiceMode = Wrap(st.VoiceMode, d, 3)),
+                        Step: d => st.VoiceMode = Wrap(st.VoiceMode, d, Voice.Length)),
                     new("VOLUMEN DE VOZ", () => ((int)st.VoiceVolume).ToString(),
                         Step: d => st.VoiceVolume = Math.Clamp(st.VoiceVolume + d * 10f, 0f, 100f)),
                     new("PARACAIDAS AUTOMATICO", () => Yes(st.AutoChute), null, _ => st.AutoChute = !st.AutoChute),

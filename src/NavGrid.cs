@@ -141,7 +141,7 @@ public class NavGrid
         {
             float a = (float)rng.NextDouble() * MathHelper.TwoPi, r = radius * MathF.Sqrt((float)rng.NextDouble());
             p = new Vector3(near.X + MathF.Cos(a) * r, near.Y, near.Z + MathF.Sin(a) * r);
-            if (Step(p, p.X, p.Z, out p.Y) && p.Y > near.Y - 3f) return true;
+            if (Step(p, p.X, p.Z, out p.Y) && p.Y > near.Y - Drop) return true;
         }
         p = near;
         return false;
