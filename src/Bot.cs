@@ -24,7 +24,7 @@ public class Bot
     readonly List<Vector3> _path = new();
     Bot _target;
     bool _player, _corpse, _crouch, _hasSeen;
-    int _pi;
+    int _pathIndex;
     float _think, _fireCd, _nadeCd, _wait, _respawn, _strafe = 1f, _stuck;
     Vector3 _push, _seen;
 
@@ -135,7 +135,7 @@ public class Bot
                 if (d < best && Sees(eye, o.Chest, ctx)) { best = d; _target = o; _player = false; }
             }
         if (Engaged && !had) { _fireCd = MathF.Max(_fireCd, Reaction); _crouch = _rng.NextDouble() < 0.35; _path.Clear(); }
-        else if (!Engaged && had && _hasSeen && ctx.Nav != null && ctx.Nav.FindPath(Pos, _seen, _path)) _pi = 0;   // go where it was last seen
+        else if (!Engaged && had && _hasSeen && ctx.Nav != null && ctx.Nav.FindPath(Pos, _seen, _path)) _pathIndex = 0;   // go where it was last seen
     }
 
     /// <summary>A clear line: no box or terrain (Grid), no closed door, no smoke ball (x, y, z, radius) across it.</summary>
@@ -181,15 +181,15 @@ public class Bot
         AimPitch -= AimPitch * MathF.Min(1f, dt * 3f);
         while (true)
         {
-            if (_pi >= _path.Count)
+            if (_pathIndex >= _path.Count)
             {
                 if ((_wait -= dt) > 0f || ctx.Nav == null) return Vector3.Zero;
-                _wait = 0.5f + 2f * (float)r.NextDouble(); _pi = 0;
+                _wait = 0.5f + 2f * (float)r.NextDouble(); _pathIndex = 0;
                 if (!ctx.Nav.RandomPoint(Pos, 25f, r, out var goal) || !ctx.Nav.FindPath(Pos, goal, _path)) return Vector3.Zero;
             }
-            var d = _path[_pi] - Pos; d.Y = 0f;
+            var d = _path[_pathIndex] - Pos; d.Y = 0f;
             float len = d.Length();
-            if (len < 0.4f) { _pi++; continue; }
+            if (len < 0.4f) { _pathIndex++; continue; }
             Turn(MathF.Atan2(-d.X, -d.Z), dt);
             return d / len * WalkSpeed;
         }

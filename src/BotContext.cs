@@ -19,9 +19,9 @@ public class BotContext
 	public List<Bot> Bots;
 	public List<Vector4> Smokes = new();
 	public List<Ragdoll> Ragdolls = new();
-	public System.Action<Bot> Respawning;
+	public Action<Bot> Respawning;
 	public bool Respawn = true;
 	public Random Rng;
-	public System.Action<Bot, GrenadeKind, Vector3> Throw;
-	public System.Action<Bot, Vector3, float> Fired;
+	public Action<Bot, GrenadeKind, Vector3> Throw;
+	public Action<Bot, Vector3, float> Fired;
 }

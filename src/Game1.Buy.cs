@@ -31,12 +31,10 @@ public partial class Game1
     private BuyEntry _buyFlashEntry;
     private readonly List<BuyEntry> _buyEntries = new();
 
-    private int _playerTeam => PlayerTeam;
     internal bool CanBuy => _defuse && _phase == Phase.Setup && !_playerDead && Flat(_player.Pos, _teamSpawn[PlayerTeam]) < BuyRadius;
 
     private void OpenBuy() { BuildBuyEntries(); _buySel = Math.Clamp(_buySel, 0, _buyEntries.Count - 1); _buyOpen = true; }
     private void CloseBuy() { _buyOpen = false; _skipMouse = true; }
-    private bool OwnsWeapon(WeaponDef d) => HasWeapon(d);
     private bool GrenadeFull(WeaponDef d) => _weapons.Exists(w => w.Def == d && w.Mag >= GrenadeCap);
 
     private bool Pay(int price, bool can)
@@ -46,7 +44,7 @@ public partial class Game1
         return true;
     }
 
-    internal void BuyWeapon(WeaponDef d) { if (Pay(d.Price, !OwnsWeapon(d))) PickWeapon(LootItem.ForWeapon(d, _player.Pos)); }
+    internal void BuyWeapon(WeaponDef d) { if (Pay(d.Price, !HasWeapon(d))) PickWeapon(LootItem.ForWeapon(d, _player.Pos)); }
     private void BuyGrenade(WeaponDef d) { if (Pay(d.Price, !GrenadeFull(d))) AddGrenade(d); }
     internal void BuyArmor() { if (Pay(ArmorPrice, _armor < MaxHealth)) _armor = MaxHealth; }
     internal void BuyKit() { if (Pay(KitPrice, !_kit && PlayerTeam == 1)) _kit = true; }

@@ -77,8 +77,8 @@ public partial class Game1
         _fx.FogColor = sky.ToVector3();
         _fx.FogStart = Night ? 12f : 90f;
         _fx.FogEnd = far;
-        var moon = Night ? new Vector3(0.32f, 0.38f, 0.55f) : Vector3.One;
-        _fx.DiffuseColor = moon;
+        var light = Night ? new Vector3(0.32f, 0.38f, 0.55f) : Vector3.One;
+        _fx.DiffuseColor = light;
         gd.BlendState = BlendState.Opaque;
         gd.DepthStencilState = DepthStencilState.Default;
         gd.RasterizerState = RasterizerState.CullNone;
@@ -104,7 +104,7 @@ public partial class Game1
 
         gd.BlendState = BlendState.NonPremultiplied;
         gd.DepthStencilState = DepthStencilState.DepthRead;
-        _fx.DiffuseColor = moon;
+        _fx.DiffuseColor = light;
         foreach (var c in _worldMesh) if (c.Seen) DrawVb(c.WaterVb, c.Water);
         _haze.Draw(gd, _fx);
 

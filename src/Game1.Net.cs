@@ -281,7 +281,7 @@ public partial class Game1
         void Weapon(WeaponDef d, int column) => _buyEntries.Add(new BuyEntry
         {
             Name = d.Name, Price = d.Price, Column = column, Parts = d.Parts,
-            Owned = () => OwnsWeapon(d), Allowed = () => true, Buy = () => BuyWeapon(d),
+            Owned = () => HasWeapon(d), Allowed = () => true, Buy = () => BuyWeapon(d),
         });
 
         _buyEntries.Clear();
@@ -311,7 +311,7 @@ public partial class Game1
         _buyEntries.Add(new BuyEntry
         {
             Name = "KIT DE DESACTIVACION", Price = KitPrice, Column = 4, Parts = KitParts,
-            Owned = () => _kit, Allowed = () => _playerTeam == 1, Buy = BuyKit,   // solo la defensa
+            Owned = () => _kit, Allowed = () => PlayerTeam == 1, Buy = BuyKit,   // solo la defensa
         });
         foreach (var def in WeaponDefs.Grenades)
         {

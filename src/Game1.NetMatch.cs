@@ -425,11 +425,10 @@ public partial class Game1
     // Everything the room says during the match; Start and Team also in the lobby.
     private bool OnNetMessage(NetReader r, RoomMember from)
     {
-        var net = _netMatch;
         bool host = _room.IsHost;
         if (r.Type == Msg.Start) { if (!host) BeginNetMatch(); return true; }
         if (r.Type == Msg.Team) { if (host) SetTeam(from, r.Int()); return true; }
-        if (net == null || !NetLive) return true;
+        if (_netMatch == null || !NetLive) return true;
         switch (r.Type)
         {
             case Msg.Voice: return OnVoiceMessage(r, from);

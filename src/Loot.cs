@@ -74,9 +74,9 @@ public class LootItem
         {
             case "health": return new LootItem { Kind = LootKind.Health, Pos = pos, Amount = d.Amount > 0 ? d.Amount : 40f };
             case "ammo":
-                var at = ParseAmmo(d.Id);
-                return at == AmmoType.None ? new LootItem { Kind = LootKind.Ammo, Pos = pos, Amount = d.Amount > 0 ? d.Amount : 1f }
-                                             : ForAmmo(at, d.Amount > 0 ? (int)d.Amount : Gear.AmmoBox[(int)at], pos);
+                var ammo = ParseAmmo(d.Id);
+                return ammo == AmmoType.None ? new LootItem { Kind = LootKind.Ammo, Pos = pos, Amount = d.Amount > 0 ? d.Amount : 1f }
+                                             : ForAmmo(ammo, d.Amount > 0 ? (int)d.Amount : Gear.AmmoBox[(int)ammo], pos);
             case "helmet": return ForGear(GearSlot.Helmet, LevelOr(d.Amount), pos);
             case "vest": return ForGear(GearSlot.Vest, LevelOr(d.Amount), pos);
             case "backpack": return ForGear(GearSlot.Pack, LevelOr(d.Amount), pos);
@@ -93,7 +93,7 @@ public class LootItem
         return def == null ? null : ForWeapon(def, pos);
     }
     /// <summary>Nivel desde un LootData (Amount); sin nivel → aleatorio.</summary>
-    private static int LevelOr(float amount) => amount >= 1f ? System.Math.Clamp((int)amount, 1, 3) : RandomLevel();
+    private static int LevelOr(float amount) => amount >= 1f ? Math.Clamp((int)amount, 1, 3) : RandomLevel();
     private static int RandomLevel() { double r = Rng.NextDouble(); return r < 0.5 ? 1 : r < 0.85 ? 2 : 3; }
     public static AmmoType ParseAmmo(string id) => (id ?? "").ToLowerInvariant() switch
     { "light" or "pistol" or "pistola" => AmmoType.Light, "rifle" => AmmoType.Rifle, "sniper" or "francotirador" => AmmoType.Sniper, "rocket" or "cohete" or "rpg" => AmmoType.Rocket, _ => AmmoType.None };
@@ -113,6 +113,6 @@ public class LootItem
         LootKind.Weapon => Def.Name,
         LootKind.Health => "BOTIQUIN",
         LootKind.Ammo => Ammo != AmmoType.None ? $"{Gear.AmmoName[(int)Ammo]} X{(int)Amount}" : "MUNICION",
-        _ => $"{Gear.SlotName[(int)Slot]} NIVEL {Level}" + (Slot == GearSlot.Pack ? "" : $"  {(int)System.Math.Round(100f * Hp / Gear.Life(Slot, Level))}%")
+        _ => $"{Gear.SlotName[(int)Slot]} NIVEL {Level}" + (Slot == GearSlot.Pack ? "" : $"  {(int)Math.Round(100f * Hp / Gear.Life(Slot, Level))}%")
     };
 }
