@@ -61,7 +61,7 @@ public class Bot
     public void Animate(float dt)
     {
         AnimTime += dt;
-        BotModel.Advance(this);
+        BotModel.AdvanceRig(this);
     }
 
     public void Update(float dt, BotContext ctx)

@@ -53,8 +53,6 @@ public static partial class BotModel
     /// <summary>The ground the feet read; Bot.Update sets it from BotContext.Nav.</summary>
     [ThreadStatic] public static NavGrid Ground;
 
-    internal static void Advance(Bot b) => AdvanceRig(b);
-
     static float Smooth(float x) { x = MathHelper.Clamp(x, 0f, 1f); return x * x * (3f - 2f * x); }
 
     // damped spring of frequency f (Hz) and damping ratio z, implicit so it never blows up

@@ -4,13 +4,13 @@ using Microsoft.Xna.Framework;
 namespace FpsBase;
 
 /// <summary>
-/// Per-bot clip-free animation. Drives the SAME ProcRig the third-person view uses
+/// Per-bot clip-free animation. Drives the SAME Rig the third-person view uses
 /// (transforms in world space around bot.Pos+{shift,base}; body built hip-origin then translated),
-/// advanced once per bot's AnimTime per sim frame in AI.Tick(). Root bone == the capsule position.
+/// advanced once per bot's AnimTime per sim frame in Bot.Animate(). Root bone == the capsule position.
 /// </summary>
 public static partial class BotModel
 {
-    static void AdvanceRig(Bot b)   // ticked inside AI.Tick so rewound sim time replays the same pose
+    internal static void AdvanceRig(Bot b)   // ticked inside Bot.Animate so rewound sim time replays the same pose
     {
         var K = b.Rig;
         bool reset = float.IsNaN(K.Time) || b.AnimTime - K.Time > 0.25f || b.AnimTime < K.Time
